@@ -4,7 +4,7 @@ using System.Text;
 namespace UiText
 {
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal class StringTable
+    internal partial class StringTable
     {
         /// <summary>
         /// Holds every entry's bytes back to back with no separators; entry boundaries exist only
