@@ -25,6 +25,11 @@ public sealed class RoutePart : IDisposable
     private PolylineTrack? Mapping => ManagedMapping && Curve is Polyline p ? mapping ??= new PolylineTrack(p) : null;
     public Point3d Start => Reverse ? Curve.EndPoint : Curve.StartPoint;
     public Point3d End => Reverse ? Curve.StartPoint : Curve.EndPoint;
+    /// <summary>
+    /// A raked (curved) part: an arc or other curve, or a polyline with a bulged segment, as
+    /// Route.Breaks tells curved from straight.
+    /// </summary>
+    public bool Rake => Curve is Polyline p ? Enumerable.Range(0, Math.Max(0, p.NumberOfVertices - 1)).Any(i => Math.Abs(p.GetBulgeAt(i)) >= 1e-10) : Curve is not Line;
     public Point3d At(double d)
     {
         var m = Mapping;

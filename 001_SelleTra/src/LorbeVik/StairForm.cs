@@ -276,7 +276,7 @@ RefreshPresets();
             Value.FoldMode=settings.FoldMode;Value.CustomFolding=settings.CustomFolding;Value.CustomFoldRadius=settings.CustomFoldRadius;SyncFolding();
             if(options!=null)options.Load(settings);
             cleatPanel.Load(settings);
-            foreach(var pair in fields){decimal value=Convert.ToDecimal(typeof(Settings).GetField(pair.Key).GetValue(settings));
+            foreach(var pair in fields){decimal value=Convert.ToDecimal(typeof(Settings).GetField(FieldOf(pair.Key)).GetValue(settings));
                 // Only Radius has its maximum widened for stored values. Any other stored value
                 // outside its field's range makes NumericUpDown.Value throw.
                 if(pair.Key=="Radius"&&value>pair.Value.Maximum)pair.Value.Maximum=value;pair.Value.Value=value;}
@@ -289,6 +289,12 @@ RefreshPresets();
             autoLanding.Checked=settings.AutoLanding;landingShape.SelectedIndex=settings.StraightLanding?1:0;
             ready=true;Changed(this,EventArgs.Empty);
         }
+
+        /// <summary>
+        /// The Settings field behind a field box: eight boxes carry their own names, the rest the
+        /// field's, as Read assigns them.
+        /// </summary>
+        static string FieldOf(string key)=>key switch{"StairSweepDegrees"=>"Sweep","StairBackExtend"=>"Back","SteelFinish"=>"Finish","SteelThickness"=>"Steel","SteelStepBack"=>"SFront","SteelBackExtend"=>"SBack","HandrailInwardOffset"=>"HInnerOffset","HandrailOutwardOffset"=>"HOuterOffset",_=>key};
 
         void sectionHeading(TabPage p,string text,int top)
         {

@@ -10,6 +10,27 @@ public static class AdvanceConversionRegistry
     public const string Store = "SolmeMexSnapshots";
     public const string AttributesTag = "WELROZOPartAttributes";
     /// <summary>
+    /// Names of a conversion record. Those the converter, the mover and the live parts also read
+    /// come from the same table entries they use: the source key is the record id, as LiveParts
+    /// writes it, and the destination, source handle, category, target and fingerprint as the
+    /// converter reads them.
+    /// </summary>
+    static class Names
+    {
+        public const string Item = "conversion";
+        public const string Hash = "hash";
+        public static string Source => UiText.StringTable.GetString33();
+        public static string Destination => UiText.StringTable.GetString731();
+        public static string SourceHandle => UiText.StringTable.GetString733();
+        public static string Category => UiText.StringTable.GetString734();
+        public static string Target => UiText.StringTable.GetString735();
+        public const string Subtype = "subtype";
+        public const string Profile = "profile";
+        public static string Source2 => UiText.StringTable.GetString738();
+        public const string Dirty = "dirty";
+        public const string Updated = "updated";
+    }
+    /// <summary>
     /// Records without a Source attribute are dropped; a repeated Source makes ToDictionary throw.
     /// </summary>
     public static Dictionary<string,XElement> Read(Database db) { return LiveRecords.Read(db, Store).Where(d=>d.Attribute(Names.Source)!=null).ToDictionary(d=>(string)d.Attribute(Names.Source)!); }

@@ -197,7 +197,7 @@ public static class BullnoseTreads
         // The direction of travel flips with the turning direction, so plan offsets stay on the
         // inward side.
         double inward = s.CW ? -1 : 1;
-        var across = new Vector3d(Math.Cos(part.Angle), Math.Sin(part.Angle), 0), travel = new Vector3d(-inward * Math.Sin(part.Angle),
+        Vector3d across = new Vector3d(Math.Cos(part.Angle), Math.Sin(part.Angle), 0), travel = new Vector3d(-inward * Math.Sin(part.Angle),
             inward * Math.Cos(part.Angle), 0);
         return new TreadSpec
         {

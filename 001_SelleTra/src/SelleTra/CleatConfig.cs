@@ -31,12 +31,12 @@ public sealed class CleatConfig
 	/// Reads a public field by name through reflection; a missing field gives the fallback, and an
 	/// unconvertible value throws.
 	/// </summary>
-	public static double Number(object s, string key, double fallback)
+	public static double Number(object s, string key, double fallback = 0)
 	{
 		var f = s.GetType().GetField(key);
 		return f == null ? fallback : Convert.ToDouble(f.GetValue(s));
 	}
-	public static bool Flag(object s, string key, bool fallback)
+	public static bool Flag(object s, string key, bool fallback = false)
 	{
 		var f = s.GetType().GetField(key);
 		return f == null ? fallback : Convert.ToBoolean(f.GetValue(s));

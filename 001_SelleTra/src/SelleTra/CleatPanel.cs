@@ -57,7 +57,7 @@ namespace SelleTra
       // SideTabs is attached only after the handle exists, posted through BeginInvoke so the
       // control is fully created first.
       HandleCreated += (s, e) => BeginInvoke(
-        new Action(() => SideTabs.Attach(tabs, 140)));
+        new Action(() => SideTabs.Attach(tabs, 140, false)));
     }
 
     public void Load(object s)

@@ -8,6 +8,8 @@ using System.Collections.Generic;
 using System.Linq;
 using UiText;
 using Face = Autodesk.AutoCAD.BoundaryRepresentation.Face;
+using BulgeVertex = App.FieldReset.BulgePolyline.BulgeVertex;
+using Vector2D = App.FieldReset.BulgePolyline.Vector2D;
 
 namespace SelleTra
 {

@@ -149,7 +149,7 @@ public static class HandrailDesign
         Action flush = () =>
         {
             if (block.Count == 0) return;
-            List<RailVertex> d = NorvaRo.Develop.BuildDevelopment(block, 0, 0, 0);
+            List<RailVertex> d = NorvaRo.Develop.RailProfile(block, 0, 0, 0);
             double end = Workflow.ReadDouble(g, "rail-end-slope", 0);
             if (points.Count > 1 && block[0].Landing && end > 0.001)
             {
@@ -216,7 +216,7 @@ public static class HandrailDesign
                         && Workflow.ReadDouble(y, "index", 0) == Workflow.ReadDouble(x, "index", 0))) x.Remove();
         }
     }
-    internal static HandrailBuilder.HandrailResult A(Model f, XElement g, double h, double i, bool j = false)
+    internal static HandrailBuilder.HandrailResult BuildRoutePaths(Model f, XElement g, double h, double i, bool j = false)
     {
         XElement c = g.Element("handrail");
         double depth = RailProfiles.Depth(c, "handrail");
@@ -231,7 +231,7 @@ public static class HandrailDesign
         {
             // The settings are wrapped in a new set element, because the builder reads the
             // handrail child.
-            HandrailBuilder.HandrailResult fit = A(m, new XElement("set", new XElement(c)), 0, Workflow.ReadBool(c, "stile", false) ? LastRadius(m) : m.Plan.Length, sharp);
+            HandrailBuilder.HandrailResult fit = BuildRoutePaths(m, new XElement("set", new XElement(c)), 0, Workflow.ReadBool(c, "stile", false) ? LastRadius(m) : m.Plan.Length, sharp);
             // The caller needs a single centreline, so several paths are refused.
             if (fit.Paths.Count != 1)
                 throw new ArgumentException("The selected handrail profile yields more than one continuous rail centreline.");
@@ -274,7 +274,7 @@ public static class HandrailDesign
 
         if (HandrailBuilder.HasNoFlag(h) && Workflow.ReadBool(h, "on", true))
         {
-            HandrailBuilder.HandrailResult f = A(m, set, 0, end);
+            HandrailBuilder.HandrailResult f = BuildRoutePaths(m, set, 0, end);
             if (f.Paths.Count > 0)
             {
                 // Returns are added only at the outer ends, the first path's start and the last
@@ -401,7 +401,7 @@ public static class HandrailDesign
         return q;
     }
 
-    internal static List<HandrailSample> A(Model f, XElement g, Path h, double[] i)
+    internal static List<HandrailSample> SampleHandrail(Model f, XElement g, Path h, double[] i)
     {
         List<RailVertex> v = h.Vertices;
         List<HandrailSample> result = [];
@@ -476,7 +476,7 @@ public static class HandrailDesign
         return result;
     }
 
-    internal static List<Entity> A(Model f, XElement g, Path h, List<HandrailSample> samples, double cl = 0, double pw = 0, double ph = 0, bool dark = false, string rail = "handrail")
+    internal static List<Entity> BuildProfileEntities(Model f, XElement g, Path h, List<HandrailSample> samples, double cl = 0, double pw = 0, double ph = 0, bool dark = false, string rail = "handrail")
     {
         List<Entity> result = [];
         try
@@ -583,9 +583,9 @@ public static class HandrailDesign
             RailPieceCommands.Guides(set, "handrail", route.Vertices, cuts, items, layers);
             // Without solids or chase sections, only outlines and guides are drawn for this path.
             if (!Workflow.ReadBool(h, "solid", true) && !Workflow.ReadBool(h, "chase", true)) continue;
-            foreach (List<HandrailSample> piece in A(A(m, h, route, cuts), cuts))
+            foreach (List<HandrailSample> piece in A(SampleHandrail(m, h, route, cuts), cuts))
             {
-            List<Entity> sections = A(m, h, route, piece, 0, 0, 0, false);
+            List<Entity> sections = BuildProfileEntities(m, h, route, piece, 0, 0, 0, false);
             try
             {
                 if (Workflow.ReadBool(h, "solid", true))
@@ -594,7 +594,7 @@ public static class HandrailDesign
                     try
                     {
                         XElement above = ProfileXmlEditor.ReplaceSelectedRoute(h, "handrail");
-                        if (above != null) A(result, A(m, above, route, piece, 0, 0, 0, false), profileGrid);
+                        if (above != null) A(result, BuildProfileEntities(m, above, route, piece, 0, 0, 0, false), profileGrid);
                         XElement low = RailProfiles.Selected(h, "handrail");
                         if (above == null
                             && Workflow.ReadDouble(h, "wt", 0) > 0 && low != null
@@ -605,7 +605,7 @@ public static class HandrailDesign
                             // hollow would be empty or inverted.
                             if (2 * Workflow.ReadDouble(h, "wt", 0) >= nominalTop)
                                 throw new ArgumentException("The selected handrail wall thickness must be less than half the nominal handrail depth.");
-                            A(result, A(m, h, route, piece, 0,
+                            A(result, BuildProfileEntities(m, h, route, piece, 0,
                                 nominalTop - 2 * Workflow.ReadDouble(h, "wt", 0),
                                 nominalTop - 2 * Workflow.ReadDouble(h, "wt", 0), true), profileGrid);
                         }
@@ -621,7 +621,7 @@ public static class HandrailDesign
                                     throw new ArgumentException("The handrail serration gap or dovetail offsets are too large. Reduce them to below the substance thickness and inner geometry.");
                                 // Centres the slot on the lower face. It is 0.01 longer and 0.005
                                 // lower, so the cut clears the face instead of sharing it.
-                                A(result, A(m, h, route, piece, -depth / 2 + length / 2 - 0.005, gap, length + 0.01, false), profileGrid);
+                                A(result, BuildProfileEntities(m, h, route, piece, -depth / 2 + length / 2 - 0.005, gap, length + 0.01, false), profileGrid);
                             }
                         }
                         A(items, layers, result, "handrail-plumes");
@@ -635,7 +635,7 @@ public static class HandrailDesign
                     sections.Clear();
                     XElement low = ProfileXmlEditor.ReplaceSelectedRoute(h, "handrail");
                     if (low != null)
-                        foreach (Entity e in A(m, low, route, piece, 0, 0, 0, false))
+                        foreach (Entity e in BuildProfileEntities(m, low, route, piece, 0, 0, 0, false))
                             A(items, layers, e, "handrail-tops");
                 }
             }
@@ -643,7 +643,7 @@ public static class HandrailDesign
             if (Workflow.ReadBool(h, "r-on", false))
             {
                 double rebateDepth = Workflow.ReadDouble(h, "r-depth", 8);
-                List<Entity> remainder = A(m, h, route, piece, -depth / 2 + Workflow.ReadDouble(h, "r-ed", 0) + rebateDepth / 2, Workflow.ReadDouble(h, "r-far", 30), rebateDepth, false);
+                List<Entity> remainder = BuildProfileEntities(m, h, route, piece, -depth / 2 + Workflow.ReadDouble(h, "r-ed", 0) + rebateDepth / 2, Workflow.ReadDouble(h, "r-far", 30), rebateDepth, false);
                 try
                 {
                     if (Workflow.ReadBool(h, "solid", true)) A(items, layers, A(remainder, profileGrid), "handrail-rebate-removed");

@@ -12,6 +12,9 @@ using Stairs;
 using UiText;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
+// AutoCAD creates one extension application per assembly: the live engine, not the converter.
+[assembly: ExtensionApplication(typeof(SelleTra.LiveEngine))]
+
 namespace SelleTra
 {
     // ONE Regen per user action, never per picked point. Per document we keep a

@@ -389,7 +389,7 @@ public static class LivePathExtensions {
             var manager = TransientManager.CurrentTransientManager;
             var mode = TransientDrawingMode.DirectShortTerm;
             try {
-                var outline = Workflow.Poly(Develop.BuildDevelopment(model.Development.Sections, 0, 0, 0), Workflow.ReadDouble(side,"RailWidth"), Workflow.ReadDouble(side,"BarHeight")); if (MirrorHelpers.IsMirroredElement(side)) MirrorHelpers.MirrorEntity(outline, Workflow.ReadDouble(side,"RailWidth")); items.Add(outline);
+                var outline = Workflow.Poly(Develop.RailProfile(model.Development.Sections, 0, 0, 0), Workflow.ReadDouble(side,"RailWidth"), Workflow.ReadDouble(side,"BarHeight")); if (MirrorHelpers.IsMirroredElement(side)) MirrorHelpers.MirrorEntity(outline, Workflow.ReadDouble(side,"RailWidth")); items.Add(outline);
                 var source = preview ? Workflow.ReadSet(database, (string)side.Attribute("Set")) : side;
                 using (var oldModel = preview ? Workflow.ReadModel(database, source) : null) {
                     var current = oldModel ?? model;

@@ -202,7 +202,7 @@ public static class LiveRemove
 
     internal static bool HasMatchingValue(Transaction tr, Entity entity, string key, string owner, bool workflow)
     {
-        var value = Get(tr, entity, key);
+        var value = Persistence.Get(tr, entity, key);
         // In workflow mode the stored value is parsed as XML and its ID is compared, which throws
         // on non-XML text. Otherwise the raw string must equal the owner.
         return value != null &&
@@ -357,7 +357,7 @@ public static class LiveRemove
         {
             RemoveTaggedEntities(db, tr, pattern, Tw(), false, keepGeometry, delegate (Entity entity)
             {
-                return removedPatterns.Contains(Get(tr, entity, TX()));
+                return removedPatterns.Contains(Persistence.Get(tr, entity, TX()));
             });
             Save(db, tr, Th(), pattern);
         }

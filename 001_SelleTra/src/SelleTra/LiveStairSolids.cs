@@ -80,10 +80,10 @@ namespace SelleTra
         /// Only runs when solid output is requested; each back-riser finish is extruded along its
         /// own backing vector, given by item index.
         /// </summary>
-        public static void RiserFinishes(List<Entity> items, List<string> layers, double depth, bool solid,
+        public static void RiserFinishes(List<Entity> items, List<string> layers, double depth, bool solids,
             Func<int, Vector3d> backingVector)
         {
-            if (!solid) return;
+            if (!solids) return;
             if (depth <= 0) throw new ArgumentException("BackRiserFinishDepth must be greater than zero.");
 
             int count = items.Count;

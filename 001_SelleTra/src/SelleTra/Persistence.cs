@@ -5,6 +5,11 @@ namespace SelleTra;
 
 public static class Persistence
 {
+    /// <summary>Record on a saw blank holding its fab mark (side, number, thickness, quantity), as read back by ReadFabMark.</summary>
+    public static string StringerFabMark => UiText.StringTable.GetFabMarkKey();
+    /// <summary>Record on a line drawn for a saw blank, holding the blank's handle.</summary>
+    public static string StringerFabLink => UiText.StringTable.GetSawSourceKey();
+
     public static void Set(Transaction tr, DBObject obj, string key, string text)
     {
         if (obj.ExtensionDictionary.IsNull) obj.CreateExtensionDictionary();

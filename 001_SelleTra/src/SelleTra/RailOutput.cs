@@ -90,7 +90,7 @@ namespace SelleTra
       using(var scope=new SmoothingScope(m.Plan))
       {
         if(scope.Count>0)Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(StringTable.yE(),scope.Count);
-        Style(db,m,set,items,layers,onlyKey);
+        App.FieldReset.RailBuilder.BuildRail(db,m,set,items,layers,onlyKey);
         if(onlyKey==null && set.Element(StringTable.GetString878())!=null)
           foreach(double s in scope.ReviewStations.Take(8))CornerReview.AddComponentEntry(set,new StationPoint{Station=s,Key=StringTable.ye()+s.ToString(StringTable.GetCachedString707(),System.Globalization.CultureInfo.InvariantCulture)},StringTable.yF(),StringTable.yf(),false);
         if(scope.ReviewStations.Count>0)Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(StringTable.yG(),scope.ReviewStations.Count);

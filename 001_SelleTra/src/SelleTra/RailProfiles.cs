@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using UiText;
+using ProfileXmlEditor = App.FieldReset.ProfileXmlEditor;
 
 namespace SelleTra
 {
@@ -484,7 +485,7 @@ namespace SelleTra
                 }
                 sections = clipped;
             }
-            return NorvaRo.Develop.BuildDevelopment(sections, 0.0, 0.0, 0.0);
+            return NorvaRo.Develop.RailProfile(sections, 0.0, 0.0, 0.0);
         }
 
         public static List<NorvaRo.RailVertex> Centre(Database db, Model m, XElement set, string key, bool sharp = false)

@@ -15,6 +15,7 @@ using Q = System.Linq.Enumerable;
 using P = NorvaRo;
 using S = UiText.StringTable;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
+using InfillLibrary = App.FieldReset.InfillLibrary;
 
 namespace SelleTra {
 public static class SectionInfills {

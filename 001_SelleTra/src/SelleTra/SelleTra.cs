@@ -219,6 +219,12 @@ namespace SelleTra
 
     public sealed class Model : IDisposable
     {
+        /// <summary>The set element that links a stringer to the balustrade whose fixings it carries.</summary>
+        public static string LinkedBalustrade => UiText.StringTable.GetString937();
+
+        /// <summary>The fixing key of a set with no linked fixings (what SerializeChildXml gives then).</summary>
+        public static string WELROZO => UiText.StringTable.GetString8();
+
         public int ReferencePosition;
 
         public string PlanId;

@@ -1,5 +1,6 @@
 namespace SelleTra;
 
+using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 

@@ -209,7 +209,7 @@ public static class StairConcrete
         var firstRise = steps[0].Z - bottom;
         // One step gives no step-to-step spacing, so the first rise stands in for it.
         var rise = steps.Count > 1 ? steps[1].Z - steps[0].Z : firstRise;
-        return JunctionRadii.Round(Develop.BuildDevelopment(Workflow.OffsetSections(
+        return JunctionRadii.Round(Develop.RailProfile(Workflow.OffsetSections(
             Develop.BuildDevelopment(developSteps, firstRise, Math.Max(0, top - steps[^1].Z), 1).Sections,
             (wasLanding, slope) => -finish - (wasLanding ? landingWaist : rise + waist * Math.Sqrt(1 + slope * slope))),
             0, 0, 0), null, StringTable.GetString2905(), junctionRadius);

@@ -252,7 +252,7 @@ namespace SelleTra
                     foreach (var f in typeof(TelsaNia.Settings).GetFields()) if (form.Numbers.ContainsKey(f.Name)) f.SetValue(settings, Convert.ChangeType(form.Numbers[f.Name].Value, f.FieldType)); else if (form.Checks.ContainsKey(f.Name)) f.SetValue(settings, form.Checks[f.Name].Checked);
                     if (form.Checks.ContainsKey(StringTable.GetString2929())) settings.StructureType = form.Checks[StringTable.GetString2929()].Checked ? 1 : 0;
                     cleats.Read(settings); TelsaNia.TreadPresetStore.Save(name, settings, alter); refresh(); list.SelectedItem = name;
-                } catch (Exception ex) { MessageBox.Show(ex.Message, StringTable.GetString308()); }
+                } catch (System.Exception ex) { MessageBox.Show(ex.Message, StringTable.GetString308()); }
             };
             refresh();
             var load = new Button { Text = StringTable.GetString310(), Left = 18, Top = 115, Width = 100, Height = 34 };
@@ -267,7 +267,7 @@ namespace SelleTra
                     // older presets keep the current choice.
                     if (form.Checks.ContainsKey(StringTable.GetString2929()) && s.Attribute(StringTable.GetString134()) != null) form.Checks[StringTable.GetString2929()].Checked = loaded.StructureType == 1;
                     cleats.Load(loaded);
-                } catch (Exception ex) { MessageBox.Show(ex.Message, StringTable.GetString308()); }
+                } catch (System.Exception ex) { MessageBox.Show(ex.Message, StringTable.GetString308()); }
             };
             tab.Controls.Add(load);
             var saveNew = new Button { Text = StringTable.GetString311(), Left = 130, Top = 115, Width = 110, Height = 34 };

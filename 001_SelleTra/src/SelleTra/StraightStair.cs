@@ -15,6 +15,7 @@ using Licensing;
 using Stairs;
 using UiText;
 using acadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using CleatBuilder = Stairs.CleatBuilder;
 namespace SelleTra
 {
     public static class StraightStair

@@ -90,7 +90,8 @@ public partial class StringerFabricationCommands
             FabricationSetup context = new()
             {
                 UphillLeft = UphillLeft(tr, src),
-                Face = ViewCaption(tr, src)
+                Face = ViewCaption(tr, src),
+                P = src
             };
             BlockTableRecord current = (BlockTableRecord)tr.GetObject(src.OwnerId, OpenMode.ForRead);
             XElement? dataset = Workflow.Data(tr, src);

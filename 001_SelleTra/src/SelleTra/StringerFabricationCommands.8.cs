@@ -360,6 +360,8 @@ namespace SelleTra
 			public string Side = Sides.FaceA;
 			public string Face = Layers.AFace;
 			public double Thickness = 10;
+			/// <summary>The profile being split, drawn in the cut preview.</summary>
+			public Polyline P;
 			public readonly List<Entity> SavedCuts = new List<Entity>();
 			public readonly HashSet<Entity> LinkedFixings = new HashSet<Entity>();
 			public ObjectId[] HoleIds = new ObjectId[0];

@@ -15,8 +15,8 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 namespace SelleTra
 {
     public class Workflow {
-        static readonly string[] Roles = new[]{StringTable.GetString1321(),StringTable.GetString1322(),StringTable.GetString1319(),StringTable.GetString1320(),StringTable.GetString1326(),StringTable.GetString1327(),StringTable.GetString1323(),StringTable.GetString1324(),StringTable.GetString1325()};
-        static readonly string[] Labels = new[]{StringTable.GetString3686(),StringTable.GetString3687(),StringTable.GetString3688(),StringTable.GetString3689(),StringTable.GetString3690(),StringTable.GetString3691(),StringTable.GetString3692(),StringTable.GetString3693(),StringTable.GetString3694()};
+        static string[] Roles => new[]{StringTable.GetString1321(),StringTable.GetString1322(),StringTable.GetString1319(),StringTable.GetString1320(),StringTable.GetString1326(),StringTable.GetString1327(),StringTable.GetString1323(),StringTable.GetString1324(),StringTable.GetString1325()};
+        static string[] Labels => new[]{StringTable.GetString3686(),StringTable.GetString3687(),StringTable.GetString3688(),StringTable.GetString3689(),StringTable.GetString3690(),StringTable.GetString3691(),StringTable.GetString3692(),StringTable.GetString3693(),StringTable.GetString3694()};
 
         /// <summary>
         /// Parses with the invariant culture, so "1.5" reads the same on every locale. A missing
@@ -184,11 +184,11 @@ namespace SelleTra
                         // Without survey data, a landing is the configured index on developed
                         // sources. With a bottom carriage, the highest curve is also treated as a
                         // landing.
-                        bool landing=(surveyed!=null ? surveyed.A(n) : developed && n==(int)ReadDouble(c,StringTable.GetCachedString403(),0)) || (bottomCarriage && n==selected.Count-1);
+                        bool landing=(surveyed!=null ? surveyed.IsLandingTread(n) : developed && n==(int)ReadDouble(c,StringTable.GetCachedString403(),0)) || (bottomCarriage && n==selected.Count-1);
                         // Without survey data, a step is straight when the curve is a Line or its
                         // first bulge is effectively zero. Only the first segment of a polyline is
                         // tested.
-                        bool straight=surveyed!=null ? surveyed.a(n) : (i is Line) || (i is Polyline && Math.Abs(((Polyline)i).GetBulgeAt(0))<1e-10);
+                        bool straight=surveyed!=null ? surveyed.IsStraightTread(n) : (i is Line) || (i is Polyline && Math.Abs(((Polyline)i).GetBulgeAt(0))<1e-10);
                         model.Steps.Add(new NorvaRo.Step{Length=d,Z=i.StartPoint.Z,Landing=landing,NosingShift=landing?0:BalusterFixings.CurveAllowance(i,c),FFLTread=bottomCarriage && n==selected.Count-1,Kind=straight?StringTable.GetCachedString420():StringTable.GetCachedString691(),Handle=i.Handle.ToString()});
                         // Plan copies are flattened to Z 0 so the route is purely two-dimensional.
                         // Each copy is owned here and disposed on failure.
@@ -606,6 +606,14 @@ namespace SelleTra
         /// Splits every section into two-point segments, each raised by the offset for its landing
         /// flag and slope. A vertical segment, with dx under 0.001, has no slope and is rejected.
         /// </summary>
+        /// <summary>
+        /// The grip guides of a rolled fabrication preview: a vertical line at the start grip
+        /// (colour 2) and one at the end grip (colour 6), or none when the grips are not valid.
+        /// </summary>
+        public static IEnumerable<Line> ModeGuideLines(bool valid, double start, double end){
+            if(!valid) return new Line[0];
+            return new[]{new Line(new Point3d(start,-10000,0),new Point3d(start,10000,0)){ColorIndex=2},new Line(new Point3d(end,-10000,0),new Point3d(end,10000,0)){ColorIndex=6}};
+        }
         public static List<NorvaRo.Section> OffsetSections(List<NorvaRo.Section> source,Func<bool,double,double> offset){
             var sections=new List<NorvaRo.Section>();
             foreach(var section in source) for(int i=0;i+1<section.Points.Count;i++){
@@ -673,7 +681,7 @@ namespace SelleTra
                 return appendix;
             }).ToList();
             List<RailVertex> polyline;
-            try{polyline=NorvaRo.Develop.BuildDevelopment(sections2,0,0,0);}
+            try{polyline=NorvaRo.Develop.RailProfile(sections2,0,0,0);}
             catch(ArgumentException e){throw new ArgumentException((top?StringTable.GetString3650():StringTable.GetString3649())+e.Message,e);}
             // Vertices at or beyond the final X are removed. The last point is re-placed at that X
             // on the line through the preceding pair, so the edge ends exactly at the limit.
@@ -704,7 +712,7 @@ namespace SelleTra
         static void Add(List<Entity> items,List<string> layers,Entity item,string layer) { items.Add(item); layers.Add(layer); }
         public static IxteRo.Development Profile(List<RailVertex> v){Polyline line=Poly(v,0,0);var development=new IxteRo.Development(IxteRo.Route.Join(new List<Curve>{line},line.StartPoint),Matrix3d.Identity);development.LevelExtensions=false;return development;}
         internal static List<RailVertex> FlightVertices(Model m){
-            if(!m.CombinedFlights) return NorvaRo.Develop.BuildDevelopment(m.StraightReference?App.FieldReset.StairPlanBuilder.ClipDevelopment(m.Development,0,m.Plan.Length,m.Plan.Length,true).Sections:m.Development.Sections,0,0,0);
+            if(!m.CombinedFlights) return NorvaRo.Develop.RailProfile(m.StraightReference?App.FieldReset.StairPlanBuilder.ClipDevelopment(m.Development,0,m.Plan.Length,m.Plan.Length,true).Sections:m.Development.Sections,0,0,0);
             var stepped=new List<RailVertex>();foreach(var section in m.Development.Sections)foreach(Point2d p in section.Points){if(stepped.Count>0 && p.X<stepped.Last().Point.X-0.001)throw new ArgumentException(StringTable.GetString3652());if(stepped.Count==0||stepped.Last().Point.GetDistanceTo(p)>1e-05)stepped.Add(new RailVertex{Point=p});}return stepped;
         }
         public static IxteRo.Development Pitch(Model m,XElement set,bool managedMapping=false){

@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using IxteRo;
 using NorvaRo;
+using Development = IxteRo.Development;
 using SelleTra;
 using UiText;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;

@@ -1,6 +1,7 @@
 namespace Stairs;
 
 using System.IO;
+using System.Windows.Forms;
 using ZennoRix.Properties;
 
 internal sealed class BrowserForm : Form

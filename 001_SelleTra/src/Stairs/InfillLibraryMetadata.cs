@@ -1,6 +1,7 @@
 namespace Stairs;
 
 using System.IO;
+using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
 using ZennoRix.Properties;

@@ -132,7 +132,7 @@ internal static class LandingSections
             }
 
             double landingY = lowerTagged ? lowerLandingY : upperLandingY;
-            return Develop.BuildDevelopment(
+            return Develop.RailProfile(
                 new List<Section> { FlatEdge(startOfBottom, landingY, endOfBottom, landingY) },
                 0d, 0d, 0d);
         }
@@ -221,7 +221,7 @@ internal static class LandingSections
         // failure, never a silently degenerate polyline.
         try
         {
-            return Develop.BuildDevelopment(top, 0d, 0d, 0d);
+            return Develop.RailProfile(top, 0d, 0d, 0d);
         }
         catch (ArgumentException nested)
         {

@@ -129,7 +129,7 @@ namespace Stairs
         }
 
         private static List<BulgePolyline.BulgeVertex> ToVertices(Autodesk.AutoCAD.DatabaseServices.Polyline p) { return Enumerable.Range(0, p.NumberOfVertices).Select(i => { var point = p.GetPoint2dAt(i); return new BulgePolyline.BulgeVertex(new BulgePolyline.Vector2D(point.X, point.Y), p.GetBulgeAt(i)); }).ToList(); }
-        private static List<PathPoint> ToPointList(IEnumerable<BulgePolyline.BulgeVertex> source) { return Enumerable.Select(source, v => new PathPoint(new Autodesk.AutoCAD.Geometry.Point2d(v.P.X, v.P.Y), v.Bulge)).ToList(); }
+        private static List<PathPoint> ToPointList(IEnumerable<BulgePolyline.BulgeVertex> source) { return Enumerable.Select(source, v => new PathPoint(new Autodesk.AutoCAD.Geometry.Point2d(v.Point.X, v.Point.Y), v.Bulge)).ToList(); }
         private static Autodesk.AutoCAD.DatabaseServices.Polyline BlendPolylines(Autodesk.AutoCAD.DatabaseServices.Polyline inner, Autodesk.AutoCAD.DatabaseServices.Polyline outer, bool anchoredToInner, double depth, bool skew, double elevation)
         {
             // Skew blends both rails instead of offsetting one. depth and anchoredToInner are then
@@ -181,7 +181,7 @@ namespace Stairs
                             if (i > 0 && stations[i] <= stations[i - 1] + .001) throw new System.ArgumentException(UiText.StringTable.GetString1247());
                         }
                     }
-                    var points = ToPathPoints(path);
+                    var points = ReadCurve(path);
                     for (int i = 0; i < Count; i++)
                         result.Add(CreatePolyline(TrimPath(points, stations[i], stations[i + 1]), 0, false));
                 }
@@ -340,7 +340,7 @@ namespace Stairs
                 // FrontBuildUp is the mean of the gap on both rails. For gaps of 20 and 30 it is
                 // 25. The rear corrections read the next station, which is why the station arrays
                 // hold Count+1 entries.
-                layout.treads.Add(new Tread(){Inner=inner,Outer=outer,FullInner=fullInner,FullOuter=fullOuter,FrontBuildUp=((innerMeasured[i]-innerStations[i])+(outerMeasured[i]-outerStations[i]))/2,Landing=tread.Landing,Level=HasLevels?LevelFor(edited,i):(double?)null,RearInnerCorrection=NosingBoundaries?innerMeasured[i+1]-innerStations[i+1]:0,RearOuterCorrection=NosingBoundaries?outerMeasured[i+1]-outerStations[i+1]:0});
+                layout.treads.Add(new Tread(){Inner=inner,Outer=outer,FullInner=fullInner,FullOuter=fullOuter,FrontBuildUp=((innerMeasured[i]-innerStations[i])+(outerMeasured[i]-outerStations[i]))/2,Landing=tread.Landing,Level=HasLevels?GetTreadLevel(edited,i):(double?)null,RearInnerCorrection=NosingBoundaries?innerMeasured[i+1]-innerStations[i+1]:0,RearOuterCorrection=NosingBoundaries?outerMeasured[i+1]-outerStations[i+1]:0});
             }
             return layout;
         }

@@ -411,7 +411,7 @@ namespace Stairs
             {
                 editor.WriteMessage(StringTable.TreadInputAskingForAuto());
 
-                return FromSingleLevel(editor, database);
+                return PromptTreads(editor, database);
             }
 
             if (groups1.Count < 2 || groups1.Count > 500) throw new ArgumentException(StringTable.TreadInputErrorLevelCount());
@@ -515,6 +515,67 @@ namespace Stairs
             if (join == reverse) throw new ArgumentException(StringTable.TreadInputErrorJoinProblem1() + note + StringTable.TreadInputErrorJoinProblem2());
 
             return join ? ReversePath(polyLine) : polyLine; // reverse if needed
+        }
+
+        /// <summary>The landings dialog's highlight button: ticks the rows whose tread is longer than LandingThreshold.</summary>
+        sealed class TreadGridFiller
+        {
+            internal StairModel Router;
+            internal DataGridView grid;
+            internal void FillGrid(object sender, EventArgs e)
+            {
+                for (int i = 0; i < Router.Count; i++) grid.Rows[i].Cells[2].Value = Router.IsLandingAt(i);
+            }
+        }
+
+        /// <summary>The selectors the source readers pass to LINQ.</summary>
+        sealed class Converters
+        {
+            internal static readonly Converters Instance = new Converters();
+            /// <summary>A tread's width across the stair: the mean of its front and rear edge lengths.</summary>
+            internal double TreadMidLength(Tread t) => (t.Inner[0].Point.GetDistanceTo(t.Outer[0].Point) + t.Inner.Last().Point.GetDistanceTo(t.Outer.Last().Point)) / 2;
+            internal double OutlineElevation(SourceOutline c) => c.Elevation;
+            internal double OutlineZ(SourceOutline c) => c.Elevation;
+            internal double OutlineZAlt(SourceOutline c) => c.Elevation;
+            internal List<PathPoint> OutlineVertexList(SourceOutline c) => c.Vertices;
+            internal List<PathPoint> SelectVertices(SourceOutline c) => c.Vertices;
+            /// <summary>A copy, so the inner and outer paths never share vertices.</summary>
+            internal List<PathPoint> SelectVerticesCopy(SourceOutline c) => c.Vertices.Select(v => new PathPoint(v.Point, v.Bulge)).ToList();
+            internal IEnumerable<Point2d> ExtremePoints(List<PathPoint> path) => new[] { path[0].Point, path.Last().Point };
+            internal bool IsLanding(Tread t) => t.Landing;
+        }
+
+        /// <summary>Whether a path's vertices lie on the line from its start to its end, with straight segments.</summary>
+        sealed class StraightLineTest
+        {
+            internal Point2d start;
+            internal Vector2d axis;
+            internal bool IsOnAxis(PathPoint p)
+            {
+                Vector2d d = p.Point - start, u = axis.GetNormal();
+                return Math.Abs(p.Bulge) < 1e-9 && Math.Abs(u.X * d.Y - u.Y * d.X) < 0.001;
+            }
+        }
+
+        /// <summary>The loose ends of the picked pieces while JoinGroups chains them.</summary>
+        sealed class EndpointTracker
+        {
+            internal double Tolerance2;
+            internal List<Point2d> ends;
+            internal Point2d tail;
+            int Near(Point2d p) => ends.Count(e => e.GetDistanceTo(p) <= Tolerance2);
+            /// <summary>Three or more ends meet here.</summary>
+            internal bool IsJunction(Point2d p) => Near(p) > 2;
+            /// <summary>No other end meets this one.</summary>
+            internal bool IsDeadEnd(Point2d p) => Near(p) == 1;
+            internal bool IsClosedAtTail(List<PathPoint> group) => group[0].Point.GetDistanceTo(tail) <= Tolerance2 || group.Last().Point.GetDistanceTo(tail) <= Tolerance2;
+        }
+
+        /// <summary>Whether an inner outline is the entity picked as the stair's start.</summary>
+        sealed class StartPickFilter
+        {
+            internal PromptEntityResult start;
+            internal bool MatchesStart(SourceOutline c) => c.OutlineId == start.ObjectId;
         }
     }
 }

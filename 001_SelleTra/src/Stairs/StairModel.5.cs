@@ -24,16 +24,16 @@ internal sealed partial class StairModel
 		var T1 = tr.Inner;
 		var T2 = tr.Outer;
 		// The inner edge is flipped so that its first vertex is the one nearer the picked point.
-		if (T1.Last().P.GetDistanceTo(pointLR) < T1[0].P.GetDistanceTo(pointLR))
-			T1 = ReverseVertices(T1);
+		if (T1.Last().Point.GetDistanceTo(pointLR) < T1[0].Point.GetDistanceTo(pointLR))
+			T1 = ReversePath(T1);
 		// c1 pairs start-to-start and end-to-end, c2 crosses them; the outer edge is reversed when
 		// crossing is shorter, so both edges run the same way.
-		var c1 = T1[0].P.GetDistanceTo(T2[0].P)
-				+ T1.Last().P.GetDistanceTo(T2.Last().P);
-		var c2 = T1[0].P.GetDistanceTo(T2.Last().P)
-				+ T1.Last().P.GetDistanceTo(T2[0].P);
+		var c1 = T1[0].Point.GetDistanceTo(T2[0].Point)
+				+ T1.Last().Point.GetDistanceTo(T2.Last().Point);
+		var c2 = T1[0].Point.GetDistanceTo(T2.Last().Point)
+				+ T1.Last().Point.GetDistanceTo(T2[0].Point);
 		tr.Inner = T1;
-		tr.Outer = c2 < c1 ? ReverseVertices(T2) : T2;
+		tr.Outer = c2 < c1 ? ReversePath(T2) : T2;
 	}
 
 	private static void ValidateTread(Tread tr, int treadNumber)
@@ -42,7 +42,7 @@ internal sealed partial class StairModel
 		var out1 = tr.Outer;
 		// Matching start or end points give a tread with no width at that end, so it is rejected
 		// before the area check.
-		if (in1[0].P.GetDistanceTo(out1[0].P) < 0.001 || in1.Last().P.GetDistanceTo(out1.Last().P) < 0.001)
+		if (in1[0].Point.GetDistanceTo(out1[0].Point) < 0.001 || in1.Last().Point.GetDistanceTo(out1.Last().Point) < 0.001)
 			throw new ArgumentException(StringTable.GetString1206() + treadNumber + StringTable.GetString1290());
 		// The closed outline is inner forward then outer backward; a near-zero area means the
 		// edges overlap or cross.
@@ -84,9 +84,9 @@ internal sealed partial class StairModel
 				else if (r2a.StringResult == StringTable.GetString1296()) break;
 			}
 
-			var inn = GetReversedIfNeeded(ed, db, StringTable.GetString1297() + tread.ToString()
+			var inn = PickPath(ed, db, StringTable.GetString1297() + tread.ToString()
 					+ StringTable.GetString1298(), tol);
-			var out1 = GetReversedIfNeeded(ed, db, StringTable.GetString1297() + tread.ToString()
+			var out1 = PickPath(ed, db, StringTable.GetString1297() + tread.ToString()
 					+ StringTable.GetString1299(), tol);
 			var tr = new Tread() { Inner = inn, Outer = out1 };
 
@@ -101,8 +101,8 @@ internal sealed partial class StairModel
 				var prev = wf.treads.Last();
 				// Later treads are oriented by chaining: each edge must start where the same edge
 				// of the previous tread ended.
-				tr.Inner = AnchorFirstVertex(inn, prev.Inner.Last().P, tol, tread, StringTable.GetString1131());
-				tr.Outer = AnchorFirstVertex(out1, prev.Outer.Last().P, tol, tread, StringTable.GetString1132());
+				tr.Inner = AnchorFirstVertex(inn, prev.Inner.Last().Point, tol, tread, StringTable.GetString1131());
+				tr.Outer = AnchorFirstVertex(out1, prev.Outer.Last().Point, tol, tread, StringTable.GetString1132());
 			}
 
 			var pro2 = new PromptKeywordOptions(StringTable.GetString1301())
@@ -126,14 +126,14 @@ internal sealed partial class StairModel
 	private static List<PathPoint> AnchorFirstVertex(List<PathPoint> verts,
 			Point2d start, double tol, int tread, string edge)
 	{
-		if (verts.Last().P.GetDistanceTo(start) < verts[0].P.GetDistanceTo(start))
-			verts = ReverseVertices(verts);
-		if (verts[0].P.GetDistanceTo(start) > tol)
+		if (verts.Last().Point.GetDistanceTo(start) < verts[0].Point.GetDistanceTo(start))
+			verts = ReversePath(verts);
+		if (verts[0].Point.GetDistanceTo(start) > tol)
 			throw new ArgumentException(StringTable.GetString1206() + tread.ToString()
 				+ StringTable.GetString723() + edge + StringTable.GetString1303());
 		// Snaps the start exactly onto the previous end, so chained treads share a vertex with no
 		// gap within tolerance.
-		verts[0].P = start;
+		verts[0].Point = start;
 		return verts;
 	}
 
@@ -186,7 +186,7 @@ internal sealed partial class StairModel
 	{
 		var pl = new Polyline();
 		foreach (var v in seq)
-			pl.AddVertexAt(pl.NumberOfVertices, v.P, v.Bulge, 0.0, 0.0);
+			pl.AddVertexAt(pl.NumberOfVertices, v.Point, v.Bulge, 0.0, 0.0);
 		pl.Closed = closed;
 		pl.Elevation = elev;
 		return pl;
@@ -194,7 +194,7 @@ internal sealed partial class StairModel
 
 	private static Polyline CreateTreadPolyline(Tread t, double elev)
 	{
-		return CreatePolyline(t.Inner.Concat(ReverseVertices(t.Outer)), elev, true);
+		return CreatePolyline(t.Inner.Concat(ReversePath(t.Outer)), elev, true);
 	}
 
 	private static Point3d GetPointAtFraction(Polyline pl, double tq)
@@ -316,7 +316,7 @@ internal sealed partial class StairModel
 			double z = (closeCaps ? 0.0 : set.Back) - set.SBack;
 			var rT = TrimPolylineVertices(or, set.SFront, z);
 			var lT = TrimPolylineVertices(ol, set.SFront, z);
-			var pl = CreatePolyline(rT.Concat(ReverseVertices(lT)), elev, true);
+			var pl = CreatePolyline(rT.Concat(ReversePath(lT)), elev, true);
 			try
 			{
 				using (var reg = RailSolidBuilder.RegionOf(pl))
@@ -336,17 +336,17 @@ internal sealed partial class StairModel
 		// vertex work.
 		if (o.Length + front - subtract <= 0.001)
 			throw new ArgumentException(StringTable.GetString1318());
-		var pS = GetVertices(o);
+		var pS = ReadCurve(o);
 		if (front > 0.0 && subtract > 0.0)
 		{
 			// With both a front extension and a rear cut, the front is extended first on the
 			// reversed list and the rear trimmed last; the other branch applies the rear cut
 			// first. The order matters because each trim measures length after the previous
 			// change.
-			var f1 = OffsetVertices(ReverseVertices(OffsetVertices(ReverseVertices(pS), -front)), subtract);
+			var f1 = OffsetVertices(ReversePath(OffsetVertices(ReversePath(pS), -front)), subtract);
 			return f1;
 		}
-		return ReverseVertices(OffsetVertices(ReverseVertices(OffsetVertices(pS, subtract)), -front));
+		return ReversePath(OffsetVertices(ReversePath(OffsetVertices(pS, subtract)), -front));
 	}
 
 	internal void AddStairEntities(Settings set,
@@ -412,7 +412,7 @@ internal sealed partial class StairModel
 				if (TrayModel.IsHoleDropEnabled(set) && !tr.Landing)
 					AddTreadDimensions(set, t, ents, hdLayers);
 				else if (set.IncludeSteel && IsAdjacentTreadVisible(set, t))
-					AddSteelSlab(set, t, ents, hdLayers);
+					AddSteelRiser(set, t, ents, hdLayers);
 				else if (set.IncludeSteel)
 				{
 					string lyr = tr.Landing ? StringTable.GetString794() : StringTable.GetString793();
@@ -475,7 +475,7 @@ internal sealed partial class StairModel
 	{
 		// Works on copies so the caller's vertices and bulges are never changed, including on the
 		// zero-distance early return.
-		var res = verts.Select(v => new PathPoint(v.P, v.Bulge)).ToList();
+		var res = verts.Select(v => new PathPoint(v.Point, v.Bulge)).ToList();
 		if (Math.Abs(dist) < 1e-5) return res;
 		using (var pl = CreatePolyline(verts, 0.0))
 		{
@@ -501,7 +501,7 @@ internal sealed partial class StairModel
 			var cut = ToPoint2d(pl.GetPointAtParameter(param));
 			// If the cut lands on the vertex itself, no extra point is added and that vertex
 			// becomes the straight end.
-			if (res[seg].P.GetDistanceTo(cut) > 1e-5)
+			if (res[seg].Point.GetDistanceTo(cut) > 1e-5)
 				res.Add(new PathPoint(cut, 0.0));
 			else
 				res[seg].Bulge = 0.0;
@@ -514,7 +514,7 @@ internal sealed partial class StairModel
 		// The full outline, when stored, takes priority over the trimmed edge for the solid.
 		var inn = OffsetVertices(t.FullInner ?? t.Inner, depth + t.RearInnerCorrection).ToList();
 		var outList = OffsetVertices(t.FullOuter ?? t.Outer, depth + t.RearOuterCorrection).ToList();
-		var pl = CreatePolyline(inn.Concat(ReverseVertices(outList)), elev, true);
+		var pl = CreatePolyline(inn.Concat(ReversePath(outList)), elev, true);
 		// The closing index and the end index of the inner edge mark where inner meets outer in
 		// the combined outline.
 		TreadRounding.AssignIndexedRoles(pl, pl.NumberOfVertices - 1, inn.Count - 1);

@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using SelleTra;
 using TelsaNia;
+using Exception = System.Exception;
 
 namespace Stairs {
     internal sealed partial class StairModel {
@@ -266,7 +267,7 @@ namespace Stairs {
                     outerEnd = outerEdge.EndPoint;
                     // Inner edge forward then outer edge reversed makes one closed loop without
                     // crossing.
-                    return CreatePolyline(ToPathPoints((Curve)innerEdge).Concat(ReversePath(ToPathPoints((Curve)outerEdge))), elevation, true);
+                    return CreatePolyline(ReadCurve((Curve)innerEdge).Concat(ReversePath(ReadCurve((Curve)outerEdge))), elevation, true);
                 } finally {
                     if (innerEdge != null)
                         innerEdge.Dispose();
@@ -322,6 +323,10 @@ namespace Stairs {
                 Point = point;
                 Bulge = bulge;
             }
+            internal System.Xml.Linq.XElement ToXml() => new System.Xml.Linq.XElement(UiText.StringTable.GetString1304(),
+                IxteRo.Route.DoubleAttribute(UiText.StringTable.GetString65(), Point.X), IxteRo.Route.DoubleAttribute(UiText.StringTable.GetString66(), Point.Y), IxteRo.Route.DoubleAttribute(UiText.StringTable.GetString2671(), Bulge));
+            internal static PathPoint FromXml(System.Xml.Linq.XElement e) =>
+                new PathPoint(new Point2d(Workflow.ReadDouble(e, UiText.StringTable.GetString65(), 0), Workflow.ReadDouble(e, UiText.StringTable.GetString66(), 0)), Workflow.ReadDouble(e, UiText.StringTable.GetString2671(), 0));
         }
         internal sealed class Tread {
             internal List<PathPoint> Inner;
@@ -333,6 +338,11 @@ namespace Stairs {
             internal double FrontBuildUp;
             internal bool Landing;
             internal double? Level;
+            /// <summary>The element FromXml reads: landing flag, level when known, and the four paths (the full ones when kept).</summary>
+            internal System.Xml.Linq.XElement ToXml() => new System.Xml.Linq.XElement(UiText.StringTable.GetString1305(),
+                new System.Xml.Linq.XAttribute(UiText.StringTable.GetString1262(), Landing), Level.HasValue ? IxteRo.Route.DoubleAttribute(UiText.StringTable.GetString67(), Level.Value) : null,
+                BuildVertexElement(UiText.StringTable.GetString1306(), Inner), BuildVertexElement(UiText.StringTable.GetString5(), Outer),
+                FullInner == null ? null : BuildVertexElement(UiText.StringTable.GetString1307(), FullInner), FullOuter == null ? null : BuildVertexElement(UiText.StringTable.GetString1308(), FullOuter));
         }
         sealed class SourceOutline {
             internal ObjectId OutlineId;

@@ -101,17 +101,17 @@ namespace Stairs
                 var elevations = new List<double>();
                 foreach (PathMath.PathLink link in links)
                 {
-                    var reader = new VertexReader { Polyline = polylines[link.Index] };
+                    var reader = new PolylineVertexSource { Polyline = polylines[link.Index] };
                     var firstPath = CollectBoundary(reader.Polyline, (link.Front + 1) % reader.Polyline.NumberOfVertices, link.Rear);
                     var secondPath = ReversePath(CollectBoundary(reader.Polyline, (link.Rear + 1) % reader.Polyline.NumberOfVertices, link.Front));
                     var tread = new Tread { Inner = link.InnerA ? firstPath : secondPath, Outer = link.InnerA ? secondPath : firstPath };
                     tread.FullInner = tread.Inner.Select(c => c).ToList();
-                    tread.FullOuter = tread.Outer.Select(p => new PathPoint(1.5708, 0, p.Point, 0)).ToList();
+                    tread.FullOuter = tread.Outer.Select(p => new PathPoint(p.Point, p.Bulge)).ToList();
                     ValidateTread(tread, model.Count + 1);
                     model.treads.Add(tread);
                     // Every tread gets a PendingSource at the same index. BuildLiveBlocks relies
                     // on this one-to-one order.
-                    model.pendingSources.Add(new PendingSource { Original = ids[link.Index], OriginalSignature = signatures[link.Index], Elevation = reader.Polyline.Elevation, Front = link.Front, Rear = link.Rear, InnerA = link.InnerA, Vertices = Enumerable.Range(0, reader.Polyline.NumberOfVertices).Select(reader.ReadVertex).ToList() });
+                    model.pendingSources.Add(new PendingSource { Original = ids[link.Index], OriginalSignature = signatures[link.Index], Elevation = reader.Polyline.Elevation, Front = link.Front, Rear = link.Rear, InnerA = link.InnerA, Vertices = Enumerable.Range(0, reader.Polyline.NumberOfVertices).Select(reader.GetVertex).ToList() });
                     sourceIds.Add(ids[link.Index]); elevations.Add(reader.Polyline.Elevation);
                 }
                 // Each tread except the last is cut where the following tread's paths begin, so
@@ -318,6 +318,21 @@ namespace Stairs
                 foreach (Polyline original in originals) { transaction.GetObject(original.ObjectId, OpenMode.ForWrite, false, true); original.Erase(); }
             }
             finally { foreach (Polyline outline in outlines) outline.Dispose(); }
+        }
+
+        /// <summary>Reads a source polyline's vertices as path points.</summary>
+        sealed class PolylineVertexSource
+        {
+            internal Polyline Polyline;
+            internal PathPoint GetVertex(int index) => new PathPoint(Polyline.GetPoint2dAt(index), Polyline.GetBulgeAt(index));
+        }
+
+        /// <summary>Whether a recorded source entry is the one whose outline was picked, by the token stored on that outline.</summary>
+        sealed class ContainerMatcher
+        {
+            internal PromptNestedEntityResult NestedResult;
+            internal string token;
+            internal bool MatchesContainer(XElement source) => token != null && (string)source.Attribute(StringTable.Lj()) == token;
         }
     }
 }

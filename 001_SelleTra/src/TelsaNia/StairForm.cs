@@ -224,7 +224,7 @@ public class StairForm : Form
             tab.Controls.Add(captureBase);
             captureBase.Click += (s, a) =>
             {
-                if (this.surveyPlan.CaptureBase())
+                if (this.surveyPlan.EditLandings())
                     Refresh_();
             };
             var editSettings = new Button
@@ -1550,7 +1550,7 @@ public class StairForm : Form
         }
         double going = surveyPlan == null ? Value.Check * StairCommands.TreadAngle(Value) : surveyPlan.MeanGoing;
         // In survey mode the rise is the first level's height above base, not an average.
-        double rise = surveyPlan == null ? Value.Height / (Value.Count + 1) : surveyPlan.LevelHeight(Value, 0) - Value.Base;
+        double rise = surveyPlan == null ? Value.Height / (Value.Count + 1) : surveyPlan.GetTreadLevel(Value, 0) - Value.Base;
         if (finishSection)
         {
             ChartRenderer.DrawChartFrame(g, new Rectangle(10, 35, 365, 205), Font, going, rise, PreviewRear, Value.Finish,

@@ -29,6 +29,9 @@ namespace WELROZO
             SelleTra.LiveRibbon.Build();
         }
 
+        /// <summary>The converter buttons' icon, embedded like the other command icons under the command's name.</summary>
+        internal static System.Windows.Media.ImageSource ConverterIcon(bool files) => SelleTra.LiveIcons.Wpf(files ? "CNV_DXF" : "CNV_DWG", 32);
+
         private void EnsureRibbon(object sender, EventArgs e)
         {
             // Throttles the ribbon check to at most once a second, since this handler can fire far

@@ -72,7 +72,7 @@ namespace App.FieldReset
         var search = new TextBox { Left = 18, Top = 18, Width = 355 };
         var list = new ListBox { Left = 18, Top = 58, Width = 355, Height = 335, HorizontalScrollbar = true };
         var picture = new PictureBox { Left = 390, Top = 18, Width = 370, Height = 300 };
-        var modelPreview = new global::Stairs.u { Left = 390, Top = 18, Width = 370, Height = 300, Visible = false };
+        var modelPreview = new global::Stairs.InfillLibraryPreviewControl { Left = 390, Top = 18, Width = 370, Height = 300, Visible = false };
         var info = new Label { Left = 390, Top = 328, Width = 370, Height = 100 };
         form.Controls.AddRange(new Control[] { search, list, picture, modelPreview, info });
         Action refresh = new Action(delegate ()
@@ -104,13 +104,13 @@ namespace App.FieldReset
             modelPreview.BringToFront();
             try
             {
-              modelPreview.A(global::Stairs.U.A((string)selected.Attribute("File")));
+              modelPreview.ShowDefinition(global::Stairs.StoredInfillFile.Load((string)selected.Attribute("File")));
             }
             catch (Exception ex)
             {
               // If loading the model fails, its message is shown in the preview instead of letting
               // the exception escape the event handler.
-              modelPreview.A(ex.Message);
+              modelPreview.FillText(ex.Message);
             }
           }
           picture.Invalidate();

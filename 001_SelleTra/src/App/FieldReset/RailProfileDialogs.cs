@@ -30,7 +30,7 @@ namespace App.FieldReset {
     }
 
     internal static void ShowProfileDialog(string kind = "handrail") {
-      var doc = Application.DocumentManager.MdiActiveDocument; var profiles = RailProfiles.Library(kind); var materials = RailProfiles.ListProfileNames(kind); var visible = new List<XElement>(); XElement current = null; var loading = false;
+      var doc = Application.DocumentManager.MdiActiveDocument; var profiles = RailProfiles.Library(kind); var materials = RailProfiles.Kinds(kind); var visible = new List<XElement>(); XElement current = null; var loading = false;
       using (var f = new SettingsForm(kind == StringTable.GetString896() ? StringTable.ZK() : StringTable.Zj(), true)) {
         var edit = f.Tab(StringTable.Zk()); var filter = Select(edit, 18, 18, 190, new[] { StringTable.GetString745() }.Concat(materials).ToArray());
         var search = new TextBox { Left = 218, Top = 18, Width = 410 }; edit.Controls.Add(search);

@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using IxteRo;
 using NorvaRo;
+using Development = IxteRo.Development;
 using SelleTra;
 using UiText;
 

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using IxteRo;
 using NorvaRo;
+using Development = NorvaRo.Development;
 using SelleTra;
 using System;
 using System.Collections.Generic;

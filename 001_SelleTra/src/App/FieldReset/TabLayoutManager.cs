@@ -46,7 +46,7 @@ internal sealed class TabLayoutManager
         foreach (TabPage page in tabs.TabPages) pages[page] = page.Controls.Cast<Control>().Where(q => q.Dock == DockStyle.None).ToDictionary(q => q, q => q.Bounds);
     }
 
-    internal void LayoutAll(int clientWidth)
+    internal void ApplyWidth(int clientWidth)
     {
         // Relayout runs only when the width changes, so repeated resize events at one width cost
         // nothing.
