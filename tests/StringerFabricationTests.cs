@@ -79,7 +79,8 @@ namespace Tests
                 var profile = Outline(0, 0, 5000, 0, 5000, 400, 0, 400);
                 var id = space.AppendEntity(profile);
                 tr.AddNewlyCreatedDBObject(profile, true);
-                var setup = Activator.CreateInstance(typeof(StringerFabricationCommands).GetNestedType("FabricationSetup", BindingFlags.NonPublic));
+                // The setup's default side and face are table names the bounds never read: it is made without them.
+                var setup = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(StringerFabricationCommands).GetNestedType("FabricationSetup", BindingFlags.NonPublic));
                 Func<double[], (bool Valid, string Reason)> bounds = cuts => ((bool, string))Call("FabProfileBounds", new object[] { new Document(db, "fab").Editor, setup, cuts.ToList(), id, tr });
                 // 5000 long is over the 2960 bed; one cut at 2500 makes two pieces that fit.
                 Assert.StartsWith("Piece 1: does not fit the bed", bounds(new double[0]).Reason);

@@ -63,9 +63,9 @@ namespace SolmeMex {
             }
             var beam = new StraightBeam(profileName, P(definition.Start), P(definition.End), V(definition.Up));
             try {
-                // The top-left reference axis places the section relative to the measured start
-                // and end points.
-                beam.RefAxis = Autodesk.AdvanceSteel.Modelling.Beam.eRefAxis.RefAxTopLeft;
+                // The measured start and end points are the middle of the section
+                // (AdvanceBeamGeometry), so the section is centred on the system line.
+                beam.RefAxis = Autodesk.AdvanceSteel.Modelling.Beam.eRefAxis.RefAxCenter;
                 beam.WriteToDb();
                 Cut(beam, definition.Start, definition.StartNormal, Autodesk.AdvanceSteel.Modelling.Beam.eEnd.kStart);
                 Cut(beam, definition.End, definition.EndNormal, Autodesk.AdvanceSteel.Modelling.Beam.eEnd.kEnd);
