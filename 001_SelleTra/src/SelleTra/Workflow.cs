@@ -15,8 +15,8 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 namespace SelleTra
 {
     public class Workflow {
-        static string[] Roles => new[]{StringTable.GetString1321(),StringTable.GetString1322(),StringTable.GetString1319(),StringTable.GetString1320(),StringTable.GetString1326(),StringTable.GetString1327(),StringTable.GetString1323(),StringTable.GetString1324(),StringTable.GetString1325()};
-        static string[] Labels => new[]{StringTable.GetString3686(),StringTable.GetString3687(),StringTable.GetString3688(),StringTable.GetString3689(),StringTable.GetString3690(),StringTable.GetString3691(),StringTable.GetString3692(),StringTable.GetString3693(),StringTable.GetString3694()};
+        static readonly string[] Roles = new[]{StringTable.GetString1321(),StringTable.GetString1322(),StringTable.GetString1319(),StringTable.GetString1320(),StringTable.GetString1326(),StringTable.GetString1327(),StringTable.GetString1323(),StringTable.GetString1324(),StringTable.GetString1325()};
+        static readonly string[] Labels = new[]{StringTable.GetString3686(),StringTable.GetString3687(),StringTable.GetString3688(),StringTable.GetString3689(),StringTable.GetString3690(),StringTable.GetString3691(),StringTable.GetString3692(),StringTable.GetString3693(),StringTable.GetString3694()};
 
         /// <summary>
         /// Parses with the invariant culture, so "1.5" reads the same on every locale. A missing
@@ -603,10 +603,6 @@ namespace SelleTra
         }
         static List<RailVertex> ToVertices(List<Point2d> m) { return m.Select(n=>new RailVertex { Point = n }).ToList(); }
         /// <summary>
-        /// Splits every section into two-point segments, each raised by the offset for its landing
-        /// flag and slope. A vertical segment, with dx under 0.001, has no slope and is rejected.
-        /// </summary>
-        /// <summary>
         /// The grip guides of a rolled fabrication preview: a vertical line at the start grip
         /// (colour 2) and one at the end grip (colour 6), or none when the grips are not valid.
         /// </summary>
@@ -614,6 +610,10 @@ namespace SelleTra
             if(!valid) return new Line[0];
             return new[]{new Line(new Point3d(start,-10000,0),new Point3d(start,10000,0)){ColorIndex=2},new Line(new Point3d(end,-10000,0),new Point3d(end,10000,0)){ColorIndex=6}};
         }
+        /// <summary>
+        /// Splits every section into two-point segments, each raised by the offset for its landing
+        /// flag and slope. A vertical segment, with dx under 0.001, has no slope and is rejected.
+        /// </summary>
         public static List<NorvaRo.Section> OffsetSections(List<NorvaRo.Section> source,Func<bool,double,double> offset){
             var sections=new List<NorvaRo.Section>();
             foreach(var section in source) for(int i=0;i+1<section.Points.Count;i++){
