@@ -222,7 +222,7 @@ namespace SelleTra
             if (existing == null)
             {
                 var selection = new PromptSelectionOptions { MessageForAdding = "Select one or more saved parts" };
-                var picked = doc.Editor.GetSelection(selection, new SelectionFilter(new[] { new TypedValue(0, "SOLID") }));
+                var picked = doc.Editor.GetSelection(selection, new SelectionFilter(new[] { new TypedValue(0, "3DSOLID") }));
                 if (picked.Status != PromptStatus.OK) return;
                 var links = new List<XElement>(); XElement sample = null;
                 using (var tr = doc.Database.TransactionManager.StartTransaction())

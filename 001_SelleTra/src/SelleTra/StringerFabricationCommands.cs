@@ -67,7 +67,7 @@ namespace SelleTra
             if (kr.Status == PromptStatus.OK) current = kr.StringResult;
             // Rolled allowances default to 300 at each end and straight allowances to 0. The
             // choice made here only sets the defaults offered next.
-            double def = current == "R" ? 300 : 0;
+            double def = current[0] == 'R' ? 300 : 0;
             return AskDouble(ed, "", def, out start) && AskDouble(ed, " mm", def, out end);
         }
 
