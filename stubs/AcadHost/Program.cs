@@ -37,7 +37,7 @@ namespace AcadHost
                 Application.DocumentManager.Open(document);
                 var plugin = Assembly.LoadFrom(Path.GetFullPath(pluginPath));
                 var types = LoadableTypes(plugin);
-                var applications = StartApplications(plugin, types, output);
+                var applications = StartApplications(plugin, output);
                 var commands = Commands(types);
                 output.WriteLine(commands.Count + " commands registered from " + plugin.GetName().Name + ".");
                 var instances = new Dictionary<Type, object>();
@@ -70,12 +70,10 @@ namespace AcadHost
             catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
         }
 
-        // The class named by the assembly's ExtensionApplication attribute; without one, every class that implements
-        // IExtensionApplication.
-        private static List<IExtensionApplication> StartApplications(Assembly plugin, Type[] types, TextWriter output)
+        // The class named by the assembly's ExtensionApplication attribute.
+        private static List<IExtensionApplication> StartApplications(Assembly plugin, TextWriter output)
         {
-            var named = plugin.GetCustomAttributes(typeof(ExtensionApplicationAttribute), false).Cast<ExtensionApplicationAttribute>().Select(a => a.Type).ToArray();
-            var chosen = named.Length > 0 ? named : types.Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToArray();
+            var chosen = plugin.GetCustomAttributes(typeof(ExtensionApplicationAttribute), false).Cast<ExtensionApplicationAttribute>().Select(a => a.Type);
             var started = new List<IExtensionApplication>();
             foreach (var type in chosen)
             {

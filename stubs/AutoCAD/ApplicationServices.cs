@@ -15,8 +15,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
     public static class Application
     {
-        private static readonly Dictionary<string, object> SystemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
 
         /// <summary>Raised by the host whenever it waits for the next command.</summary>
@@ -25,13 +23,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// <summary>The alert box of a console host: the text goes to the command line.</summary>
         public static void ShowAlertDialog(string message) => Editor.Output.WriteLine(message);
 
-        public static object GetSystemVariable(string name)
-        {
-            if (SystemVariables.TryGetValue(name, out var value)) return value;
-            throw new ArgumentException("Unknown system variable " + name);
-        }
-
-        public static void SetSystemVariable(string name, object value) => SystemVariables[name] = value;
+        /// <summary>The stand-in keeps no system variables: every name is unknown, as an undefined one is to the host.</summary>
+        public static object GetSystemVariable(string name) => throw new ArgumentException("Unknown system variable " + name);
 
         // Host's side.
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
@@ -65,7 +58,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private readonly List<Document> documents = new List<Document>();
 
         public Document MdiActiveDocument { get; private set; }
-        public int Count => documents.Count;
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;

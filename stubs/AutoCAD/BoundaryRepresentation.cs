@@ -3,7 +3,6 @@
 // solid holds: the six planar faces, twelve straight edges and eight vertices of its box; for a region, one face
 // bounded by the region's own pieces.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -47,24 +46,20 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
         public void Dispose() { }
     }
 
-    public sealed class BrepFaceEnumerator : IEnumerator<Face>
+    public sealed class BrepFaceEnumerator : IDisposable
     {
         private readonly IList<Face> faces; private int index = -1;
         internal BrepFaceEnumerator(IList<Face> faces) { this.faces = faces; }
         public Face Current => faces[index];
-        object IEnumerator.Current => Current;
         public bool MoveNext() => ++index < faces.Count;
-        public void Reset() { index = -1; }
         public void Dispose() { }
     }
 
-    public sealed class BrepFaceCollection : IEnumerable<Face>
+    public sealed class BrepFaceCollection
     {
         private readonly IList<Face> faces;
         internal BrepFaceCollection(IList<Face> faces) { this.faces = faces; }
         public BrepFaceEnumerator GetEnumerator() => new BrepFaceEnumerator(faces);
-        IEnumerator<Face> IEnumerable<Face>.GetEnumerator() => GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed class Brep : IDisposable

@@ -11,7 +11,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum Intersect { OnBothOperands = 0, ExtendThis = 1, ExtendArgument = 2, ExtendBoth = 3 }
     public enum Poly3dType { SimplePoly = 0 }
-    internal enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
+    internal enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Empty = 4 }
     public enum KnotParameterizationEnum { Chord = 0 }
 
     // A piece of a curve: a straight segment or a circular arc, evaluated over u in [0, 1].
@@ -146,7 +146,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point2d(v.DotProduct(x), v.DotProduct(y));
         }
 
-        public static Point3d Clamp(double t, double lo, double hi, Func<double, Point3d> f) => f(Math.Max(lo, Math.Min(hi, t)));
 
         // Candidate intersections of two segments (lines taken as infinite, arcs as whole circles),
         // returned with their u on each.
@@ -410,7 +409,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Line : Curve
     {
         private Point3d start, end;
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { start = pointer1; end = pointer2; }
         internal override string DxfName => "LINE";
 
@@ -418,9 +416,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d EndPoint { get => end; set => end = value; }
         public Vector3d Delta => end - start;
         public double Length => start.DistanceTo(end);
-        public double Angle { get { var v = end - start; double a = Math.Atan2(v.Y, v.X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Thickness { get; set; }
         public override bool Closed { get => false; set { } }
         public override double Area => 0;
         internal override Vector3d PlaneNormal => Normal;
@@ -439,14 +435,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Circle : Curve
     {
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal.GetNormal(); Radius = radius; }
         internal override string DxfName => "CIRCLE";
 
         public Point3d Center { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
         public double Thickness { get; set; }
         public override bool Closed { get => true; set { } }
         public override double Area => Math.PI * Radius * Radius;
@@ -485,8 +479,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Arc : Curve
     {
         private double startAngle, endAngle;
-        public Arc() { }
-        public Arc(Point3d center, double radius, double startAngle, double endAngle) : this(center, Vector3d.ZAxis, radius, startAngle, endAngle) { }
         public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
         {
             Center = center; Normal = normal.GetNormal(); Radius = radius; StartAngle = startAngle; EndAngle = endAngle;
@@ -496,12 +488,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Center { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
-        public double Thickness { get; set; }
         /// <summary>Angles in the arc's object coordinate system, kept in [0, 2π).</summary>
         public double StartAngle { get => startAngle; set => startAngle = Norm(value); }
         public double EndAngle { get => endAngle; set => endAngle = Norm(value); }
         public double TotalAngle { get { double s = endAngle - startAngle; return s <= 0 ? s + 2 * Math.PI : s; } }
-        public double Length => Radius * TotalAngle;
         public override bool Closed { get => false; set { } }
         internal override Vector3d PlaneNormal => Normal;
         private static double Norm(double a) { a %= 2 * Math.PI; return a < 0 ? a + 2 * Math.PI : a; }
@@ -562,11 +552,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public double ConstantWidth
-        {
-            get => vertices.Count > 0 && vertices.All(v => v.Sw == vertices[0].Sw && v.Ew == vertices[0].Sw) ? vertices[0].Sw : 0;
-            set { for (int i = 0; i < vertices.Count; i++) { var v = vertices[i]; v.Sw = v.Ew = value; vertices[i] = v; } }
-        }
         public double Length => Pieces().Sum(p => p.Seg.Length);
         internal override Vector3d PlaneNormal => Normal;
 
@@ -844,7 +829,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private List<Point3d> points = new List<Point3d>();
         private bool closed;
-        public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             PolyType = type; points.AddRange(vertices.Cast<Point3d>()); this.closed = closed;
@@ -852,7 +836,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "POLYLINE";
         internal Poly3dType PolyType { get; set; }
         public override bool Closed { get => closed; set => closed = value; }
-        public double Length => Pieces().Sum(p => p.Seg.Length);
         internal override Vector3d PlaneNormal
         {
             get
@@ -862,8 +845,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return n.IsZeroLength() ? Vector3d.ZAxis : n.GetNormal();
             }
         }
-        /// <summary>The vertices (the stand-in hands out the points; the host's vertices are sub-objects).</summary>
-        internal IReadOnlyList<Point3d> Points => points;
 
         internal override List<Piece> Pieces()
         {
@@ -890,7 +871,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Ellipse : Curve
     {
-        public Ellipse() { }
         public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
         {
             Center = center; Normal = unitNormal.GetNormal(); MajorAxis = majorAxis; RadiusRatio = radiusRatio; StartAngle = startAngle; EndAngle = endAngle;
@@ -976,7 +956,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private double[] knots = new double[0], weights = new double[0];
         private bool periodic, closed;
 
-        public Spline() { }
 
         public Spline(Point3dCollection fitPoints, Vector3d startTangent, Vector3d endTangent, int order, double fitTolerance)
         {

@@ -13,7 +13,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DwgVersion { AC1024 = 29, Current = 33 }
     public enum UnitsValue { Undefined = 0, Millimeters = 4 }
 
-    public readonly struct Handle : IEquatable<Handle>, IComparable<Handle>
+    public readonly struct Handle : IEquatable<Handle>
     {
         public Handle(long value) { Value = value; }
         public long Value { get; }
@@ -21,9 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(Handle other) => Value == other.Value;
         public override bool Equals(object obj) => obj is Handle h && Equals(h);
         public override int GetHashCode() => Value.GetHashCode();
-        public int CompareTo(Handle other) => Value.CompareTo(other.Value);
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
     // One slot per object ever added to a database; ObjectId points at it.
@@ -45,7 +42,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static IdSlot Find(long key) { lock (All) return All.TryGetValue(key, out var s) ? s : null; }
     }
 
-    public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
+    public readonly struct ObjectId : IEquatable<ObjectId>
     {
         internal readonly IdSlot Slot;
         internal ObjectId(IdSlot slot) { Slot = slot; }
@@ -62,7 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Slot?.Object == null ? null : new Autodesk.AutoCAD.Runtime.RXClass("AcDb" + Slot.Object.GetType().Name, Slot.Object.DxfName);
 
         public DBObject GetObject(OpenMode mode) => GetObject(mode, false, false);
-        public DBObject GetObject(OpenMode mode, bool openErased) => GetObject(mode, openErased, false);
         public DBObject GetObject(OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             if (Slot == null) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.NullObjectId);
@@ -74,42 +70,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(ObjectId other) => Slot == other.Slot;
         public override bool Equals(object obj) => obj is ObjectId o && Equals(o);
         public override int GetHashCode() => Slot == null ? 0 : Slot.Key.GetHashCode();
-        public int CompareTo(ObjectId other) => (Slot?.Key ?? 0).CompareTo(other.Slot?.Key ?? 0);
         public override string ToString() => "(" + (Slot?.Key ?? 0) + ")";
         public static bool operator ==(ObjectId a, ObjectId b) => a.Slot == b.Slot;
         public static bool operator !=(ObjectId a, ObjectId b) => a.Slot != b.Slot;
-        public static bool operator <(ObjectId a, ObjectId b) => a.CompareTo(b) < 0;
-        public static bool operator >(ObjectId a, ObjectId b) => a.CompareTo(b) > 0;
     }
 
-    public class ObjectIdCollection : IList<ObjectId>, IList
+    public class ObjectIdCollection : IEnumerable<ObjectId>
     {
         private readonly List<ObjectId> items = new List<ObjectId>();
-        public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) { items.AddRange(ids); }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { items.AddRange(ids); }
-        public ObjectId this[int index] { get => items[index]; set => items[index] = value; }
-        object IList.this[int index] { get => items[index]; set => items[index] = (ObjectId)value; }
         public int Count => items.Count;
-        public bool IsReadOnly => false;
-        bool IList.IsFixedSize => false;
-        object ICollection.SyncRoot => items;
-        bool ICollection.IsSynchronized => false;
-        public int Add(ObjectId id) { items.Add(id); return items.Count - 1; }
-        void ICollection<ObjectId>.Add(ObjectId id) => items.Add(id);
-        int IList.Add(object value) => Add((ObjectId)value);
-        public void Clear() => items.Clear();
-        public bool Contains(ObjectId id) => items.Contains(id);
-        bool IList.Contains(object value) => value is ObjectId id && items.Contains(id);
-        public void CopyTo(ObjectId[] array, int index) => items.CopyTo(array, index);
-        void ICollection.CopyTo(Array array, int index) => ((ICollection)items).CopyTo(array, index);
-        public int IndexOf(ObjectId id) => items.IndexOf(id);
-        int IList.IndexOf(object value) => value is ObjectId id ? items.IndexOf(id) : -1;
-        public void Insert(int index, ObjectId id) => items.Insert(index, id);
-        void IList.Insert(int index, object value) => items.Insert(index, (ObjectId)value);
-        public bool Remove(ObjectId id) => items.Remove(id);
-        void IList.Remove(object value) { if (value is ObjectId id) items.Remove(id); }
-        public void RemoveAt(int index) => items.RemoveAt(index);
         public IEnumerator<ObjectId> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -140,8 +111,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Dictionary<long, IdSlot> byHandle = new Dictionary<long, IdSlot>();
         private long nextHandle = 1;
-
-        public Database() : this(true, true) { }
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
@@ -317,16 +286,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void End(Transaction t) { stack.Remove(t); }
         internal Transaction Parent(Transaction t) { int i = stack.IndexOf(t); return i > 0 ? stack[i - 1] : null; }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-        {
-            var top = TopTransaction ?? throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.NotApplicable);
-            return top.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-        }
-
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
-
 
         // Opening outside a transaction (ObjectId.GetObject with none active): no undo, modified reported at once.
         internal DBObject Open(ObjectId id, OpenMode mode, bool openErased)
@@ -352,7 +311,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Transaction(TransactionManager manager) { this.manager = manager; }
 
-        public TransactionManager TransactionManager => manager;
         public bool IsDisposed { get; private set; }
 
         internal static DBObject Check(ObjectId id, bool openErased)
@@ -426,31 +384,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class DBObjectCollection : IList<DBObject>, IList, IDisposable
+    public class DBObjectCollection : IEnumerable<DBObject>, IDisposable
     {
         private readonly List<DBObject> items = new List<DBObject>();
         public DBObject this[int index] { get => items[index]; set => items[index] = value; }
-        object IList.this[int index] { get => items[index]; set => items[index] = (DBObject)value; }
         public int Count => items.Count;
-        public bool IsReadOnly => false;
-        bool IList.IsFixedSize => false;
-        object ICollection.SyncRoot => items;
-        bool ICollection.IsSynchronized => false;
         public int Add(DBObject value) { items.Add(value); return items.Count - 1; }
-        void ICollection<DBObject>.Add(DBObject value) => items.Add(value);
-        int IList.Add(object value) => Add((DBObject)value);
-        public void Clear() => items.Clear();
-        public bool Contains(DBObject value) => items.Contains(value);
-        bool IList.Contains(object value) => items.Contains(value as DBObject);
-        public void CopyTo(DBObject[] array, int index) => items.CopyTo(array, index);
-        void ICollection.CopyTo(Array array, int index) => ((ICollection)items).CopyTo(array, index);
-        public int IndexOf(DBObject value) => items.IndexOf(value);
-        int IList.IndexOf(object value) => items.IndexOf(value as DBObject);
-        public void Insert(int index, DBObject value) => items.Insert(index, value);
-        void IList.Insert(int index, object value) => items.Insert(index, (DBObject)value);
-        public bool Remove(DBObject value) => items.Remove(value);
-        void IList.Remove(object value) => items.Remove(value as DBObject);
-        public void RemoveAt(int index) => items.RemoveAt(index);
         public IEnumerator<DBObject> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
         public void Dispose() { }

@@ -9,24 +9,13 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum AttachmentPoint { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
+    public enum AttachmentPoint { TopLeft = 1, TopCenter = 2, MiddleLeft = 4 }
 
     public abstract class Entity : DBObject
     {
         private string layer = "0";
 
         public string Layer { get => layer; set => layer = value ?? "0"; }
-
-        public ObjectId LayerId
-        {
-            get
-            {
-                if (Database == null) return ObjectId.Null;
-                var table = (LayerTable)Database.LayerTableId.Slot.Object;
-                return table.Has(layer) ? table[layer] : ObjectId.Null;
-            }
-            set => layer = ((LayerTableRecord)value.Slot.Object).Name;
-        }
 
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public int ColorIndex
@@ -37,7 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Linetype { get; set; } = "ByLayer";
         public double LinetypeScale { get; set; } = 1;
         public bool Visible { get; set; } = true;
-        public string BlockName => (OwnerId.Slot?.Object as BlockTableRecord)?.Name ?? "";
         internal bool IsHighlighted { get; private set; }
 
         internal void CopyPropertiesFrom(Entity source)
@@ -69,8 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return e;
             }
         }
-
-        public Extents3d? Bounds { get { try { return GeometricExtents; } catch (Autodesk.AutoCAD.Runtime.Exception) { return null; } } }
 
         public virtual void TransformBy(Matrix3d transform) { }
 
@@ -189,20 +175,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get; set; }
         /// <summary>The attribute references of the insert (the stand-in makes none).</summary>
         public AttributeCollection AttributeCollection { get; } = new AttributeCollection();
-        public string Name => (BlockTableRecord.Slot?.Object as BlockTableRecord)?.Name ?? "";
 
         public Point3d Position
         {
             get => Point3d.Origin.TransformBy(placement);
             set => placement = Matrix3d.Displacement(value - Position) * placement;
-        }
-
-        public Vector3d Normal => Vector3d.ZAxis.TransformBy(placement).GetNormal();
-
-        public double Rotation
-        {
-            get { var n = Normal; return CurveMath.OcsX(n).GetAngleTo(Vector3d.XAxis.TransformBy(placement), n); }
-            set => placement = Matrix3d.Rotation(value - Rotation, Normal, Position) * placement;
         }
 
         /// <summary>Block coordinates to world: the placement after moving the block's base point to the origin.</summary>
@@ -251,12 +228,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class AttributeCollection : IEnumerable<ObjectId>
+    public sealed class AttributeCollection
     {
         private readonly List<ObjectId> ids = new List<ObjectId>();
         public int Count => ids.Count;
-        public IEnumerator<ObjectId> GetEnumerator() => ids.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => ids.GetEnumerator();
     }
 
     /// <summary>A dimension: keeps its defining points, text and style; measures from its points.</summary>
@@ -265,7 +240,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected Dimension(string text, ObjectId style) { DimensionText = text ?? ""; DimensionStyle = style; }
         internal string DimensionText { get; set; }
         internal ObjectId DimensionStyle { get; set; }
-        internal abstract double Measurement { get; }
         internal abstract Point3d[] Defining { get; set; }
         internal override IEnumerable<Seg> Segments()
         {
@@ -283,7 +257,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point3d XLine1Point { get; set; }
         internal Point3d XLine2Point { get; set; }
         internal Point3d DimLinePoint { get; set; }
-        internal override double Measurement => XLine1Point.DistanceTo(XLine2Point);
         internal override Point3d[] Defining { get => new[] { XLine1Point, XLine2Point, DimLinePoint }; set { XLine1Point = value[0]; XLine2Point = value[1]; DimLinePoint = value[2]; } }
     }
 
@@ -296,7 +269,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point3d XLine1Point { get; set; }
         internal Point3d XLine2Point { get; set; }
         internal Point3d DimLinePoint { get; set; }
-        internal override double Measurement => Math.Abs((XLine2Point - XLine1Point).DotProduct(new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0)));
         internal override Point3d[] Defining { get => new[] { XLine1Point, XLine2Point, DimLinePoint }; set { XLine1Point = value[0]; XLine2Point = value[1]; DimLinePoint = value[2]; } }
     }
 
@@ -308,7 +280,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point3d Center { get; set; }
         internal Point3d ChordPoint { get; set; }
         internal double LeaderLength { get; set; }
-        internal override double Measurement => Center.DistanceTo(ChordPoint);
         internal override Point3d[] Defining { get => new[] { Center, ChordPoint }; set { Center = value[0]; ChordPoint = value[1]; } }
     }
 
@@ -320,7 +291,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point3d ChordPoint { get; set; }
         internal Point3d FarChordPoint { get; set; }
         internal double LeaderLength { get; set; }
-        internal override double Measurement => ChordPoint.DistanceTo(FarChordPoint);
         internal override Point3d[] Defining { get => new[] { ChordPoint, FarChordPoint }; set { ChordPoint = value[0]; FarChordPoint = value[1]; } }
     }
 
@@ -333,7 +303,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point3d XLine1Point { get; set; }
         internal Point3d XLine2Point { get; set; }
         internal Point3d ArcPoint { get; set; }
-        internal override double Measurement => (XLine1Point - CenterPoint).GetAngleTo(XLine2Point - CenterPoint);
         internal override Point3d[] Defining { get => new[] { XLine1Point, CenterPoint, XLine2Point, ArcPoint }; set { XLine1Point = value[0]; CenterPoint = value[1]; XLine2Point = value[2]; ArcPoint = value[3]; } }
     }
 }

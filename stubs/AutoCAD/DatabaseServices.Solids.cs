@@ -14,7 +14,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum BooleanOperationType { BoolUnite = 0, BoolIntersect = 1, BoolSubtract = 2 }
-    public enum SweepOptionsAlignOption { NoAlignment = 0, AlignSweepEntityToPath = 1 }
+    public enum SweepOptionsAlignOption { AlignSweepEntityToPath = 1 }
 
     public class SweepOptions
     {
@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class SweepOptionsBuilder
     {
         public SweepOptionsBuilder() { }
-        public SweepOptionsBuilder(SweepOptions options) { Align = options.Align; Bank = options.Bank; BasePoint = options.BasePoint; }
         public SweepOptionsAlignOption Align { get; set; }
         public bool Bank { get; set; }
         public Point3d BasePoint { get; set; }
@@ -45,7 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LoftOptionsBuilder
     {
-        public LoftOptionsBuilder() { }
         public LoftOptionsBuilder(LoftOptions options)
         {
             Ruled = options.Ruled; Closed = options.Closed; NoTwist = options.NoTwist;
@@ -133,8 +131,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Solid3d() { }
         internal override string DxfName => "3DSOLID";
 
-        /// <summary>What the solid was built from (copies), for the host's listing.</summary>
-        internal IReadOnlyList<Entity> Inputs => inputs;
         internal bool IsEmpty => BoxMath.Empty(box);
 
         private void Set(Extents3d extents, double vol, IEnumerable<Entity> from)
@@ -205,8 +201,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var e = new Extents3d();
             foreach (var s in limitingBodies) e.AddExtents(BoxMath.ExtentsOf(s));
             if (BoxMath.Empty(e)) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.InvalidInput);
-            double vol = limitingBodies.OfType<Surface>().Select(s => s.EnclosedVolume).DefaultIfEmpty(0).Max();
-            Set(e, vol > 0 ? vol : BoxMath.Volume(e), limitingBodies);
+            Set(e, BoxMath.Volume(e), limitingBodies);
         }
 
         public void BooleanOperation(BooleanOperationType operation, Solid3d solid)
@@ -429,7 +424,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class Surface : Entity
     {
         private protected List<Entity> inputs = new List<Entity>();
-        internal virtual double EnclosedVolume => 0;
         public override Extents3d GeometricExtents
         {
             get

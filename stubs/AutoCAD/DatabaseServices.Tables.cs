@@ -19,13 +19,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + TypeCode + "," + Value + ")";
     }
 
-    public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+    public sealed class ResultBuffer : IDisposable
     {
         private readonly List<TypedValue> values = new List<TypedValue>();
         public ResultBuffer(params TypedValue[] values) { this.values.AddRange(values); }
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => values.GetEnumerator();
         public void Dispose() { }
     }
 
@@ -56,9 +54,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "DICTIONARY";
         private int Find(string key) => entries.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
 
-        public int Count => entries.Count(e => !e.Value.IsErased);
         public bool Contains(string key) { int i = Find(key); return i >= 0 && !entries[i].Value.IsErased; }
-        public bool Contains(ObjectId id) => entries.Any(e => e.Value == id && !id.IsErased);
 
         public ObjectId GetAt(string key)
         {
@@ -66,8 +62,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (i < 0 || entries[i].Value.IsErased) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.KeyNotFound);
             return entries[i].Value;
         }
-
-        public ObjectId this[string key] => GetAt(key);
 
         public ObjectId SetAt(string searchKey, DBObject newValue)
         {
@@ -116,7 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private IEnumerable<ObjectId> Live => records.Where(r => !r.IsErased);
 
         public bool Has(string key) => Live.Any(r => string.Equals(((SymbolTableRecord)r.Slot.Object).Name, key, StringComparison.OrdinalIgnoreCase));
-        public bool Has(ObjectId id) => Live.Contains(id);
 
         public ObjectId this[string key] =>
             Live.FirstOrDefault(r => string.Equals(((SymbolTableRecord)r.Slot.Object).Name, key, StringComparison.OrdinalIgnoreCase)) is var id && !id.IsNull

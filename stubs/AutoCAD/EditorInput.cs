@@ -3,7 +3,6 @@
 // the host's input: a point as x,y[,z], a number, a keyword, an entity by its hex handle, a selection as hex
 // handles separated by spaces or commas. An empty line answers None, the end of the input Cancel.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -76,8 +75,6 @@ namespace Autodesk.AutoCAD.EditorInput
             Output.WriteLine("Point or option keyword required.");
             return null;
         }, (status, keyword) => new PromptPointResult(status, Point3d.Origin, keyword));
-
-        public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
 
         public PromptDoubleResult GetDouble(PromptDoubleOptions options) => Ask(options, line =>
         {
@@ -180,7 +177,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public void Dispose() { }
     }
 
-    public sealed class KeywordCollection : IEnumerable<string>
+    public sealed class KeywordCollection
     {
         private readonly List<string> keywords = new List<string>();
 
@@ -188,9 +185,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public string Default { get; set; }
 
         public void Add(string globalName) => keywords.Add(globalName);
-        public int Count => keywords.Count;
-        public IEnumerator<string> GetEnumerator() => keywords.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => keywords.GetEnumerator();
 
         // The keyword typed in full, or the only one it begins, ignoring case.
         internal string Match(string text)
@@ -300,19 +294,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public SelectionSet Value { get; }
     }
 
-    public class SelectedObject
-    {
-        internal SelectedObject(ObjectId id) { ObjectId = id; }
-        public ObjectId ObjectId { get; }
-    }
-
-    public class SelectionSet : IEnumerable
+    public class SelectionSet
     {
         private readonly ObjectId[] ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { this.ids = ids.ToArray(); }
         public int Count => ids.Length;
         public ObjectId[] GetObjectIds() => ids.ToArray();
-        public IEnumerator GetEnumerator() => ids.Select(id => new SelectedObject(id)).GetEnumerator();
     }
 
     /// <summary>Keeps the entities whose type (group code 0) is one of the comma-separated names given.</summary>

@@ -15,8 +15,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
         public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
         public bool Equals(Point2d other) => GetDistanceTo(other) <= Tolerance.Global.EqualPoint;
         public override bool Equals(object obj) => obj is Point2d p && Equals(p);
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
@@ -41,8 +39,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
         public static Vector2d operator /(Vector2d a, double s) => new Vector2d(a.X / s, a.Y / s);
-        public static bool operator ==(Vector2d a, Vector2d b) => a.Equals(b);
-        public static bool operator !=(Vector2d a, Vector2d b) => !a.Equals(b);
         public bool Equals(Vector2d other) => (this - other).Length <= Tolerance.Global.EqualVector;
         public override bool Equals(object obj) => obj is Vector2d v && Equals(v);
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
@@ -115,7 +111,6 @@ namespace Autodesk.AutoCAD.Geometry
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
         public bool IsEqualTo(Vector3d v, Tolerance tolerance) => (this - v).Length <= tolerance.EqualVector;
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
-        public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
         public bool IsParallelTo(Vector3d v, Tolerance tolerance) => GetNormal().CrossProduct(v.GetNormal()).Length <= tolerance.EqualVector;
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);

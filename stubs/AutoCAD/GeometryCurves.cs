@@ -85,13 +85,6 @@ namespace Autodesk.AutoCAD.Geometry
     {
     }
 
-    public sealed class LineSegment2d : Curve2d
-    {
-        public LineSegment2d(Point2d startPoint, Point2d endPoint) { StartPoint = startPoint; EndPoint = endPoint; }
-        public Point2d StartPoint { get; }
-        public Point2d EndPoint { get; }
-    }
-
     /// <summary>A 2d arc about Center from StartAngle to EndAngle, measured from the X axis,
     /// counter-clockwise unless IsClockWise.</summary>
     public sealed class CircularArc2d : Curve2d
@@ -114,10 +107,6 @@ namespace Autodesk.AutoCAD.Geometry
     /// <summary>A cylinder of the given radius about an axis through origin.</summary>
     public sealed class Cylinder : Surface
     {
-        public Cylinder(double radius, Point3d origin, Vector3d axisOfSymmetry)
-        {
-            Radius = radius; Origin = origin; AxisOfSymmetry = axisOfSymmetry;
-        }
         public double Radius { get; }
         public Point3d Origin { get; }
         public Vector3d AxisOfSymmetry { get; }

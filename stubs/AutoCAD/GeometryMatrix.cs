@@ -155,8 +155,6 @@ namespace Autodesk.AutoCAD.Geometry
                     if (Math.Abs(this[i, j] - other[i, j]) > Tolerance.Global.EqualVector) return false;
             return true;
         }
-        public static bool operator ==(Matrix3d a, Matrix3d b) => a.IsEqualTo(b);
-        public static bool operator !=(Matrix3d a, Matrix3d b) => !a.IsEqualTo(b);
         public bool Equals(Matrix3d other) => IsEqualTo(other);
         public override bool Equals(object obj) => obj is Matrix3d other && Equals(other);
         public override int GetHashCode() => this[0, 3].GetHashCode() ^ this[1, 3].GetHashCode() ^ this[2, 3].GetHashCode();

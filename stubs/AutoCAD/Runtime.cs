@@ -30,22 +30,15 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>Outcome codes of host operations; callers also compare the number itself.</summary>
     public enum ErrorStatus
     {
-        OK = 0,
-        AlreadyInDb,
-        BadDwgFile,
         DuplicateRecordName,
         FileNotFound,
         InvalidExtents,
         InvalidIndex,
         InvalidInput,
         KeyNotFound,
-        NoActiveTransactions,
-        NotAllInputHasBeenProcessed,
         NotApplicable,
         NotInDatabase,
-        NotTopTransaction,
         NullObjectId,
-        UnknownHandle,
         UserBreak,
         WasErased
     }

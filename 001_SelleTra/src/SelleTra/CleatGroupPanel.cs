@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
@@ -33,20 +32,18 @@ namespace SelleTra
       enabled.CheckedChanged += (s, e) => Context(null);
     }
 
-    private static decimal Clamp(NumericUpDown box, double value) => Math.Max(box.Minimum, Math.Min(box.Maximum, (decimal)value));
-
     public void Load(CleatConfig c)
     {
       enabled.Checked = c.Enabled; both.Checked = c.Both;
-      numbers["Offset"].Value = Clamp(numbers["Offset"], c.Offset);
-      numbers["Length"].Value = Clamp(numbers["Length"], c.Length);
-      numbers["Width"].Value = Clamp(numbers["Width"], c.Width);
-      numbers["Thickness"].Value = Clamp(numbers["Thickness"], c.Thickness);
-      numbers["Drop"].Value = Clamp(numbers["Drop"], c.Drop);
-      numbers["Edge"].Value = Clamp(numbers["Edge"], c.Edge);
-      numbers["HoleCount"].Value = Clamp(numbers["HoleCount"], c.HoleCount);
-      numbers["HoleDiameter"].Value = Clamp(numbers["HoleDiameter"], c.HoleDiameter);
-      numbers["HoleEndDistance"].Value = Clamp(numbers["HoleEndDistance"], c.HoleEndDistance);
+      numbers["Offset"].Value = (decimal)c.Offset;
+      numbers["Length"].Value = (decimal)c.Length;
+      numbers["Width"].Value = (decimal)c.Width;
+      numbers["Thickness"].Value = (decimal)c.Thickness;
+      numbers["Drop"].Value = (decimal)c.Drop;
+      numbers["Edge"].Value = (decimal)c.Edge;
+      numbers["HoleCount"].Value = (decimal)c.HoleCount;
+      numbers["HoleDiameter"].Value = (decimal)c.HoleDiameter;
+      numbers["HoleEndDistance"].Value = (decimal)c.HoleEndDistance;
     }
 
     /// <summary>

@@ -50,13 +50,7 @@ namespace SelleTra
                 if (profiles.Count > 0) list.SelectedIndex = Math.Max(0, index);
                 list.SelectedIndexChanged += (sender, e) => preview.Invalidate();
                 list.DoubleClick += (sender, e) => { if (list.SelectedIndex >= 0) dialog.DialogResult = DialogResult.OK; };
-                preview.Paint += (sender, e) =>
-                {
-                    if (list.SelectedIndex < 0) return;
-                    // A profile that cannot be drawn shows its error instead of failing the paint.
-                    try { RailProfiles.Preview(e.Graphics, preview.Width, preview.Height, profiles[list.SelectedIndex]); }
-                    catch (Exception ex) { e.Graphics.DrawString(ex.Message, dialog.Font, Brushes.Firebrick, 8f, 8f); }
-                };
+                preview.Paint += (sender, e) => { if (list.SelectedIndex >= 0) RailProfiles.Preview(e.Graphics, preview.Width, preview.Height, profiles[list.SelectedIndex]); };
                 if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog) != DialogResult.OK || list.SelectedIndex < 0) return null;
                 return new XElement(profiles[list.SelectedIndex]);
             }

@@ -41,14 +41,10 @@ internal sealed class InfillLibraryPreviewControl : Control
         // One scale for both axes inside a 12 px margin; Y is flipped because screen Y grows
         // downwards. A flat drawing (zero width or height) is scaled by its other side.
         const float margin = 12;
-        double size = Math.Max(definition.Width, definition.Height);
-        if (size <= 0) return;
         float scale = (float)Math.Min(definition.Width > 0 ? (Width - 2 * margin) / definition.Width : double.MaxValue, definition.Height > 0 ? (Height - 2 * margin) / definition.Height : double.MaxValue);
-        if (scale <= 0) return;
         float left = (float)((Width - definition.Width * scale) / 2), bottom = (float)((Height + definition.Height * scale) / 2);
         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         foreach (var outline in definition.Outlines)
-            if (outline.Length > 1)
-                e.Graphics.DrawLines(Pens.SteelBlue, outline.Select(p => new PointF(left + (float)((p.X - definition.MinX) * scale), bottom - (float)((p.Y - definition.MinY) * scale))).ToArray());
+            e.Graphics.DrawLines(Pens.SteelBlue, outline.Select(p => new PointF(left + (float)((p.X - definition.MinX) * scale), bottom - (float)((p.Y - definition.MinY) * scale))).ToArray());
     }
 }
