@@ -230,14 +230,14 @@ namespace SelleTra
                     // The first selected part becomes the owning part, and its matrix and bounds
                     // define the pattern origin. Every selected part becomes a link, together with
                     // the baseScale it had when picked.
-                    foreach (var id in picked.Value.GetObjectIds()) { var s = (Solid3d)tr.GetObject(id, OpenMode.ForRead); var rec = LiveParts.Data(tr, s); if (rec == null) throw new ArgumentException("Every selected object must be a saved live part."); if (sample == null) sample = rec; links.Add(new XElement("link", new XAttribute("partID", (string)rec.Attribute("partID")), new XAttribute("baseScale", Workflow.ReadDouble(rec, "baseScale", 0)))); }
+                    foreach (var id in picked.Value.GetObjectIds()) { var s = (Solid3d)tr.GetObject(id, OpenMode.ForRead); var rec = LiveParts.Data(tr, s); if (rec == null) throw new ArgumentException("Every selected object must be a saved live part."); if (sample == null) sample = rec; links.Add(new XElement("link", new XAttribute("partID", (string)rec.Attribute("id")), new XAttribute("baseScale", Workflow.ReadDouble(rec, "baseScale", 0)))); }
                     var p = doc.Editor.GetPoint("\nHole centre to start at"); if (p.Status != PromptStatus.OK) return;
                     var matrix = LiveParts.Matrix(sample);
                     var local = p.Value.TransformBy(matrix.Inverse());
                     var bounds = LiveParts.LocalBounds(doc.Database, tr, sample);
                     // New patterns start with the axis along local +Z. The origin is stored as an
                     // offset from the owner's minimum corner, matching how Apply reads it back.
-                    record = new XElement("entity", new XAttribute("id", Guid.NewGuid().ToString("N")), new XAttribute("note", "Hole"), new XAttribute("partID", (string)sample.Attribute("partID")),
+                    record = new XElement("entity", new XAttribute("id", Guid.NewGuid().ToString("N")), new XAttribute("note", "Hole"), new XAttribute("partID", (string)sample.Attribute("id")),
                         new XAttribute("originX", local.X - bounds.MinPoint.X), new XAttribute("originY", local.Y - bounds.MinPoint.Y), new XAttribute("originZ", local.Z - bounds.MinPoint.Z),
                         new XAttribute("axisX", 0), new XAttribute("axisY", 0), new XAttribute("axisZ", 1), new XElement("links", links));
                 }

@@ -15,7 +15,7 @@ internal sealed class InfillLibraryEditForm : Form
     public InfillLibraryEditForm(string infillName, EntryMetadata metadata)
     {
         Metadata = metadata;
-        Text = Resources.InfillLibraryEditTitle;
+        Text = Resources.EditInfillTitle;
         Font = new System.Drawing.Font(Resources.InfillDialogFont, 10F);
         ClientSize = new System.Drawing.Size(480, 285);
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen; AutoScaleMode = AutoScaleMode.Dpi;
