@@ -30,10 +30,13 @@ namespace Autodesk.AdvanceSteel.CADLink.Database
         /// <summary>An object's id is null while the object is not in a model; a drawing id while it points nowhere.</summary>
         public bool IsNull() => Filer != null ? !Filer.InDatabase : Drawing.IsNull;
 
-        public IntPtr AsOldId() => (Filer is AtomicElement e ? e.Representation : Drawing).OldIdPtr;
+        /// <summary>The drawing object, or the element's representation.</summary>
+        private ADB.ObjectId Target => Filer is AtomicElement e ? e.Representation : Drawing;
+
+        public IntPtr AsOldId() => Target.OldIdPtr;
 
         /// <summary>The drawing handle (hexadecimal) of the drawing object, or of the element's representation.</summary>
-        public string Handle => (Filer is AtomicElement e ? e.Representation : Drawing).Handle.ToString();
+        public string Handle => Target.Handle.ToString();
 
         public static bool operator ==(ObjectId a, ObjectId b) =>
             ReferenceEquals(a, b) || (!(a is null) && !(b is null) && a.Filer == b.Filer && a.Drawing == b.Drawing);
@@ -51,7 +54,6 @@ namespace Autodesk.AdvanceSteel.CADAccess
         /// <summary>The drawing whose model holds the object; null when it is in none.</summary>
         internal ADB.Database Database { get; private set; }
         internal bool InDatabase => Database != null;
-        internal bool IsDisposed { get; private set; }
 
         public ObjectId Id => new ObjectId(this);
         public ObjectId GetObjectId() => Id;
@@ -80,7 +82,7 @@ namespace Autodesk.AdvanceSteel.CADAccess
         }
 
         /// <summary>Releases the wrapper only: whether the object stays in the model is up to the document access.</summary>
-        public void Dispose() { IsDisposed = true; }
+        public void Dispose() { }
     }
 
     public static class DatabaseManager

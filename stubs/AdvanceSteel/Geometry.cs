@@ -45,15 +45,13 @@ namespace Autodesk.AdvanceSteel.Geometry
     /// <summary>A closed or open outline of vertices with a bulge after each (0 straight, tan(angle/4) for an arc).</summary>
     public sealed class Polyline3d : IDisposable
     {
-        private Polyline3d(List<AG.Point3d> vertices, List<double> bulges, AG.Vector3d normal, bool closed)
+        private Polyline3d(List<AG.Point3d> vertices, List<double> bulges)
         {
-            Vertices = vertices; Bulges = bulges; Normal = normal; Closed = closed;
+            Vertices = vertices; Bulges = bulges;
         }
 
         internal IReadOnlyList<AG.Point3d> Vertices { get; }
         internal IReadOnlyList<double> Bulges { get; }
-        internal AG.Vector3d Normal { get; }
-        internal bool Closed { get; }
 
         /// <summary>Vertices closer than the tolerance to the one before (and a closing repeat of the first) are merged.</summary>
         public static Polyline3d CreateFromVerticesAndBulges(Point3d[] vertices, double[] bulges, Vector3d normal, bool closed, double tolerance)
@@ -67,7 +65,7 @@ namespace Autodesk.AdvanceSteel.Geometry
             }
             if (closed && points.Count > 1 && points[0].DistanceTo(points[points.Count - 1]) <= tolerance) { points.RemoveAt(points.Count - 1); b.RemoveAt(b.Count - 1); }
             if (points.Count < (closed ? 3 : 2)) throw new ArgumentException("A polyline needs distinct vertices.");
-            return new Polyline3d(points, b, normal.Acad.GetNormal(), closed);
+            return new Polyline3d(points, b);
         }
 
         public void Dispose() { }

@@ -287,13 +287,7 @@ namespace Autodesk.AdvanceSteel.Modelling
     /// <summary>The bend between two folds of a folded plate, along a line, with its radius.</summary>
     public sealed class PlateFoldRelation : FilerObject
     {
-        internal readonly PlateFold First, Second;
-        internal readonly AG.Point3d Start, End;
-
-        internal PlateFoldRelation(PlateFold first, PlateFold second, AG.Point3d start, AG.Point3d end, double radius)
-        {
-            First = first; Second = second; Start = start; End = end; Radius = radius;
-        }
+        internal PlateFoldRelation(double radius) { Radius = radius; }
 
         public double Radius { get; set; }
     }
@@ -322,9 +316,9 @@ namespace Autodesk.AdvanceSteel.Modelling
         /// <summary>Joins the fold to the fold with that id, bent along start–end with the radius.</summary>
         public void ExtendBy(PlateFold fold, ObjectId foldId, Point3d start, Point3d end, double radius)
         {
-            var from = folds.FirstOrDefault(f => f.Id == foldId) ?? throw new ArgumentException("The folded plate has no such fold.");
+            if (!folds.Any(f => f.Id == foldId)) throw new ArgumentException("The folded plate has no such fold.");
             folds.Add(fold);
-            relations.Add(new PlateFoldRelation(from, fold, start.Acad, end.Acad, radius));
+            relations.Add(new PlateFoldRelation(radius));
         }
 
         public PlateFold[] GetAllFolds() => folds.ToArray();

@@ -81,15 +81,11 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
                     var edge = new Edge(new LineSegment3d(c[e[0]], c[e[1]]), c[e[0]], c[e[1]]);
                     edges.Add(edge); byPair[(e[0], e[1])] = edge; byPair[(e[1], e[0])] = edge;
                 }
-                var centre = BoxMath.Centre(solid.GeometricExtents);
                 foreach (var f in BoxMath.Faces)
                 {
-                    var p0 = c[f[0]];
-                    var n = (c[f[1]] - p0).CrossProduct(c[f[3]] - p0);
+                    var n = BoxMath.FaceNormal(c, f);
                     if (n.IsZeroLength()) continue; // a flat box has no face of that side
-                    n = n.GetNormal();
-                    if ((p0 - centre).DotProduct(n) < 0) n = -n;
-                    faces.Add(new Face(new Plane(p0, n), Enumerable.Range(0, 4).Select(i => byPair[(f[i], f[(i + 1) % 4])]).ToList()));
+                    faces.Add(new Face(new Plane(c[f[0]], n.GetNormal()), Enumerable.Range(0, 4).Select(i => byPair[(f[i], f[(i + 1) % 4])]).ToList()));
                 }
             }
             else if (entity is Region region)

@@ -134,6 +134,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // Arbitrary axis algorithm: the X axis of the object coordinate system of a normal.
         public static Vector3d OcsX(Vector3d n) { Plane.ArbitraryAxes(n, out var x, out _, out _); return x; }
 
+        /// <summary>The normal of the plane of a loop of points (Z for a loop without area).</summary>
+        public static Vector3d LoopNormal(IList<Point3d> points)
+        {
+            var n = new Vector3d(0, 0, 0);
+            for (int i = 0; i < points.Count; i++) n += (points[i] - Point3d.Origin).CrossProduct(points[(i + 1) % points.Count] - Point3d.Origin);
+            return n.IsZeroLength() ? Vector3d.ZAxis : n.GetNormal();
+        }
+
         public static Point3d ToWcs(Point2d p, double elevation, Vector3d n)
         {
             var x = OcsX(n); var y = n.GetNormal().CrossProduct(x);
@@ -349,18 +357,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return p.Seg.At(u);
         }
 
-        public override Extents3d GeometricExtents
-        {
-            get
-            {
-                var pieces = Pieces();
-                if (pieces.Count == 0) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.InvalidExtents);
-                var e = new Extents3d();
-                foreach (var p in pieces) p.Seg.AddExtents(ref e);
-                return e;
-            }
-        }
-
         internal override IEnumerable<Seg> Segments() => Pieces().Select(p => p.Seg);
 
         /// <summary>Curves offset by the distance: positive to the right of the direction of travel (about the
@@ -369,10 +365,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual DBObjectCollection GetSplitCurves(DoubleCollection parameters)
         {
-            var cuts = parameters.Where(t => t > StartParam + CurveMath.Eps && t < EndParam - CurveMath.Eps).Distinct().OrderBy(t => t).ToList();
+            double from = StartParam, end = EndParam;
+            var cuts = parameters.Where(t => t > from + CurveMath.Eps && t < end - CurveMath.Eps).Distinct().OrderBy(t => t).ToList();
             var result = new DBObjectCollection();
-            double from = StartParam;
-            foreach (var t in cuts.Concat(new[] { EndParam }))
+            foreach (var t in cuts.Concat(new[] { end }))
             {
                 if (t - from > CurveMath.Eps) result.Add(Part(from, t));
                 from = t;
@@ -630,7 +626,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             // A mirror keeps the normal's side; the bulges change sign.
             var n = x.CrossProduct(y).GetNormal() * (mirror ? -1 : 1);
             Normal = n;
-            var ox = CurveMath.OcsX(n);
             Elevation = points.Count > 0 ? (points[0] - Point3d.Origin).DotProduct(n) : (Point3d.Origin + n * Elevation).TransformBy(transform).GetAsVector().DotProduct(n);
             for (int i = 0; i < vertices.Count; i++)
             {
@@ -673,10 +668,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             part.vertices = new List<V>();
             part.closed = false;
             int first = (int)Math.Floor(from), last = (int)Math.Ceiling(to);
+            double end = EndParam;
             for (int i = first; i <= last; i++)
             {
                 double t = i == first ? from : i == last ? to : i;
-                var p = CurveMath.ToOcs(GetPointAtParameter(Math.Min(t, EndParam)), Normal);
+                var p = CurveMath.ToOcs(GetPointAtParameter(Math.Min(t, end)), Normal);
                 double bulge = 0;
                 if (i < last)
                 {
@@ -836,15 +832,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName => "POLYLINE";
         internal Poly3dType PolyType { get; set; }
         public override bool Closed { get => closed; set => closed = value; }
-        internal override Vector3d PlaneNormal
-        {
-            get
-            {
-                var n = new Vector3d(0, 0, 0);
-                for (int i = 0; i < points.Count; i++) n += (points[i] - Point3d.Origin).CrossProduct(points[(i + 1) % points.Count] - Point3d.Origin);
-                return n.IsZeroLength() ? Vector3d.ZAxis : n.GetNormal();
-            }
-        }
+        internal override Vector3d PlaneNormal => CurveMath.LoopNormal(points);
 
         internal override List<Piece> Pieces()
         {
@@ -1075,15 +1063,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return list;
         }
 
-        internal override Vector3d PlaneNormal
-        {
-            get
-            {
-                var n = new Vector3d(0, 0, 0);
-                for (int i = 0; i < ctrl.Length; i++) n += (ctrl[i] - Point3d.Origin).CrossProduct(ctrl[(i + 1) % ctrl.Length] - Point3d.Origin);
-                return n.IsZeroLength() ? Vector3d.ZAxis : n.GetNormal();
-            }
-        }
+        internal override Vector3d PlaneNormal => CurveMath.LoopNormal(ctrl);
 
         public override void TransformBy(Matrix3d transform) { ctrl = ctrl.Select(q => q.TransformBy(transform)).ToArray(); }
 

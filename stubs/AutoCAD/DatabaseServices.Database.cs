@@ -85,12 +85,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 
-    /// <summary>Source ids to the ids of their copies (filled by DeepCloneObjects).</summary>
-    public class IdMapping
-    {
-        private readonly Dictionary<ObjectId, ObjectId> map = new Dictionary<ObjectId, ObjectId>();
-        internal void Add(ObjectId key, ObjectId value) => map[key] = value;
-    }
+    /// <summary>Source ids to the ids of their copies; nothing here reads them, so none are kept.</summary>
+    public class IdMapping { }
 
     public class ObjectEventArgs : EventArgs
     {
@@ -122,14 +118,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DimStyleTableId = AddOwned(new DimStyleTable(), ObjectId.Null);
             NamedObjectsDictionaryId = AddOwned(new DBDictionary(), ObjectId.Null);
             var blocks = (BlockTable)BlockTableId.Slot.Object;
-            CurrentSpaceId = blocks.AddRecord(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
+            CurrentSpaceId = blocks.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             var linetypes = (LinetypeTable)LinetypeTableId.Slot.Object;
-            foreach (var name in new[] { "ByBlock", "ByLayer", "Continuous" }) linetypes.AddRecord(new LinetypeTableRecord { Name = name });
+            foreach (var name in new[] { "ByBlock", "ByLayer", "Continuous" }) linetypes.Add(new LinetypeTableRecord { Name = name });
             var layer0 = new LayerTableRecord { Name = "0" };
             layer0.LinetypeObjectId = linetypes["Continuous"];
-            Clayer = ((LayerTable)LayerTableId.Slot.Object).AddRecord(layer0);
-            ((TextStyleTable)TextStyleTableId.Slot.Object).AddRecord(new TextStyleTableRecord { Name = "Standard" });
-            ((DimStyleTable)DimStyleTableId.Slot.Object).AddRecord(new DimStyleTableRecord { Name = "Standard" });
+            Clayer = ((LayerTable)LayerTableId.Slot.Object).Add(layer0);
+            ((TextStyleTable)TextStyleTableId.Slot.Object).Add(new TextStyleTableRecord { Name = "Standard" });
+            ((DimStyleTable)DimStyleTableId.Slot.Object).Add(new DimStyleTableRecord { Name = "Standard" });
         }
 
         public TransactionManager TransactionManager { get; }
@@ -196,11 +192,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Copies the objects (with their extension dictionaries) into the owner block or dictionary.</summary>
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation)
         {
-            foreach (ObjectId source in identifiers)
-            {
-                var copy = CloneInto(source.Slot.Object, id.Slot.Object, id.Database);
-                mapping.Add(source, copy.ObjectId);
-            }
+            foreach (ObjectId source in identifiers) CloneInto(source.Slot.Object, id.Slot.Object, id.Database);
         }
 
         private static DBObject CloneInto(DBObject source, DBObject owner, Database target)
@@ -263,11 +255,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void SaveAs(string fileName, DwgVersion version)
         {
-            DrawingFile.Write(this, fileName, false);
+            DrawingFile.Write(this, fileName);
             Filename = fileName;
         }
 
-        public void DxfOut(string fileName, int precision, DwgVersion dwgVersion) => DrawingFile.Write(this, fileName, true);
+        public void DxfOut(string fileName, int precision, DwgVersion dwgVersion) => DrawingFile.Write(this, fileName);
 
         public void Dispose() { IsDisposed = true; }
     }

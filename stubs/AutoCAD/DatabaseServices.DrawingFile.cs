@@ -15,7 +15,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private static string F(double v) => v.ToString("R", CultureInfo.InvariantCulture);
 
-        public static void Write(Database db, string path, bool dxf)
+        public static void Write(Database db, string path)
         {
             var w = new List<string>();
             void Pair(int code, object value) { w.Add(code.ToString(CultureInfo.InvariantCulture)); w.Add(value is double d ? F(d) : Convert.ToString(value, CultureInfo.InvariantCulture)); }

@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Linetype { get; set; } = "ByLayer";
         public double LinetypeScale { get; set; } = 1;
         public bool Visible { get; set; } = true;
-        internal bool IsHighlighted { get; private set; }
 
         internal void CopyPropertiesFrom(Entity source)
         {
@@ -89,8 +88,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The entity's plane; throws for an entity that does not lie in one.</summary>
         public virtual Plane GetPlane() => throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.NotApplicable);
 
-        public void Highlight() { IsHighlighted = true; }
-        public void Unhighlight() { IsHighlighted = false; }
+        public void Highlight() { }
+        public void Unhighlight() { }
     }
 
     /// <summary>Single-line text. Extents: a box of 0.9 × height per character by the height, along the rotation.</summary>
@@ -230,8 +229,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class AttributeCollection
     {
-        private readonly List<ObjectId> ids = new List<ObjectId>();
-        public int Count => ids.Count;
+        public int Count => 0;
     }
 
     /// <summary>A dimension: keeps its defining points, text and style; measures from its points.</summary>

@@ -94,6 +94,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static readonly int[][] Edges = { new[] { 0, 1 }, new[] { 1, 2 }, new[] { 2, 3 }, new[] { 3, 0 }, new[] { 4, 5 }, new[] { 5, 6 }, new[] { 6, 7 }, new[] { 7, 4 }, new[] { 0, 4 }, new[] { 1, 5 }, new[] { 2, 6 }, new[] { 3, 7 } };
         public static readonly int[][] Faces = { new[] { 0, 3, 2, 1 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 } };
 
+        /// <summary>A face's outward normal (each face is wound to point out), not normalised: zero for a flat box's missing side.</summary>
+        public static Vector3d FaceNormal(Point3d[] corners, int[] face) => (corners[face[1]] - corners[face[0]]).CrossProduct(corners[face[3]] - corners[face[0]]);
+
         // Points of the box on the side of the plane its normal points to, with the cuts of its edges.
         public static List<Point3d> Clip(Extents3d e, Plane plane, bool keepOnPlaneOnly)
         {
@@ -126,23 +129,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Extents3d box = new Extents3d();
         private double volume;
-        private List<Entity> inputs = new List<Entity>();
 
         public Solid3d() { }
         internal override string DxfName => "3DSOLID";
 
         internal bool IsEmpty => BoxMath.Empty(box);
 
-        private void Set(Extents3d extents, double vol, IEnumerable<Entity> from)
+        private void Set(Extents3d extents, double vol)
         {
             box = extents; volume = Math.Max(0, vol);
-            inputs = from.Where(e => e != null).Select(e => (Entity)e.Clone()).ToList();
         }
 
         public void CreateBox(double xLen, double yLen, double zLen)
         {
             if (xLen <= 0 || yLen <= 0 || zLen <= 0) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.InvalidInput);
-            Set(new Extents3d(new Point3d(-xLen / 2, -yLen / 2, -zLen / 2), new Point3d(xLen / 2, yLen / 2, zLen / 2)), xLen * yLen * zLen, new Entity[0]);
+            Set(new Extents3d(new Point3d(-xLen / 2, -yLen / 2, -zLen / 2), new Point3d(xLen / 2, yLen / 2, zLen / 2)), xLen * yLen * zLen);
         }
 
         public void CreateExtrudedSolid(Entity sweepEnt, Vector3d directionVector, SweepOptions sweepOptions)
@@ -152,7 +153,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var moved = e; moved.TransformBy(Matrix3d.Displacement(directionVector));
             e.AddExtents(moved);
             var n = sweepEnt is Region r ? r.Normal : sweepEnt is Curve c ? c.PlaneNormal : Vector3d.ZAxis;
-            Set(e, BoxMath.AreaOf(sweepEnt) * Math.Abs(directionVector.DotProduct(n)), new[] { sweepEnt });
+            Set(e, BoxMath.AreaOf(sweepEnt) * Math.Abs(directionVector.DotProduct(n)));
         }
 
         public void CreateRevolvedSolid(Entity revEnt, Point3d axisPoint, Vector3d axisDir, double revAngle, double startAngle, RevolveOptions revolveOptions)
@@ -169,7 +170,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             var centre = BoxMath.CentreOf(revEnt); var axis = axisDir.GetNormal();
             var radial = (centre - axisPoint) - axis * (centre - axisPoint).DotProduct(axis);
-            Set(result, BoxMath.AreaOf(revEnt) * radial.Length * Math.Abs(revAngle), new[] { revEnt });
+            Set(result, BoxMath.AreaOf(revEnt) * radial.Length * Math.Abs(revAngle));
         }
 
         public void CreateSweptSolid(Entity sweepEntity, Entity pathEntity, SweepOptions sweepOptions)
@@ -180,7 +181,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double grow = (profile.MaxPoint - profile.MinPoint).Length / 2;
             var g = new Vector3d(grow, grow, grow);
             double length = pathEntity is Curve c ? c.GetDistanceAtParameter(c.EndParam) : (path.MaxPoint - path.MinPoint).Length;
-            Set(new Extents3d(path.MinPoint - g, path.MaxPoint + g), BoxMath.AreaOf(sweepEntity) * length, new[] { sweepEntity, pathEntity });
+            Set(new Extents3d(path.MinPoint - g, path.MaxPoint + g), BoxMath.AreaOf(sweepEntity) * length);
         }
 
         public void CreateLoftedSolid(Entity[] crossSectionCurves, Entity[] guideCurves, Entity pathCurve, LoftOptions options)
@@ -192,7 +193,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 0; i + 1 < crossSectionCurves.Length; i++)
                 vol += (BoxMath.AreaOf(crossSectionCurves[i]) + BoxMath.AreaOf(crossSectionCurves[i + 1])) / 2
                        * BoxMath.CentreOf(crossSectionCurves[i]).DistanceTo(BoxMath.CentreOf(crossSectionCurves[i + 1]));
-            Set(e, vol, crossSectionCurves.Concat(guideCurves ?? new Entity[0]).Concat(pathCurve == null ? new Entity[0] : new[] { pathCurve }));
+            Set(e, vol);
         }
 
         /// <summary>A solid closed by the surfaces: their joint box and the volume of that box.</summary>
@@ -201,7 +202,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var e = new Extents3d();
             foreach (var s in limitingBodies) e.AddExtents(BoxMath.ExtentsOf(s));
             if (BoxMath.Empty(e)) throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.InvalidInput);
-            Set(e, BoxMath.Volume(e), limitingBodies);
+            Set(e, BoxMath.Volume(e));
         }
 
         public void BooleanOperation(BooleanOperationType operation, Solid3d solid)
@@ -218,9 +219,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     box = overlap; volume = shared; break;
             }
             if (volume <= 0) { volume = 0; if (operation != BooleanOperationType.BoolUnite) box = new Extents3d(); }
-            inputs.AddRange(solid.inputs);
             // The argument is used up, as in the host.
-            solid.box = new Extents3d(); solid.volume = 0; solid.inputs = new List<Entity>();
+            solid.box = new Extents3d(); solid.volume = 0;
         }
 
         /// <summary>Keeps the part on the side the plane's normal points to.</summary>
@@ -281,9 +281,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override void TransformBy(Matrix3d transform)
         {
-            if (!IsEmpty) box = BoxMath.Of(BoxMath.Corners(box).Select(p => p.TransformBy(transform)));
+            if (!IsEmpty) box.TransformBy(transform);
             volume *= Math.Abs(transform.Determinant);
-            foreach (var e in inputs) e.TransformBy(transform);
         }
 
         /// <summary>The faces of the box, as regions.</summary>
@@ -294,12 +293,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var f in BoxMath.Faces)
             {
                 var pts = f.Select(i => c[i]).ToArray();
-                var n = (pts[1] - pts[0]).CrossProduct(pts[3] - pts[0]).GetNormal();
+                var n = BoxMath.FaceNormal(c, f).GetNormal();
                 entitySet.Add(new Region(new List<Curve> { new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(pts), true) }, n).WithPropertiesOf(this));
             }
         }
-
-        protected override void CopyFrom(DBObject source) { inputs = inputs.Select(e => (Entity)e.Clone()).ToList(); }
     }
 
     /// <summary>A planar area bounded by closed curves; subtracted regions are kept as holes.</summary>
@@ -368,15 +365,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void BooleanOperation(BooleanOperationType operation, Region otherRegion)
         {
             var mine = BoxMath.ExtentsOf(this); var theirs = BoxMath.ExtentsOf(otherRegion);
-            var overlap = BoxMath.Overlap(mine, theirs);
+            bool apart = BoxMath.Empty(BoxMath.Overlap(Flat(mine), Flat(theirs)));
             switch (operation)
             {
                 case BooleanOperationType.BoolUnite:
                     loops.AddRange(otherRegion.loops); holes.AddRange(otherRegion.holes); break;
                 case BooleanOperationType.BoolSubtract:
-                    if (!BoxMath.Empty(BoxMath.Overlap(Flat(mine), Flat(theirs)))) holes.Add(otherRegion.Copy()); break;
+                    if (!apart) holes.Add(otherRegion.Copy()); break;
                 case BooleanOperationType.BoolIntersect:
-                    if (BoxMath.Empty(BoxMath.Overlap(Flat(mine), Flat(theirs)))) { loops = new List<Curve>(); holes = new List<Region>(); }
+                    if (apart) { loops = new List<Curve>(); holes = new List<Region>(); }
                     else if (Inside(theirs, mine)) { loops = otherRegion.loops.Select(l => (Curve)l.Clone()).ToList(); holes = otherRegion.holes.ToList(); }
                     else if (!Inside(mine, theirs)) limitedArea = Math.Min(limitedArea ?? double.MaxValue, otherRegion.Area);
                     break;
@@ -397,9 +394,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (var l in loops) l.TransformBy(transform);
             foreach (var h in holes) h.TransformBy(transform);
+            double det = transform.Determinant;
             Normal = Normal.TransformBy(transform).GetNormal();
-            if (transform.Determinant < 0) Normal = -Normal;
-            if (limitedArea.HasValue) limitedArea *= Math.Abs(transform.Determinant);
+            if (det < 0) Normal = -Normal;
+            if (limitedArea.HasValue) limitedArea *= Math.Abs(det);
         }
 
         /// <summary>The boundary curves (and the holes' curves), as copies.</summary>

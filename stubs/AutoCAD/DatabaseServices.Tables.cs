@@ -109,10 +109,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private IEnumerable<ObjectId> Live => records.Where(r => !r.IsErased);
 
-        public bool Has(string key) => Live.Any(r => string.Equals(((SymbolTableRecord)r.Slot.Object).Name, key, StringComparison.OrdinalIgnoreCase));
+        private ObjectId Find(string key) => Live.FirstOrDefault(r => string.Equals(((SymbolTableRecord)r.Slot.Object).Name, key, StringComparison.OrdinalIgnoreCase));
+
+        public bool Has(string key) => !Find(key).IsNull;
 
         public ObjectId this[string key] =>
-            Live.FirstOrDefault(r => string.Equals(((SymbolTableRecord)r.Slot.Object).Name, key, StringComparison.OrdinalIgnoreCase)) is var id && !id.IsNull
+            Find(key) is var id && !id.IsNull
                 ? id : throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.KeyNotFound);
 
         public ObjectId Add(SymbolTableRecord value)
@@ -125,7 +127,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        internal ObjectId AddRecord(SymbolTableRecord value) => Add(value);
         void IOwner.Forget(ObjectId id) => records.Remove(id);
 
         public IEnumerator<ObjectId> GetEnumerator() => Live.ToList().GetEnumerator();

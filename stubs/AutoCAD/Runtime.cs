@@ -50,18 +50,14 @@ namespace Autodesk.AutoCAD.Runtime
         public ErrorStatus ErrorStatus { get; }
     }
 
-    /// <summary>Progress of a long operation: its caption, a limit and the steps done so far.</summary>
+    /// <summary>Progress of a long operation, which the host's status bar would show; nothing shows it here.</summary>
     public sealed class ProgressMeter : IDisposable
     {
-        private string caption;
-        private int limit, position;
-        private bool running;
-
-        public void Start(string displayString) { caption = displayString; position = 0; running = true; }
-        public void SetLimit(int max) => limit = max;
-        public void MeterProgress() { if (running && position < limit) position++; }
-        public void Stop() => running = false;
-        public void Dispose() => Stop();
+        public void Start(string displayString) { }
+        public void SetLimit(int max) { }
+        public void MeterProgress() { }
+        public void Stop() { }
+        public void Dispose() { }
     }
 
     /// <summary>Base of host objects that own resources; Dispose runs once.</summary>
