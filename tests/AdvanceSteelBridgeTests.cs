@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.DocumentManagement;
 using Autodesk.AdvanceSteel.Modelling;
@@ -21,19 +20,13 @@ namespace Tests
         private static Database Drawing()
         {
             var db = new Database(true, false);
-            typeof(DocumentCollection).GetMethod("Open", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager, new object[] { new Document(db, "Bridge.dwg") });
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Open(new Document(db, "Bridge.dwg"));
             return db;
         }
 
         private static string Add(Database db, Solid3d solid)
         {
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(solid);
-                tr.AddNewlyCreatedDBObject(solid, true);
-                tr.Commit();
-            }
+            Autodesk.AdvanceSteel.Shapes.Append(db, new[] { solid });
             return solid.Handle.ToString();
         }
 

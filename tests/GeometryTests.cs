@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
@@ -10,10 +9,6 @@ namespace Tests
     // each checked against a result worked out by hand.
     public class GeometryTests
     {
-        static readonly Assembly Plugin = typeof(Licensing.LicenseManager).Assembly;
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-        static object Call(string type, string name, params object[] args) => Plugin.GetType(type).GetMethod(name, Any).Invoke(null, args);
-
         static Polyline Pline(params double[] xyb)
         {
             var p = new Polyline();
@@ -30,10 +25,10 @@ namespace Tests
             using (var p = Pline(0, 0, 1, 2, 0, 0, 2, 3, 0))
             {
                 p.Normal = -Vector3d.ZAxis; p.Elevation = 5;
-                Type type = Plugin.GetType("App.FieldReset.PolylineTrack");
-                object track = Activator.CreateInstance(type, Any, null, new object[] { p }, null);
-                Func<string, object[], object> call = (name, args) => type.GetMethod(name, Any).Invoke(track, args);
-                Assert.Equal(Math.PI + 3, (double)type.GetProperty("Length", Any).GetValue(track), 9);
+                Type type = Plugin.Assembly.GetType("App.FieldReset.PolylineTrack");
+                object track = Activator.CreateInstance(type, Plugin.Any, null, new object[] { p }, null);
+                Func<string, object[], object> call = (name, args) => type.GetMethod(name, Plugin.Any).Invoke(track, args);
+                Assert.Equal(Math.PI + 3, (double)type.GetProperty("Length", Plugin.Any).GetValue(track), 9);
                 Assert.Equal(Math.PI, (double)call("ComputeArcLength", new object[] { 1, p }), 9);
                 Assert.True(new Point3d(-1, -1, -5).IsEqualTo((Point3d)call("PointAt", new object[] { Math.PI / 2 })));
                 Assert.True(new Point3d(-2, 1, -5).IsEqualTo((Point3d)call("PointAt", new object[] { Math.PI + 1 })));
@@ -50,8 +45,8 @@ namespace Tests
             using (var bulged = Pline(0, 0, -1, 2, 0, 0, 1, 0.5, 0))
             {
                 straight.Closed = bulged.Closed = true;
-                Assert.Equal(1, (int)Call("Stairs.SurveyPolylineHelpers", "GetWindingDirection", straight));
-                Assert.Equal(-1, (int)Call("Stairs.SurveyPolylineHelpers", "GetWindingDirection", bulged));
+                Assert.Equal(1, (int)Plugin.Call("Stairs.SurveyPolylineHelpers", "GetWindingDirection", straight));
+                Assert.Equal(-1, (int)Plugin.Call("Stairs.SurveyPolylineHelpers", "GetWindingDirection", bulged));
             }
         }
 
@@ -63,7 +58,7 @@ namespace Tests
             var points = new Point3dCollection(new[] { new Point3d(0, 0, 1), new Point3d(2, 4, 1), new Point3d(4, -4, 1), new Point3d(6, 0, 1) });
             using (var spline = new Spline(2, false, false, false, points, new DoubleCollection(new double[] { 0, 0, 0, 1, 2, 2, 2 }), new DoubleCollection(), 0, 0))
             {
-                var box = (Extents3d)Call("Licensing.SplineConverter", "GetBounds", spline);
+                var box = (Extents3d)Plugin.Call("Licensing.SplineConverter", "GetBounds", spline);
                 Assert.True(new Point3d(0, -2, 1).IsEqualTo(box.MinPoint, new Tolerance(1e-6, 1e-6)));
                 Assert.True(new Point3d(6, 2, 1).IsEqualTo(box.MaxPoint, new Tolerance(1e-6, 1e-6)));
             }
@@ -77,7 +72,7 @@ namespace Tests
             // the right: 100 along y = -50, then the half circle of radius 150 to (100,250).
             using (var inner = Pline(0, 0, 0, 100, 0, 1, 100, 200, 0))
             using (var outer = Pline(0, -50, 0, 100, -50, 0))
-            using (var blend = (Polyline)Call("Stairs.StairModel", "BlendPolylines", inner, outer, true, 50.0, false, 7.0))
+            using (var blend = (Polyline)Plugin.Call("Stairs.StairModel", "BlendPolylines", inner, outer, true, 50.0, false, 7.0))
             {
                 Assert.Equal(3, blend.NumberOfVertices);
                 Assert.True(new Point3d(100, -50, 7).IsEqualTo(blend.GetPoint3dAt(1)));

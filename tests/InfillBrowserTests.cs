@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,20 +11,17 @@ namespace Tests
     // asks for a selection when the folder holds none.
     public class InfillBrowserTests
     {
-        static readonly Assembly Plugin = typeof(Licensing.LicenseManager).Assembly;
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        static string Text(string name) => (string)Plugin.GetType("ZennoRix.Properties.Resources").GetProperty(name, Any).GetValue(null);
-        static T Field<T>(Form form, string name) => (T)form.GetType().GetField(name, Any).GetValue(form);
-        static Form Browser(string folder) => (Form)Activator.CreateInstance(Plugin.GetType("Stairs.BrowserForm"), Any, null, new object[] { folder }, null);
+        static string Text(string name) => (string)Plugin.Assembly.GetType("ZennoRix.Properties.Resources").GetProperty(name, Plugin.Any).GetValue(null);
+        static T Field<T>(Form form, string name) => (T)form.GetType().GetField(name, Plugin.Any).GetValue(form);
+        static Form Browser(string folder) => (Form)Activator.CreateInstance(Plugin.Assembly.GetType("Stairs.BrowserForm"), Plugin.Any, null, new object[] { folder }, null);
 
         static void Pattern(string folder, string name, string type)
         {
             string path = Path.Combine(folder, name + ".infill");
             File.WriteAllText(path, "0");
-            object metadata = Activator.CreateInstance(Plugin.GetType("Stairs.EntryMetadata"), true);
-            metadata.GetType().GetField("Type", Any).SetValue(metadata, type);
-            Plugin.GetType("Stairs.MetadataStore").GetMethod("WriteMetadata", Any).Invoke(null, new[] { path, metadata });
+            object metadata = Activator.CreateInstance(Plugin.Assembly.GetType("Stairs.EntryMetadata"), true);
+            metadata.GetType().GetField("Type", Plugin.Any).SetValue(metadata, type);
+            Plugin.Call("Stairs.MetadataStore", "WriteMetadata", path, metadata);
         }
 
         [Fact]

@@ -15,9 +15,10 @@ namespace Tests
         static string CopyOfPayload()
         {
             string copy = Path.Combine(Path.GetTempPath(), "payload-" + Guid.NewGuid().ToString("N"));
-            foreach (string file in Directory.GetFiles(BuildFolder("PluginOutDir"), "*", SearchOption.AllDirectories))
+            string payload = BuildFolder("PluginOutDir");
+            foreach (string file in Directory.GetFiles(payload, "*", SearchOption.AllDirectories))
             {
-                string target = Path.Combine(copy, file.Substring(BuildFolder("PluginOutDir").Length));
+                string target = Path.Combine(copy, file.Substring(payload.Length));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
@@ -11,15 +10,12 @@ namespace Tests
     // cuts its tread.
     public class StairDesignerTests
     {
-        static readonly Assembly Plugin = typeof(Licensing.LicenseManager).Assembly;
-
         [Fact]
         public void WinderAfterStraightTreadsIsRoundedOnTheLaidOutCentre()
         {
             // Six treads, two straight ones of 250 before four winders turning 90° about the origin.
             var s = new TelsaNia.Settings { Count = 6, StraightBefore = 2, BeforeGoing = 250, Sweep = 90, Inner = 500, Outer = 1500, Check = 1000, Height = 1400 };
-            MethodInfo build = Plugin.GetType("Licensing.TreadOutlines").GetMethod("BuildTreadPolyline", BindingFlags.NonPublic | BindingFlags.Static);
-            using (var tread = (Polyline)build.Invoke(null, new object[] { s, 2, 100.0, 0.0, 400.0, Point3d.Origin, 500.0, 1500.0 }))
+            using (var tread = (Polyline)Plugin.Call("Licensing.TreadOutlines", "BuildTreadPolyline", s, 2, 100.0, 0.0, 400.0, Point3d.Origin, 500.0, 1500.0))
             {
                 double turn = Math.PI / 8;
                 Assert.Equal(6, tread.NumberOfVertices);
@@ -41,8 +37,7 @@ namespace Tests
             // riser setback, riser finish and one fold (steel radius plus thickness), and its sides
             // stop at the stringers' inner faces.
             var s = new TelsaNia.Settings { Count = 6, StraightBefore = 1, BeforeGoing = 250, Sweep = 90, Inner = 500, Outer = 1500, Check = 1000, FoldMode = 1, SFront = -25, SBack = -25 };
-            MethodInfo build = Plugin.GetType("App.FieldReset.StairSteelBuilder").GetMethod("BuildSteelOutline", BindingFlags.NonPublic | BindingFlags.Static);
-            using (var steel = (Polyline)build.Invoke(null, new object[] { s, 0, Point3d.Origin, 150.0 }))
+            using (var steel = (Polyline)Plugin.Call("App.FieldReset.StairSteelBuilder", "BuildSteelOutline", s, 0, Point3d.Origin, 150.0))
             {
                 Assert.Equal(4, steel.NumberOfVertices);
                 Assert.Equal(505, steel.GetPoint2dAt(0).X, 6);

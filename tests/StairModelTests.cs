@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
@@ -11,8 +10,7 @@ namespace Tests
     // by CreatePolyline (.5), as the tread and riser outlines are built.
     public class StairModelTests
     {
-        static readonly Type Model = typeof(Licensing.LicenseManager).Assembly.GetType("Stairs.StairModel");
-        static object Call(string name, params object[] args) => Model.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        static object Call(string name, params object[] args) => Plugin.Call("Stairs.StairModel", name, args);
 
         [Fact]
         public void EdgeReadFromPolylineIsTrimmedAndWrittenBack()

@@ -14,7 +14,7 @@ namespace Tests
     // arithmetic that the commands run after their licence check, through the class's own code.
     public class StringerFabricationTests
     {
-        static object Call(string name, object[] args) => typeof(StringerFabricationCommands).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        static object Call(string name, object[] args) => Plugin.Call("SelleTra.StringerFabricationCommands", name, args);
 
         static Polyline Outline(params double[] xy)
         {

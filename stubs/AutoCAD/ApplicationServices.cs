@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 
 [assembly: InternalsVisibleTo("AcadHost")]
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
