@@ -91,14 +91,7 @@ namespace Licensing
         /// </summary>
         internal static Curve FromXml(XElement profile)
         {
-            if (profile.Elements("vertex").Any())
-            {
-                Polyline polyline = new Polyline();
-                foreach (XElement v in profile.Elements("vertex"))
-                    polyline.AddVertexAt(polyline.NumberOfVertices, new Point2d(Workflow.ReadDouble(v, "x", 0.0), Workflow.ReadDouble(v, "y", 0.0)), Workflow.ReadDouble(v, "bulge", 0.0), 0.0, 0.0);
-                polyline.Closed = true;
-                return polyline;
-            }
+            if (profile.Elements("vertex").Any()) return RailProfiles.VertexPolyline(profile);
             if ((string)profile.Attribute(StringTable.Qv()) == StringTable.zk())
                 return new Ellipse(new Point3d(Workflow.ReadDouble(profile, StringTable.zM()), Workflow.ReadDouble(profile, StringTable.zm()), 0), Vector3d.ZAxis,
                     new Vector3d(Workflow.ReadDouble(profile, StringTable.aLl()), Workflow.ReadDouble(profile, StringTable.aLM()), 0),

@@ -141,27 +141,27 @@ namespace LorbeVik
                 List<Section> layout = Layout(s, origin);
                 foreach (Section section in layout)
                 {
-                    Plan.Add(entities, layers, Reference(s, section, s.Inner), StringTable.GetString1319());
-                    Plan.Add(entities, layers, Reference(s, section, s.Outer), StringTable.GetString1320());
-                    if (s.StringerMode == 1) Plan.Add(entities, layers, Reference(s, section, (s.Inner + s.Outer) / 2), StringTable.GetString1323());
+                    Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, s.Inner), StringTable.GetString1319());
+                    Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, s.Outer), StringTable.GetString1320());
+                    if (s.StringerMode == 1) Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, (s.Inner + s.Outer) / 2), StringTable.GetString1323());
                     else
                     {
-                        if (s.SInnerEnabled) Plan.Add(entities, layers, Reference(s, section, StringerRadius(s, true)), StringTable.GetString1321());
-                        if (s.SOuterEnabled) Plan.Add(entities, layers, Reference(s, section, StringerRadius(s, false)), StringTable.GetString1322());
+                        if (s.SInnerEnabled) Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, StringerRadius(s, true)), StringTable.GetString1321());
+                        if (s.SOuterEnabled) Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, StringerRadius(s, false)), StringTable.GetString1322());
                     }
-                    if (s.HInnerEnabled) Plan.Add(entities, layers, Reference(s, section, HandrailRadius(s, true)), StringTable.GetString1326());
-                    if (s.HOuterEnabled) Plan.Add(entities, layers, Reference(s, section, HandrailRadius(s, false)), StringTable.GetString1327());
+                    if (s.HInnerEnabled) Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, HandrailRadius(s, true)), StringTable.GetString1326());
+                    if (s.HOuterEnabled) Stairs.StairModel.AddNamedEntity(entities, layers, Reference(s, section, HandrailRadius(s, false)), StringTable.GetString1327());
                     double back = section.FFLTread ? 0 : s.Back;
-                    Plan.Add(entities, layers, Outline(s, section, s.Front, back, section.Z, double.NaN, double.NaN), section.Landing ? StringTable.GetString1330() : StringTable.GetString1328());
+                    Stairs.StairModel.AddNamedEntity(entities, layers, Outline(s, section, s.Front, back, section.Z, double.NaN, double.NaN), section.Landing ? StringTable.GetString1330() : StringTable.GetString1328());
                     if (s.IncludeSteel)
-                        Plan.Add(entities, layers, Outline(s, section, s.Front + s.SFront, section.FFLTread ? 0 : s.Back - s.SBack, section.Z - s.Finish, SteelRadius(s, true), SteelRadius(s, false)),
+                        Stairs.StairModel.AddNamedEntity(entities, layers, Outline(s, section, s.Front + s.SFront, section.FFLTread ? 0 : s.Back - s.SBack, section.Z - s.Finish, SteelRadius(s, true), SteelRadius(s, false)),
                             (section.Landing ? StringTable.GetString794() : StringTable.GetString793()) + StringTable.GetString1333());
                 }
                 if (s.IncludeRisers)
                     for (int i = 0, last = layout.Count - (s.IncludeFFLTread ? 1 : 0); i <= last; i++)
                     {
                         if (i == 0 && !s.FirstRiser || i == last && !s.LastRiser) continue;
-                        Plan.Add(entities, layers, new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(RiserFacePoints(s, layout, i, 0, double.NaN, double.NaN)), true), StringTable.GetString1336());
+                        Stairs.StairModel.AddNamedEntity(entities, layers, new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(RiserFacePoints(s, layout, i, 0, double.NaN, double.NaN)), true), StringTable.GetString1336());
                     }
                 if (s.StructureType == 1) StairConcrete.CreateLandingConcrete(entities, layers, s, origin, layout);
                 LiveStairSolids.Add(entities, layers, s.Finish, s.Steel, s.FinishedTreadSolid, s);

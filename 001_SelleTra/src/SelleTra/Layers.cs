@@ -25,8 +25,6 @@ internal static class Layers
     public const string FixA = "GFA_FIXINGS";
     /// <summary>Through cut-outs and holes carried onto a piece.</summary>
     public static string FixB => StringTable.BoreLayer();
-    /// <summary>Every other etch in the DXF.</summary>
-    public const string Cuts = "WELROZO_LASER_HOLES";
     /// <summary>Etch layer of the drawing; its entities are not taken as etch sources.</summary>
     public const string Etch = "WELROZO_ETCH";
     /// <summary>The face caption a view has when it names none (MirrorHelpers.GetSideName).</summary>

@@ -24,7 +24,7 @@ namespace SelleTra
             if (stored != null) return stored;
             bool circle = key == "handrail" && (int)Workflow.ReadDouble(saved, "railStyle", 0) == 1;
             double width = Workflow.ReadDouble(saved, key == "handrail" ? "railWidth" : key == "handrailstruts" ? "strutWidth" : "ropeWidth", key == "handrail" ? 50 : 40);
-            double depth = saved == null ? (key == "handrail" ? 50 : 10) : RailProfiles.Depth(saved, key);
+            double depth = RailProfiles.Depth(saved, key);
             using (Entity section = Workflow.Section(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, width, depth, circle))
                 return RailProfiles.Capture((Curve)section, key);
         }

@@ -222,6 +222,12 @@ namespace SelleTra
                     Vector3d.ZAxis,
                     Workflow.ReadDouble(profile, "diameter", 0.0));
             }
+            return VertexPolyline(profile);
+        }
+
+        /// <summary>The profile's vertex elements (x, y, bulge) as a closed polyline.</summary>
+        internal static Polyline VertexPolyline(XElement profile)
+        {
             Polyline polyline = new Polyline();
             foreach (XElement v in profile.Elements("vertex"))
             {
@@ -428,12 +434,12 @@ namespace SelleTra
         }
 
         /// <summary>
-        /// Returns the profile stored under rail/key, or null when there is none. For spline
+        /// Returns the profile stored under rail/key, or null when there is none (or no settings). For spline
         /// profiles the measured width and depth are also written back into c.
         /// </summary>
         public static XElement Selected(XElement c, string key)
         {
-            XElement source = c.Element("rail") == null || c.Element("rail").Element(key) == null ? null : c.Element("rail").Element(key).Element("profile");
+            XElement source = c?.Element("rail")?.Element(key)?.Element("profile");
             RailProfiles2.CenterAndMeasure(source);
             if (RailProfiles2.IsRailSpline(source))
             {

@@ -161,7 +161,7 @@ public partial class StringerFabricationCommands
         internal bool IsSpecialElement(XElement e) => e.Name == StringTable.GetString936() || e.Name == ThroughCutsElement;
         internal IEnumerable<XElement> ChildElements(XElement e) => e.Elements();
         internal Tuple<ObjectId, string> TagAsSaw(ObjectId id) => Tuple.Create(id, Layers.Sawcut);
-        internal Tuple<ObjectId, string> TagAsEtch(ObjectId id) => Tuple.Create(id, Layers.Cuts);
+        internal Tuple<ObjectId, string> TagAsEtch(ObjectId id) => Tuple.Create(id, HoleLayer);
         internal Tuple<ObjectId, string> TagAsHigh(ObjectId id) => Tuple.Create(id, Layers.Marker);
         internal Tuple<ObjectId, string> TagAsCut(ObjectId id) => Tuple.Create(id, StringTable.BoreLayer());
     }

@@ -266,12 +266,12 @@ namespace SelleTra
 								(ce.Layer != Layers.FixB || etchCuts))
 							{
 								// Only the listed layers keep their own name. Any other etch layer
-								// is written to Layers.Cuts.
+								// is written to HoleLayer.
 								string color = ce.Layer == Layers.FixA ||
 									ce.Layer == Layers.FixB || ce.Layer == Layers.Sawcut ||
 									ce.Layer == Layers.Outline ||
 									ce.Layer == Layers.Marker
-									? ce.Layer : Layers.Cuts;
+									? ce.Layer : HoleLayer;
 								if (color == Layers.Marker)
 								{
 									var overlap = new OverlapFilter { Cut = ce };

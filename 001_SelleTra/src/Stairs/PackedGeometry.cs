@@ -49,7 +49,7 @@ sealed class PathCandidate {
  internal int Next,Front,Rear;internal bool InnerA;internal double Going,Gap;
  }
 internal sealed class PolylineInput{internal BulgeVertex[]Vertices;internal double Elevation;
- internal PolylineInput(Autodesk.AutoCAD.DatabaseServices.Polyline p){Vertices=Enumerable.Range(0,p.NumberOfVertices).Select(i=>new BulgeVertex(p.GetPoint2dAt(i).X,p.GetPoint2dAt(i).Y,p.GetBulgeAt(i))).ToArray();Elevation=p.Elevation;}}
+ internal PolylineInput(Autodesk.AutoCAD.DatabaseServices.Polyline p){Vertices=Enumerable.Range(0,p.NumberOfVertices).Select(i=>{var q=p.GetPoint2dAt(i);return new BulgeVertex(q.X,q.Y,p.GetBulgeAt(i));}).ToArray();Elevation=p.Elevation;}}
  internal static PathLink[] TraceLoop(PolylineInput[]polys,int start,int startFront,bool innerA,double tol=.1)
  {if(polys==null||polys.Length<2||polys.Length>500)throw new ArgumentException("PackedGeometry requires two to five hundred parsed polylines.");if(start<0||start>=polys.Length||startFront<0||startFront>=polys[start].Vertices.Length||Math.Abs(polys[start].Vertices[startFront].Bulge)>1e-10)throw new ArgumentException("PackedGeometry requires one straight start edge.");
  // Each pass removes the current tread and links it to the nearest unused neighbour; the last one

@@ -207,7 +207,7 @@ internal sealed partial class StairModel
 		return BlendPolylines(A, B, front, offs, closeCaps, zB);
 	}
 
-	private static void AddNamedEntity(List<Entity> ents, List<string> layers, Entity e, string lyr)
+	internal static void AddNamedEntity(List<Entity> ents, List<string> layers, Entity e, string lyr)
 	{
 		ents.Add(e);
 		layers.Add(StringTable.GetString1309() + lyr);

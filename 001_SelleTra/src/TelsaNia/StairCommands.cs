@@ -101,12 +101,10 @@ namespace TelsaNia
         }
 
         /// <summary>The line of one tread at a radius: an arc about the centre, a straight line, or for square winders the blend toward the square.</summary>
-        internal static Polyline ReferenceArc(Settings s, int i, double radius, double z, Point3d origin)
-        {
-            FlightPart part = Layout(s, origin)[i];
-            if (s.SquareWinders && !part.Straight) return SquareWinder.Reference(s, part, radius, z);
-            return Line(s.CW, part, radius, z);
-        }
+        internal static Polyline ReferenceArc(Settings s, int i, double radius, double z, Point3d origin) => ReferenceArc(s, Layout(s, origin)[i], radius, z);
+
+        static Polyline ReferenceArc(Settings s, FlightPart part, double radius, double z) =>
+            s.SquareWinders && !part.Straight ? SquareWinder.Reference(s, part, radius, z) : Line(s.CW, part, radius, z);
 
         /// <summary>
         /// The outline of tread i between two radii (NaN: the inner and outer edge), front reaching
@@ -116,9 +114,12 @@ namespace TelsaNia
         internal static Polyline Outline(Settings s, int i, double front, double back, double z, Point3d origin, string layer, double firstRadius, double secondRadius)
         {
             double first = double.IsNaN(firstRadius) ? s.Inner : firstRadius, second = double.IsNaN(secondRadius) ? s.Outer : secondRadius;
-            FlightPart part = Layout(s, origin)[i];
-            Polyline outline = TreadOutlines.BuildTreadPolyline(s, i, front, back, z, origin, first, second)
-                ?? (s.SquareWinders && !part.Straight ? SquareWinder.Outline(s, part, first, second, front, back, z) : Plain(s.CW, part, first, second, front, back, z));
+            Polyline outline = TreadOutlines.BuildTreadPolyline(s, i, front, back, z, origin, first, second);
+            if (outline == null)
+            {
+                FlightPart part = Layout(s, origin)[i];
+                outline = s.SquareWinders && !part.Straight ? SquareWinder.Outline(s, part, first, second, front, back, z) : Plain(s.CW, part, first, second, front, back, z);
+            }
             if (layer != null) outline.Layer = layer;
             return outline;
         }
@@ -215,12 +216,6 @@ namespace TelsaNia
             return line;
         }
 
-        internal static void Add(List<Entity> entities, List<string> layers, Entity entity, string layer)
-        {
-            entities.Add(entity);
-            layers.Add(StringTable.GetString1309() + layer);
-        }
-
         /// <summary>The plan lines, treads, steel, risers and concrete of a parametric stair, on the layers a surveyed stair uses.</summary>
         static void AddPlanEntities(Settings s, Point3d origin, List<Entity> entities, List<string> layers)
         {
@@ -230,18 +225,18 @@ namespace TelsaNia
             {
                 FlightPart part = parts[i];
                 double z = origin.Z + s.Base + (i + 1) * rise;
-                Add(entities, layers, ReferenceArc(s, i, s.Inner, z, origin), StringTable.GetString1319());
-                Add(entities, layers, ReferenceArc(s, i, s.Outer, z, origin), StringTable.GetString1320());
-                if (s.StringerMode == 1) Add(entities, layers, ReferenceArc(s, i, (s.Inner + s.Outer) / 2, z, origin), StringTable.GetString1323());
+                StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, s.Inner, z), StringTable.GetString1319());
+                StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, s.Outer, z), StringTable.GetString1320());
+                if (s.StringerMode == 1) StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, (s.Inner + s.Outer) / 2, z), StringTable.GetString1323());
                 else
                 {
-                    if (s.SInnerEnabled) Add(entities, layers, ReferenceArc(s, i, StringerRadius(s, true), z, origin), StringTable.GetString1321());
-                    if (s.SOuterEnabled) Add(entities, layers, ReferenceArc(s, i, StringerRadius(s, false), z, origin), StringTable.GetString1322());
+                    if (s.SInnerEnabled) StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, StringerRadius(s, true), z), StringTable.GetString1321());
+                    if (s.SOuterEnabled) StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, StringerRadius(s, false), z), StringTable.GetString1322());
                 }
-                if (s.HInnerEnabled) Add(entities, layers, ReferenceArc(s, i, HandrailRadius(s, true), z, origin), StringTable.GetString1326());
-                if (s.HOuterEnabled) Add(entities, layers, ReferenceArc(s, i, HandrailRadius(s, false), z, origin), StringTable.GetString1327());
+                if (s.HInnerEnabled) StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, HandrailRadius(s, true), z), StringTable.GetString1326());
+                if (s.HOuterEnabled) StairModel.AddNamedEntity(entities, layers, ReferenceArc(s, part, HandrailRadius(s, false), z), StringTable.GetString1327());
                 // The FFL tread has no riser behind it, so nothing is taken off its back.
-                Add(entities, layers, Outline(s, i, s.Front, part.FFLTread ? 0 : s.Back, z, origin, null, double.NaN, double.NaN), StringTable.GetString1328());
+                StairModel.AddNamedEntity(entities, layers, Outline(s, i, s.Front, part.FFLTread ? 0 : s.Back, z, origin, null, double.NaN, double.NaN), StringTable.GetString1328());
                 if (!s.IncludeSteel) continue;
                 if (BullnoseTreads.Active(s, i)) BullnoseTreads.Steel(s, i, origin, entities, layers);
                 else if (StairSteelBuilder.HasSteelRisers(s))
@@ -250,14 +245,14 @@ namespace TelsaNia
                     int riser = s.FoldMode == 1 ? i : i + 1;
                     if (StairSteelBuilder.IsSteelRiserAt(s, riser)) StairSteelBuilder.AddSteelFlightPart(s, i, riser, origin, z - s.Finish, part, entities, layers);
                 }
-                else Add(entities, layers, SteelOutline(s, i, s.Front + s.SFront, part.FFLTread ? 0 : s.Back - s.SBack, z - s.Finish, origin), StringTable.GetString793() + StringTable.GetString1333());
+                else StairModel.AddNamedEntity(entities, layers, SteelOutline(s, i, s.Front + s.SFront, part.FFLTread ? 0 : s.Back - s.SBack, z - s.Finish, origin), StringTable.GetString793() + StringTable.GetString1333());
             }
             if (s.IncludeRisers)
                 for (int k = 0; k <= s.Count; k++)
                 {
                     if (k == 0 && !s.FirstRiser || k == s.Count && !s.LastRiser) continue;
                     Point3d[] face = RiserFacePoints(s, k, origin, 0, double.NaN, double.NaN);
-                    Add(entities, layers, new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(face), true), StringTable.GetString1336());
+                    StairModel.AddNamedEntity(entities, layers, new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(face), true), StringTable.GetString1336());
                 }
             if (s.StructureType == 1) StairConcrete.CreateFlightConcrete(entities, layers, s, origin);
             LiveStairSolids.Add(entities, layers, s.Finish, s.Steel, s.FinishedTreadSolid, s);
