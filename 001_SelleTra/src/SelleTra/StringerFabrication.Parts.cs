@@ -153,7 +153,6 @@ public partial class StringerFabricationCommands
         public static readonly DelegateCache Instance = new();
 
         internal double GetXFour(Point2d p) => p.X;
-        internal double GetXFive(Point2d p) => p.X;
         /// <summary>True when the chain steps back: b lies left of a.</summary>
         internal bool IsLeftOf(Point2d a, Point2d b) => b.X < a.X - 1e-7;
         internal bool IdentityFlag(bool flag) => flag;

@@ -26,7 +26,7 @@ namespace SelleTra
             if (!part.FillSaw) return ViewedBlank(state.profile, part.Start, part.End, part.UphillLeft, out trims, out reason);
             state.Points = Enumerable.Range(0, state.profile.NumberOfVertices).Select(state.GetPoint).ToList();
             state.LowStation = state.Points.Min(DelegateCache.Instance.GetXFour);
-            state.HighStation = state.Points.Max(DelegateCache.Instance.GetXFive);
+            state.HighStation = state.Points.Max(DelegateCache.Instance.GetXFour);
 
             // Each end needs at least two vertices on its station, ordered bottom to top, so First
             // and Last give the bottom and top rail corners.

@@ -428,7 +428,7 @@ namespace Stairs
 
                 List<SourceOutline> group = groups1[i].Concat(groups2[i]).ToList();
 
-                if (group.Max(Converters.Instance.OutlineZ) - group.Min(Converters.Instance.OutlineZAlt) > Tolerance)
+                if (group.Max(Converters.Instance.OutlineElevation) - group.Min(Converters.Instance.OutlineElevation) > Tolerance)
                     throw new ArgumentException(StringTable.TreadInputErrorHeightCloseToSameLevel() + Z.ToString(StringTable.GetCachedString521()) + StringTable.GetCachedString674());
 
                 foreach (SourceOutline c in group)
@@ -444,7 +444,7 @@ namespace Stairs
                 {
                     model.treads.Add(new Tread
                     {
-                        Inner = JoinGroups(groups1[i].Select(Converters.Instance.SelectVertices).ToList(), Tolerance),
+                        Inner = JoinGroups(groups1[i].Select(Converters.Instance.OutlineVertexList).ToList(), Tolerance),
 
                         Outer = JoinGroups(groups2[i].Select(Converters.Instance.SelectVerticesCopy).ToList(), Tolerance),
 
@@ -535,10 +535,7 @@ namespace Stairs
             /// <summary>A tread's width across the stair: the mean of its front and rear edge lengths.</summary>
             internal double TreadMidLength(Tread t) => (t.Inner[0].Point.GetDistanceTo(t.Outer[0].Point) + t.Inner.Last().Point.GetDistanceTo(t.Outer.Last().Point)) / 2;
             internal double OutlineElevation(SourceOutline c) => c.Elevation;
-            internal double OutlineZ(SourceOutline c) => c.Elevation;
-            internal double OutlineZAlt(SourceOutline c) => c.Elevation;
             internal List<PathPoint> OutlineVertexList(SourceOutline c) => c.Vertices;
-            internal List<PathPoint> SelectVertices(SourceOutline c) => c.Vertices;
             /// <summary>A copy, so the inner and outer paths never share vertices.</summary>
             internal List<PathPoint> SelectVerticesCopy(SourceOutline c) => c.Vertices.Select(v => new PathPoint(v.Point, v.Bulge)).ToList();
             internal IEnumerable<Point2d> ExtremePoints(List<PathPoint> path) => new[] { path[0].Point, path.Last().Point };
