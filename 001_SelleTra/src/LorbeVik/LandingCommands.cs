@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Licensing;
 using SelleTra;
 using UiText;
-using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Plan = TelsaNia.StairCommands;
 
 namespace LorbeVik
@@ -30,22 +27,7 @@ namespace LorbeVik
             internal double Length => Part.Length;
         }
 
-        internal void RunCore()
-        {
-            var doc = AcadApp.DocumentManager.MdiActiveDocument;
-            if (doc == null) return;
-            try
-            {
-                if (doc.Database.Insunits != UnitsValue.Millimeters) throw new ArgumentException("Save your drawing in millimetres before generating this live stair.");
-                using var form = new StairForm();
-                if (StairDesigner.ShowDialog(form, 1, false) != DialogResult.OK) return;
-                PromptPointResult centre = doc.Editor.GetPoint("\nPick stair centre: ");
-                if (centre.Status != PromptStatus.OK) return;
-                Emit(doc.Database, form.Value, centre.Value);
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception ex) { doc.Editor.WriteMessage("\nStair: " + ex.Message); }
-        }
+        internal void RunCore() => Plan.RunDesigner<StairForm>(1, (db, form, centre) => Emit(db, form.Value, centre));
 
         /// <summary>
         /// The landing's length: with AutoLanding the span between the stringer centres (the stair

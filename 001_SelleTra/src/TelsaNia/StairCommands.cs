@@ -23,8 +23,10 @@ namespace TelsaNia
     /// </summary>
     internal sealed class StairCommands
     {
-        /// <summary>Shows the form inside the designer's type loop, then asks for the centre and draws the stair.</summary>
-        internal void RunCore()
+        internal void RunCore() => RunDesigner<StairForm>(0, (db, form, centre) => Emit(db, form.Value, centre, null, null, false));
+
+        /// <summary>Shows the form inside the designer's loop at the type, then asks for the centre and draws the stair.</summary>
+        internal static void RunDesigner<TForm>(int type, Action<Database, TForm, Point3d> emit) where TForm : Form, new()
         {
             var doc = AcadApp.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
@@ -32,11 +34,11 @@ namespace TelsaNia
             {
                 // Every length is taken as millimetres, as in the straight stair.
                 if (doc.Database.Insunits != UnitsValue.Millimeters) throw new ArgumentException("Save your drawing in millimetres before generating this live stair.");
-                using var form = new StairForm();
-                if (StairDesigner.ShowDialog(form, 0, false) != DialogResult.OK) return;
+                using var form = new TForm();
+                if (StairDesigner.ShowDialog(form, type, false) != DialogResult.OK) return;
                 PromptPointResult centre = doc.Editor.GetPoint("\nPick stair centre: ");
                 if (centre.Status != PromptStatus.OK) return;
-                Emit(doc.Database, form.Value, centre.Value, null, null, false);
+                emit(doc.Database, form, centre.Value);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { doc.Editor.WriteMessage("\nStair: " + ex.Message); }
