@@ -372,7 +372,7 @@ static class CornerReview {
 		point = new Point3d(point.X, point.Y, model.BaseZ + Workflow.ProfileHeightAt(model, Workflow.ReadDouble(marker, UiText.StringTable.GetString980(), 0)) + Workflow.ReadDouble(review.Element(UiText.StringTable.GetString878()), UiText.StringTable.Qn(), 900));
 		// This builds the display-to-world transform for the current view. Its inverse gives the
 		// point in view coordinates, which the view center needs.
-		var matrix = Matrix3d.PlaneToWorld(view.ViewDirection) * Matrix3d.Displacement(view.Target - Point3d.Origin) * Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target);
+		var matrix = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * Matrix3d.Displacement(view.Target - Point3d.Origin) * Matrix3d.PlaneToWorld(view.ViewDirection);
 		var local = point.TransformBy(matrix.Inverse());
 		// The window size is fixed, so every marker is shown at the same zoom.
 		view.CenterPoint = new Point2d(local.X, local.Y); view.Width = 1400; view.Height = 1100;
