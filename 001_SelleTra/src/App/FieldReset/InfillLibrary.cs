@@ -164,12 +164,12 @@ namespace App.FieldReset
         {
           WorkflowUtilities.CreateButton(form, 405, "Add from finished .dwg...", new Action(delegate ()
           {
-            var element = CaptureModelInfill(form);
+            var element = CaptureProfileInfill(form);
             add(element);
           }), 250, 210);
           WorkflowUtilities.CreateButton(form, 405, "Add from Model (.ifc/.rvt/.gltf/.glb)...", new Action(delegate ()
           {
-            add(CaptureProfileInfill(form));
+            add(CaptureModelInfill(form));
           }), 472, 288);
         }
         WorkflowUtilities.CreateButton(form, 449, "Rename or Refine Selected", new Action(delegate ()
@@ -194,7 +194,7 @@ namespace App.FieldReset
           refresh();
         }), 18, 300);
         if (!baluster)
-          WorkflowUtilities.CreateButton(form, 449, "Delete Selected Model", new Action(delegate ()
+          WorkflowUtilities.CreateButton(form, 449, "Add from Preset File...", new Action(delegate ()
           {
             var file = global::Stairs.PresetPicker.PickPresetFile(form);
             if (file == null) return;
