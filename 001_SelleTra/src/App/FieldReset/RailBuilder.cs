@@ -664,7 +664,8 @@ namespace App.FieldReset
             int style = CornerReview.GetCornerStyle(settings, corner);
             // Any outstanding entry for this corner and piece that is not flagged YF forces an
             // open cap. For that reason entries are cleared at the start of BuildRail.
-            if (CornerReview.GetComponentItems(stair).Any(item =>
+            if (!(style == 1 && !CornerReview.IsCornerOverridden(settings, corner)) &&
+                CornerReview.GetComponentItems(stair).Any(item =>
                     (string)item.Attribute(StringTable.GetString17()) == corner.Key &&
                     (string)item.Attribute(StringTable.YE()) == piece.Key &&
                     !Workflow.ReadBool(item, StringTable.YF(), false)))
