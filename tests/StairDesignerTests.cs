@@ -47,5 +47,12 @@ namespace Tests
                 Assert.Equal(150, steel.Elevation);
             }
         }
+
+        [Fact]
+        public void RiserFinishShortensTheTreadWithoutTheNosingOverlap()
+        {
+            // The tread depth less each offset that is on: here only the riser finish of 10.
+            Assert.Equal(290.0, Plugin.Call("App.FieldReset.StationMath", "ResolveStart", 300.0, false, 20.0, true, 10.0, false));
+        }
     }
 }

@@ -57,7 +57,7 @@ internal static class StationMath
   internal static double ResolveStart(double value, bool useFirst, double first, bool useSecond, double second, bool clear)
   {
     if (!clear)
-      return value - (useFirst ? first + (useSecond ? second : 0) : 0);
+      return value - (useFirst ? first : 0) - (useSecond ? second : 0);
     return 0;
   }
 }
