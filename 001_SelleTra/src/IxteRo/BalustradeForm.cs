@@ -127,7 +127,7 @@ namespace IxteRo
                 Apply);
             Button(step2, 18, 226, 220, "Capture / add",
                 CaptureInfill);
-            Button(step2, 253, 226, 155, "Rename / update",
+            Button(step2, 253, 226, 155, "Delete selected",
                 Delete);
             Button(step2, 435, 226, 170, "Save selected…",
                 Save);
