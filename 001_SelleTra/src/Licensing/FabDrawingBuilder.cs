@@ -238,7 +238,7 @@ internal static class FabDrawingBuilder
 
     private static void Flat(Transaction t, BlockTableRecord b, XElement r, IEnumerable<List<BendMath.Vertex2>> loops, bool dims, Database doc)
     {
-        foreach (var l in loops) Put(t, b, BuildPolyline(l), Etch);
+        foreach (var l in loops) Put(t, b, BuildPolyline(l), Cut);
         var e = Bounds(loops);
         var x = e.MinPoint.X;
         var X = e.MaxPoint.X;
@@ -422,7 +422,7 @@ internal static class FabDrawingBuilder
         D(doc, t, b, false, P(left, base2), P(left + L, base2 + H), P(left, base2 - 60));
         D(doc, t, b, true, P(left + W, base2 - M), P(left + W, base2), P(left + W + 25, base2));
         if (G > 0) D(doc, t, b, true, P(left + W, base2), P(left + W, base2 + G), P(left + W + 70, base2));
-        Text(doc, t, b, left, bottom + 25, "T" + F(S) + "  STEEL", 12);
+        Text(doc, t, b, left, bottom + 25, "T" + F(M) + "  STEEL", 12);
     }
 
     private static ObjectId[] Selection(Editor ed, string m)
