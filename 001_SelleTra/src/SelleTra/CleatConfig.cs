@@ -46,7 +46,7 @@ public sealed class CleatConfig
 		int holes = (int)Number(s, "CleatHoleCount", 0);
 		// With CleatHoleCount below 3, a landing group reads the settings of the group its trimmed
 		// name maps to.
-		if (LandingGroups.Contains(group) && holes < 3) return Read(s, group.StartsWith("Land") ? group.Substring(3) : group.Substring(5));
+		if (LandingGroups.Contains(group) && holes < 3) return Read(s, group.StartsWith("Land") ? group.Substring(4) : group.Substring(5));
 		// At 2 or more, each group has its own keys; below that, the shared CleatStyle keys and
 		// the older Cleat flags apply.
 		bool advanced = holes >= 2;
