@@ -362,7 +362,7 @@ public static class HandrailDesign
         // for left turns in travel direction.
         if (p.Curve is Arc arc) return arc.Normal.Z * (p.Reverse ? -1 : 1) / arc.Radius;
         if (p.Curve is not Polyline curve) return 0;
-        double d = curve.GetParameterAtDistance(p.Reverse ? p.Length - parameter : parameter);
+        double d = curve.GetParameterAtDistance((p.Reverse ? p.Length - parameter : parameter) * p.DistanceScale);
         int i = Math.Max(0, Math.Min(curve.NumberOfVertices - 2, (int)Math.Floor(d)));
         // A straight polyline segment has zero curvature.
         if (Math.Abs(curve.GetBulgeAt(i)) < 1e-9) return 0;
