@@ -75,7 +75,7 @@ public static class JunctionRadii
                 XElement? o = overrides.FirstOrDefault(e => (int)Workflow.ReadDouble(e, "i", 0) == i);
                 // Tangent length is r·tan(|θ|/2); a 90° turn with r = 100 sets the arc back 100 mm
                 // along each leg.
-                t[i] = (o == null ? radius : Workflow.ReadDouble(o, "radius", 0)) * Math.Tan(Math.Abs(turn[i]) / 2.0);
+                t[i] = (o == null || Workflow.ReadBool(o, "useDefault", false) ? radius : Workflow.ReadDouble(o, "radius", 0)) * Math.Tan(Math.Abs(turn[i]) / 2.0);
             }
             bool retry = false;
             for (int seg = 0; seg < cornerIndexes.Count - 1; seg++)
