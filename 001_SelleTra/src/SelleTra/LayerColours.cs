@@ -92,9 +92,9 @@ namespace SelleTra
                 foreach (ObjectId id in (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead))
                 {
                     LayerTableRecord layer = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
-                    // Only layers whose names start with L or S are read from the drawing; other
-                    // layers appear in the list only through Known.
-                    if (!layer.Name.StartsWith("L", StringComparison.OrdinalIgnoreCase) && !layer.Name.StartsWith("S", StringComparison.OrdinalIgnoreCase)) continue;
+                    // Only Known layers and layers whose names start with L or S are read from the
+                    // drawing; other Known layers appear in the list only through Known.
+                    if (!Known.Contains(layer.Name, StringComparer.OrdinalIgnoreCase) && !layer.Name.StartsWith("L", StringComparison.OrdinalIgnoreCase) && !layer.Name.StartsWith("S", StringComparison.OrdinalIgnoreCase)) continue;
                     existing.Add(layer.Name);
                     Autodesk.AutoCAD.Colors.Color c = layer.Color; drawing[layer.Name] = c.ColorValue;
                     // ACI 7 is recorded separately so the list shows "ByLayer" for it instead of
