@@ -33,11 +33,11 @@ namespace SelleTra
                     PromptEntityResult pr = doc.Editor.GetEntity("\nPick the asset band/tag/info/outline + its body: ");
                     if (pr.Status != PromptStatus.OK) { return; }
 
-                    string[] pitches = { "includeOnly", "includePages", "includePagesExcept", "excludeBetween" };
+                    string[] roles = { "Elevation", "Total Development", "Section Info", "Body Outline" };
                     var set = new XElement("Set",
                         new XAttribute("id", Guid.NewGuid().ToString("N")),
                         new XAttribute("sourceId", (string)built.Attribute("id")),
-                        new XAttribute("Role", pitches[dlg.Choices["Role"].SelectedIndex]),
+                        new XAttribute("Role", roles[dlg.Choices["Role"].SelectedIndex]),
                         new XAttribute("ChordWrap", dlg.Choices.ContainsKey("ChordWrap") ? dlg.Choices["ChordWrap"].SelectedIndex + 1 : 1),
                         new XAttribute("dx", 0),
                         new XAttribute("dy", 0));
@@ -133,6 +133,7 @@ namespace SelleTra
                         Persistence.Layer(doc.Database, tr, "LIVE_MANUAL", false);
                         foreach (XElement m in live.Element("members").Elements())
                         {
+                            if (!doc.Database.TryGetObjectId(new Handle(Convert.ToInt64(m.Value, 16)), out ObjectId known)) { continue; }
                             ObjectId oid = LiveRecords.Resolve(doc.Database, m.Value);
                             if (oid.IsErased) { continue; }
                             Entity e = tr.GetObject(oid, OpenMode.ForRead) as Entity;
