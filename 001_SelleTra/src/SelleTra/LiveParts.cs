@@ -85,7 +85,7 @@ public static class LiveParts
         }
         else
         {
-            table.UpgradeOpen();
+            if (!table.IsWriteEnabled) table.UpgradeOpen();
             block = new BlockTableRecord { Name = name };
             table.Add(block);
             tr.AddNewlyCreatedDBObject(block, true);
