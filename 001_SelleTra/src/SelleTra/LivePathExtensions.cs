@@ -217,7 +217,7 @@ public static class LivePathExtensions {
                 var clean = new XElement(source); clean.Element("Upper")?.Remove(); clean.Element("Lower")?.Remove();
                 using (var host = Workflow.ReadModel(document.Database, clean)) {
                     document.Editor.WriteMessage("Draw only this flight's nosing: {0},{1} to top {2}. Keep other landings.\n", before.Plan.End.X, before.Plan.End.Y, host.BaseZ + host.FinishedHeight);
-                    if (mode == "None") { if (source.Element("Upper") == null) { document.Editor.WriteMessage("No balustrade extension.\n"); return; } source.Element("Upper").Remove(); newTotal = host.Plan.Length; }
+                    if (mode == "None") { if (source.Element("Upper") == null) { document.Editor.WriteMessage("No balustrade extension.\n"); return; } source.Element("Upper").Remove(); newTotal = host.Plan.Length + before.AddedLower; }
                     else if (mode == "Direction") {
                         var upper = source.Element("Upper");
                         var width = host.Plan.Length - LivePathExtensions.LastNosing(host);
@@ -229,7 +229,7 @@ public static class LivePathExtensions {
                             if (Application.ShowModalDialog(dialog) != DialogResult.OK) return;
                             var linked = dialog.Values("Upper"); linked.SetAttributeValue("Path", "Direction");
                             // The new total is the bare flight plus the gap and width.
-                            using (var route = Upper(host, linked)) { linked.Add(route.Export("Path")); newTotal = host.Plan.Length + route.Length; }
+                            using (var route = Upper(host, linked)) { linked.Add(route.Export("Path")); newTotal = host.Plan.Length + before.AddedLower + route.Length; }
                             if (upper != null) upper.Remove(); source.Add(linked);
                         }
                     }
@@ -267,8 +267,8 @@ public static class LivePathExtensions {
                                 try {
                                     // Upper parts already in the plan beyond the bare flight are
                                     // kept, and the new parts are appended after them.
-                                    foreach (var part in before.Plan.Parts.Skip(host.Plan.Parts.Count).Concat(route.Parts)) { var curve = (Curve)part.Curve.Clone(); curve.TransformBy(map); transformed.Parts.Add(new RoutePart { Curve = curve, Reverse = part.Reverse, Length = part.Length }); }
-                                    transformed.Length = transformed.Parts.Sum(p => p.Length); newTotal = host.Plan.Length + transformed.Length;
+                                    foreach (var part in before.Plan.Parts.Skip(before.AddedLowerSteps + host.Plan.Parts.Count).Concat(route.Parts)) { var curve = (Curve)part.Curve.Clone(); curve.TransformBy(map); transformed.Parts.Add(new RoutePart { Curve = curve, Reverse = part.Reverse, Length = part.Length }); }
+                                    transformed.Length = transformed.Parts.Sum(p => p.Length); newTotal = host.Plan.Length + before.AddedLower + transformed.Length;
                                     if (source.Element("Upper")!=null) source.Element("Upper").Remove();
                                     source.Add(new XElement("Upper",new XAttribute("Path","Record"),transformed.Export("Path")));
                                 } finally { transformed.Dispose(); }
