@@ -294,9 +294,9 @@ namespace SelleTra
                 string command = button == null ? parameter as string : button.CommandParameter as string;
                 if (string.IsNullOrEmpty(command)) return;
                 Document document = Application.DocumentManager.MdiActiveDocument;
-                // The trailing space and carriage return submit the command as if typed and
+                // The trailing space submits the command as if typed and
                 // entered.
-                if (document != null) document.SendStringToExecute(command + " \r", true, false, false);
+                if (document != null) document.SendStringToExecute(command + " ", true, false, false);
             }
         }
     }
