@@ -288,7 +288,7 @@ namespace SelleTra
                 XElement edited = Select(document.Database, choice.StringResult == UiText.StringTable.wK() ? copy.Element(UiText.StringTable.Ps()) : null, TemporaryTolerance(copy.Element(UiText.StringTable.Ps())));
                 if (edited == null) return;
                 XElement old = copy.Element(UiText.StringTable.Ps());
-                edited.Attributes().Where(a => a.Name != UiText.StringTable.GetCachedString533()).Remove();
+                edited.Attributes().Where(a => a.Name != UiText.StringTable.GetCachedString533() && a.Name != UiText.StringTable.WU()).Remove();
                 foreach (XAttribute attribute in old.Attributes()) if (attribute.Name != UiText.StringTable.WU()) edited.SetAttributeValue(attribute.Name, attribute.Value);
                 if (old.Element(UiText.StringTable.wL()) != null) edited.Add(new XElement(old.Element(UiText.StringTable.wL())));
                 old.ReplaceWith(edited);
