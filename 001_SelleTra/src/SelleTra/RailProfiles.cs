@@ -718,7 +718,7 @@ namespace SelleTra
                 // With a mitre scale s, the major axis becomes the radius times s and the ratio
                 // becomes 1/s. For example, a radius of 25 and s = 1.25 give an ellipse of 31.25
                 // by 25.
-                return new Ellipse(origin, radial.CrossProduct(up), up * (Workflow.ReadDouble(profile, "diameter", 0.0) * mitreScale), 1.0 / mitreScale, 0.0, 2.0 * System.Math.PI);
+                return new Ellipse(origin + radial * Workflow.ReadDouble(c, "stringerSetback", 0) + up * Workflow.ReadDouble(c, "stringerLift", 0), radial.CrossProduct(up), up * (Workflow.ReadDouble(profile, "diameter", 0.0) * mitreScale), 1.0 / mitreScale, 0.0, 2.0 * System.Math.PI);
             }
             Curve c0 = Curve(profile);
             // The rotation is applied before stretching only for ellipses and splines that are
