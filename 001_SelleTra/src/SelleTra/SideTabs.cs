@@ -90,6 +90,7 @@ public static class SideTabs {
         if (tabs.Dock == DockStyle.Fill) {
             tabs.Dock = DockStyle.None;
             area = parent.ClientRectangle;
+            preserveContent = false;
             tabs.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
         }
         var nav = new ListBox {
