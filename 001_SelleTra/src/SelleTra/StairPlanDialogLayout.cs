@@ -316,17 +316,17 @@ public static class StairPlanDialogLayout
         /// The innermost selected nested page that has pictures wins. Failing that, when the form
         /// has no preview controls of its own, the first page's pictures are used as a fallback.
         /// </summary>
-        private Control[] CurrentPreview(TabControl selector)
+        private Control[] CurrentPreview(TabControl selector, bool fallback = true)
         {
             TabPage? selected = selector.SelectedTab;
             if (selected is null) return [];
             foreach (TabControl nested in All(selected).OfType<TabControl>())
             {
-                Control[] result = CurrentPreview(nested);
+                Control[] result = CurrentPreview(nested, false);
                 if (result.Length > 0) return result;
             }
             return pagePreviews.TryGetValue(selected, out Control[]? pagePreview) ? pagePreview
-                : previews.Length == 0 ? pagePreviews.Values.FirstOrDefault() ?? [] : [];
+                : fallback && previews.Length == 0 ? pagePreviews.Values.FirstOrDefault() ?? [] : [];
         }
 
         public void Relayout()
