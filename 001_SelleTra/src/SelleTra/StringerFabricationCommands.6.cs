@@ -69,16 +69,15 @@ public partial class StringerFabricationCommands
                 if (guides[i] - guides[i - 1] >= 1e-6)
                 {
                     double probe = 0.5 * (guides[i] + guides[i - 1]);
-                    // The probe X must cross exactly two horizontal edges, one top and one bottom.
-                    // For example, guides 0 and 100 give a probe of 50. If three or more flat
+                    // The probe X must cross exactly two edges, one top and one bottom.
+                    // For example, guides 0 and 100 give a probe of 50. If three or more
                     // edges span X = 50, the span is rejected.
                     if (Enumerable.Range(0, pts.Count).Count(j =>
                     {
                         Point2d a = pts[j], b = pts[(j + 1) % pts.Count];
-                        // Edges are compared with exact Y equality, so only truly horizontal edges
-                        // count. An edge that is nearly flat is treated as sloped and does not
-                        // contribute.
-                        return a.Y == b.Y && Math.Min(a.X, b.X) <= probe && probe <= Math.Max(a.X, b.X);
+                        // Flat and sloped edges both count. A vertical edge sits on a vertex X,
+                        // which the probe never equals, so it does not contribute.
+                        return Math.Min(a.X, b.X) <= probe && probe <= Math.Max(a.X, b.X);
                     }) != 2)
                     {
                         ed.WriteMessage(StringTable.SplitUnsupportedSpan());
