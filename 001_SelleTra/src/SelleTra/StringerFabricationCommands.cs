@@ -64,10 +64,10 @@ namespace SelleTra
             PromptKeywordOptions k = new PromptKeywordOptions(StringTable.aef() + current + "]:", "Straight Rolled") { AllowNone = true };
             PromptResult kr = ed.GetKeywords(k);
             if (kr.Status != PromptStatus.OK && kr.Status != PromptStatus.None) return false;
-            if (kr.Status == PromptStatus.OK) current = kr.StringResult;
+            if (kr.Status == PromptStatus.OK) current = kr.StringResult.Substring(0, 1);
             // Rolled allowances default to 300 at each end and straight allowances to 0. The
             // choice made here only sets the defaults offered next.
-            double def = current[0] == 'R' ? 300 : 0;
+            double def = current == "R" ? 300 : 0;
             return AskDouble(ed, "", def, out start) && AskDouble(ed, " mm", def, out end);
         }
 
