@@ -251,8 +251,10 @@ namespace SelleTra
                                 var stairLayers = new List<string>();
                                 foreach (XElement handle in stair.Element(StringTable.GetString61()).Elements(StringTable.GetString62()))
                                 {
-                                    ObjectId objectId = LiveRecords.Resolve(db, handle.Value);
-                                    if (objectId.IsErased) continue;
+                                    ObjectId objectId;
+                                    try { objectId = LiveRecords.Resolve(db, handle.Value); }
+                                    catch (Autodesk.AutoCAD.Runtime.Exception) { continue; }
+                                    if (objectId.IsNull || objectId.IsErased) continue;
                                     var polyline = tr.GetObject(objectId, OpenMode.ForRead) as Polyline;
                                     if (polyline != null && polyline.Layer == StringTable.GetString970()) { stairItems.Add(polyline); stairLayers.Add(polyline.Layer); }
                                 }
@@ -342,10 +344,10 @@ namespace SelleTra
                         }
                         run.Clear();
                     };
-                    for (int i = 0; i < guide.NumberOfVertices; i++)
+                    for (int i = 0; i < (guide.Closed ? guide.NumberOfVertices : guide.NumberOfVertices - 1); i++)
                     {
-                        // The modulo closes the loop back to vertex 0, so the last segment runs
-                        // from the final vertex to the first, even for an open polyline.
+                        // The modulo closes the loop back to vertex 0, so for a closed polyline the
+                        // last segment runs from the final vertex to the first.
                         Point3d a = guide.GetPoint3dAt(i), b = guide.GetPoint3dAt((i + 1) % guide.NumberOfVertices);
                         // Each guide segment is sampled about every 40 drawing units, capped at
                         // 250 samples and at least one; a 1000 long edge gives 25. Arc segments
