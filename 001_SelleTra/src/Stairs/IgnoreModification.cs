@@ -16,7 +16,7 @@ namespace Stairs
             }
             // Prefix and substring checks catch variants of these commands that the exact names
             // above do not list.
-            return n.StartsWith("_WELROZO", StringComparison.Ordinal) || n.Contains("JSDTITLEBLOCK");
+            return n.StartsWith("WELROZO", StringComparison.Ordinal) || n.Contains("JSDTITLEBLOCK");
         }
         internal static string Normalize(string text)
         {
