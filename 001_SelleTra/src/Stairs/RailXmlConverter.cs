@@ -229,6 +229,7 @@ namespace Stairs
                     // into the branch of the changes.
                     var merged = MergeSectionElement(new XElement(StringTable.GetCachedString680(), branch.Elements().Select(child => new XElement(child))), changes.Element(StringTable.GetString1006()));
                     branch.ReplaceNodes(merged.Elements().Select(child => new XElement(child)));
+                    branch.SetAttributeValue(StringTable.GetString1044(), true);
                 }
             }
 
