@@ -663,7 +663,8 @@ namespace App.FieldReset
                 return null;
             int style = CornerReview.GetCornerStyle(settings, corner);
             // Any outstanding entry for this corner and piece that is not flagged YF forces an
-            // open cap. For that reason entries are cleared at the start of BuildRail.
+            // open cap, except at a style 1 corner that is not overridden, whose own entry stays
+            // unflagged. For that reason entries are cleared at the start of BuildRail.
             if (!(style == 1 && !CornerReview.IsCornerOverridden(settings, corner)) &&
                 CornerReview.GetComponentItems(stair).Any(item =>
                     (string)item.Attribute(StringTable.GetString17()) == corner.Key &&
