@@ -67,8 +67,8 @@ public static class HandrailDesign
         }
     }
 
-    private static RailVertex A(Point2d f, double g = 0) => new() { Point = f, Bulge = g };
-    private static List<RailVertex> A(IEnumerable<RailVertex> f) => f.Select(static v => A(v.Point, v.Bulge)).ToList();
+    private static RailVertex MakeVertex(Point2d point, double bulge = 0) => new() { Point = point, Bulge = bulge };
+    private static List<RailVertex> CopyVertices(IEnumerable<RailVertex> vertices) => vertices.Select(static v => MakeVertex(v.Point, v.Bulge)).ToList();
 
     public static double LastRadius(Model m)
     {
@@ -96,19 +96,19 @@ public static class HandrailDesign
         return result < 0 ? throw new ArgumentException("A handrail with stiles needs at least one radiused plan line.") : result;
     }
 
-    private static List<Section> A(Model f, double g, double h, bool i)
+    private static List<Section> ClipSections(Model model, double startStation, double endStation, bool includeLandings)
     {
         List<Section> result = [];
-        foreach (Section s in f.Development.Sections)
-            if (i || !s.Landing || s.FFLTread)
+        foreach (Section s in model.Development.Sections)
+            if (includeLandings || !s.Landing || s.FFLTread)
                 for (int j = 0; j < s.Points.Count - 1; j++)
                 {
                     Point2d a = s.Points[j];
                     Point2d b = s.Points[j + 1];
-                    // Each section segment is clipped to the station window [g, h]. Pieces shorter
+                    // Each section segment is clipped to the station window [startStation, endStation]. Pieces shorter
                     // than 0.001 are dropped, and the ends are interpolated on the segment's
                     // slope.
-                    double startX = Math.Max(g, a.X), endX = Math.Min(h, b.X);
+                    double startX = Math.Max(startStation, a.X), endX = Math.Min(endStation, b.X);
                     if (endX - startX >= 0.001)
                     {
                         double slope = (b.Y - a.Y) / (b.X - a.X);
@@ -123,24 +123,24 @@ public static class HandrailDesign
         return result;
     }
 
-    private static List<RailVertex> A(Model f, XElement g, double h, double i, bool j, bool sharp = false)
+    private static List<RailVertex> FitCentreline(Model model, XElement settings, double startStation, double endStation, bool wholeFlight, bool sharp = false)
     {
-        List<Section> fitted = A(f, h, i, j);
+        List<Section> fitted = ClipSections(model, startStation, endStation, wholeFlight);
         if (fitted.Count == 0) throw new ArgumentException("The handrail's along-rake project limits do not cover the staircase.");
-        double depth = RailProfiles.Depth(g, "handrail");
+        double depth = RailProfiles.Depth(settings, "handrail");
         // The offset is to the rail top, so the vertical half-depth of a rail measured square to
         // the rake is subtracted. At slope 0.75 the factor is 1.25, and a depth of 50 removes
         // 31.25.
         List<Section> offsets = Workflow.OffsetSections(fitted, (up, slope) =>
-            Workflow.ReadDouble(g, up ? "offset-up" : "offset-below", up ? 1100 : 900)
+            Workflow.ReadDouble(settings, up ? "offset-up" : "offset-below", up ? 1100 : 900)
                 - depth / 2 * Math.Sqrt(1 + slope * slope));
         // One continuous development is used unless the end type is 1, the whole flight is fitted,
         // and the up and below offsets differ. Only that case needs blocks joined at necks.
-        if (HandrailBuilder.GetFlagState(g) != 1 || !j || Math.Abs(Workflow.ReadDouble(g, "offset-up", 1100)
-            - Workflow.ReadDouble(g, "offset-below", 900)) < 0.001)
+        if (HandrailBuilder.GetFlagState(settings) != 1 || !wholeFlight || Math.Abs(Workflow.ReadDouble(settings, "offset-up", 1100)
+            - Workflow.ReadDouble(settings, "offset-below", 900)) < 0.001)
         {
-            List<RailVertex> pts = RailProfiles.DevelopSections(f, offsets, h, i);
-            return sharp ? pts : JunctionRadii.Round(pts, g, "handrail", Workflow.ReadDouble(g, "radius", 100));
+            List<RailVertex> pts = RailProfiles.DevelopSections(model, offsets, startStation, endStation);
+            return sharp ? pts : JunctionRadii.Round(pts, settings, "handrail", Workflow.ReadDouble(settings, "radius", 100));
         }
 
         List<RailVertex> points = [];
@@ -150,7 +150,7 @@ public static class HandrailDesign
         {
             if (block.Count == 0) return;
             List<RailVertex> d = NorvaRo.Develop.RailProfile(block, 0, 0, 0);
-            double end = Workflow.ReadDouble(g, "rail-end-slope", 0);
+            double end = Workflow.ReadDouble(settings, "rail-end-slope", 0);
             if (points.Count > 1 && block[0].Landing && end > 0.001)
             {
                 // For a sloped end, the previous block is cut back by rail-end-slope from its last
@@ -167,7 +167,7 @@ public static class HandrailDesign
                 if (b.X - a.X < 0.001) throw new ArgumentException("Cannot calculate the returned end on the inclined face.");
                 double y = a.Y + (b.Y - a.Y) * (landing - a.X) / (b.X - a.X);
                 points.RemoveRange(s + 1, points.Count - s - 1);
-                points.Add(A(new Point2d(landing, y)));
+                points.Add(MakeVertex(new Point2d(landing, y)));
                 d[0].Point = new Point2d(landing, d[0].Point.Y);
             }
             // A jump between blocks marks both vertices of the step as necks, so junction radii
@@ -176,7 +176,7 @@ public static class HandrailDesign
             { necks.Add(points.Count - 1); necks.Add(points.Count); }
             foreach (RailVertex v in d)
                 if (points.Count == 0 || points[^1].Point.GetDistanceTo(v.Point) > 0.001)
-                    points.Add(A(v.Point));
+                    points.Add(MakeVertex(v.Point));
             block.Clear();
         };
         foreach (Section s in offsets)
@@ -192,7 +192,7 @@ public static class HandrailDesign
 
         // Neck junctions are added to a copy of the settings, so the working junction list does
         // not enter the caller's XML.
-        XElement links = new(g);
+        XElement links = new(settings);
         XElement joints = links.Element("junctions");
         if (joints == null) links.Add(joints = new XElement("junctions"));
         // A neck index gets a datum junction unless one already exists for the handrail layer.
@@ -202,27 +202,27 @@ public static class HandrailDesign
                 && !joints.Elements("junction").Any(x => (string)x.Attribute("layer") == "handrail"
                     && (int)Workflow.ReadDouble(x, "index", 0) == index))
                 joints.Add(new XElement("junction", new XAttribute("layer", "handrail"), new XAttribute("index", index),
-                    new XAttribute("vertices", points.Count), new XAttribute("radius", Workflow.ReadDouble(g, "rail-end-landing", 100)),
+                    new XAttribute("vertices", points.Count), new XAttribute("radius", Workflow.ReadDouble(settings, "rail-end-landing", 100)),
                     new XAttribute("datum", true)));
-        try { return JunctionRadii.Round(points, links, "handrail", Workflow.ReadDouble(g, "radius", 100)); }
+        try { return JunctionRadii.Round(points, links, "handrail", Workflow.ReadDouble(settings, "radius", 100)); }
         finally
         {
             // Removes from the settings any handrail junction whose index is absent from the
             // working copy.
-            if (g.Element("junctions") != null)
-                foreach (XElement x in g.Element("junctions").Elements("junction")
+            if (settings.Element("junctions") != null)
+                foreach (XElement x in settings.Element("junctions").Elements("junction")
                     .Where(x => (string)x.Attribute("layer") == "handrail").ToList())
                     if (!joints.Elements("junction").Any(y => (string)y.Attribute("layer") == "handrail"
                         && Workflow.ReadDouble(y, "index", 0) == Workflow.ReadDouble(x, "index", 0))) x.Remove();
         }
     }
-    internal static HandrailBuilder.HandrailResult BuildRoutePaths(Model f, XElement g, double h, double i, bool j = false)
+    internal static HandrailBuilder.HandrailResult BuildRoutePaths(Model model, XElement set, double startStation, double endStation, bool sharp = false)
     {
-        XElement c = g.Element("handrail");
+        XElement c = set.Element("handrail");
         double depth = RailProfiles.Depth(c, "handrail");
-        List<Section> offsets = Workflow.OffsetSections(A(f, h, i, true), (up, slope) =>
+        List<Section> offsets = Workflow.OffsetSections(ClipSections(model, startStation, endStation, true), (up, slope) =>
             Workflow.ReadDouble(c, up ? "offset-up" : "offset-below", up ? 1100 : 900) - depth / 2 * Math.Sqrt(1 + slope * slope));
-        return HandrailBuilder.BuildHandrail(f, g, offsets, j);
+        return HandrailBuilder.BuildHandrail(model, set, offsets, sharp);
     }
 
     public static List<RailVertex> BaseCentre(Model m, XElement c, bool sharp = false)
@@ -237,7 +237,7 @@ public static class HandrailDesign
                 throw new ArgumentException("The selected handrail profile yields more than one continuous rail centreline.");
             return fit.Paths[0].Vertices;
         }
-        return A(m, c, 0, Workflow.ReadBool(c, "stile", false) ? LastRadius(m) : m.Plan.Length, true, sharp);
+        return FitCentreline(m, c, 0, Workflow.ReadBool(c, "stile", false) ? LastRadius(m) : m.Plan.Length, true, sharp);
     }
 
 
@@ -249,7 +249,7 @@ public static class HandrailDesign
         if (Workflow.ReadBool(h, "on", true))
             intervals.Add(new[] { 0.0, end });
         else
-            foreach (Section s in A(m, 0, end, false))
+            foreach (Section s in ClipSections(m, 0, end, false))
             {
                 double a = s.Points[0].X;
                 double b = s.Points.Last().X;
@@ -266,7 +266,7 @@ public static class HandrailDesign
             // It is always disposed.
             if (manual != null)
             {
-                List<RailVertex> mv = [.. Enumerable.Range(0, manual.NumberOfVertices).Select(i => A(manual.GetPoint2dAt(i), manual.GetBulgeAt(i)))];
+                List<RailVertex> mv = [.. Enumerable.Range(0, manual.NumberOfVertices).Select(i => MakeVertex(manual.GetPoint2dAt(i), manual.GetBulgeAt(i)))];
                 return [new Path { Start = intervals.First()[0], End = intervals.Last()[1], Vertices = mv }];
             }
         }
@@ -279,8 +279,8 @@ public static class HandrailDesign
             {
                 // Returns are added only at the outer ends, the first path's start and the last
                 // path's end.
-                A(f.Paths[0].Vertices, h, "r-start", true);
-                A(f.Paths[^1].Vertices, h, "r-end", false);
+                AddEndReturn(f.Paths[0].Vertices, h, "r-start", true);
+                AddEndReturn(f.Paths[^1].Vertices, h, "r-end", false);
             }
             return f.Paths;
         }
@@ -289,56 +289,56 @@ public static class HandrailDesign
         for (int i = 0; i < intervals.Count; i++)
         {
             double start = intervals[i][0], finish = intervals[i][1];
-            List<RailVertex> v = A(m, h, start, finish, Workflow.ReadBool(h, "on", true), false);
-            if (i == 0) A(v, h, "r-start", true);
-            if (i == intervals.Count - 1) A(v, h, "r-end", false);
+            List<RailVertex> v = FitCentreline(m, h, start, finish, Workflow.ReadBool(h, "on", true), false);
+            if (i == 0) AddEndReturn(v, h, "r-start", true);
+            if (i == intervals.Count - 1) AddEndReturn(v, h, "r-end", false);
             result.Add(new Path { Start = start, End = finish, Vertices = v });
         }
 
         return result;
     }
 
-    private static void A(List<RailVertex> f, XElement g, string h, bool i)
+    private static void AddEndReturn(List<RailVertex> vertices, XElement settings, string prefix, bool atStart)
     {
-        double length = Workflow.ReadDouble(g, h + "-length", 0), radius = Workflow.ReadDouble(g, h + "-radius", 50);
+        double length = Workflow.ReadDouble(settings, prefix + "-length", 0), radius = Workflow.ReadDouble(settings, prefix + "-radius", 50);
         if (length > 0)
         {
-            Point2d p = i ? f[0].Point : f[^1].Point;
-            Point2d q = i ? f[1].Point : f[^2].Point;
+            Point2d p = atStart ? vertices[0].Point : vertices[^1].Point;
+            Point2d q = atStart ? vertices[1].Point : vertices[^2].Point;
             double spacing = p.X - q.X;
             double slope = (p.Y - q.Y) / spacing;
             // A return continues the end segment's slope, which needs a nonzero along-rake
             // spacing.
             if (Math.Abs(spacing) < 0.001) throw new ArgumentException("End returns need a sloping rail plane.");
-            double dx = i ? -length : length;
+            double dx = atStart ? -length : length;
             // "Secure at level" keeps the return on the rail slope. Otherwise the return is level.
-            double dy = Workflow.ReadBool(g, h + "-secat", false) ? slope * dx : 0;
-            f.Insert(i ? 0 : f.Count, A(new Point2d(p.X + dx, p.Y + dy)));
-            A(f, i ? 1 : f.Count - 2, radius);
+            double dy = Workflow.ReadBool(settings, prefix + "-secat", false) ? slope * dx : 0;
+            vertices.Insert(atStart ? 0 : vertices.Count, MakeVertex(new Point2d(p.X + dx, p.Y + dy)));
+            FilletCorner(vertices, atStart ? 1 : vertices.Count - 2, radius);
         }
-        if (Workflow.ReadDouble(g, h + "-let-type", 0) != 1) return;
-        Point2d end = i ? f[0].Point : f[^1].Point;
+        if (Workflow.ReadDouble(settings, prefix + "-let-type", 0) != 1) return;
+        Point2d end = atStart ? vertices[0].Point : vertices[^1].Point;
         // Let-type 1 drops a vertical leg below the current end. The leg is filleted with the same
         // radius.
-        f.Insert(i ? 0 : f.Count, A(new Point2d(end.X, end.Y - Workflow.ReadDouble(g, h + "-let-drop", 150))));
-        A(f, i ? 1 : f.Count - 2, radius);
+        vertices.Insert(atStart ? 0 : vertices.Count, MakeVertex(new Point2d(end.X, end.Y - Workflow.ReadDouble(settings, prefix + "-let-drop", 150))));
+        FilletCorner(vertices, atStart ? 1 : vertices.Count - 2, radius);
     }
 
-    private static void A(List<RailVertex> f, int g, double h)
+    private static void FilletCorner(List<RailVertex> vertices, int index, double radius)
     {
-        if (h <= 0) return;
-        Point2d a = f[g - 1].Point, b = f[g].Point, c = f[g + 1].Point;
+        if (radius <= 0) return;
+        Point2d a = vertices[index - 1].Point, b = vertices[index].Point, c = vertices[index + 1].Point;
         Vector2d u = (b - a).GetNormal(), v = (c - b).GetNormal();
         double angle = Math.Atan2(u.X * v.Y - u.Y * v.X, u.DotProduct(v));
         // A collinear corner needs no fillet and is left unchanged.
         if (Math.Abs(angle) < 1e-7) return;
         // A fillet placed next to an existing bulge would overlap that arc, so the corner is
         // rejected instead.
-        if (Math.Abs(f[g - 1].Bulge) > 1e-9 || Math.Abs(f[g].Bulge) > 1e-9)
+        if (Math.Abs(vertices[index - 1].Bulge) > 1e-9 || Math.Abs(vertices[index].Bulge) > 1e-9)
             throw new ArgumentException("The selected return end intersects an existing joint radius.");
         // The tangent length from the corner to each fillet end is radius·tan(|turn|/2). A 60°
         // turn with radius 100 gives about 57.7.
-        double tangent = h * Math.Tan(Math.Abs(angle) / 2);
+        double tangent = radius * Math.Tan(Math.Abs(angle) / 2);
         // Both legs must keep more than 0.001 beyond the fillet ends, so the arc cannot swallow a
         // neighbouring vertex.
         if (tangent >= Math.Min(a.GetDistanceTo(b), b.GetDistanceTo(c)) - 0.001)
@@ -346,17 +346,17 @@ public static class HandrailDesign
         // Replaces corner b with the tangent point on the incoming leg and gives it bulge
         // tan(angle/4), so the arc runs to the new point inserted on the outgoing leg. For a 90°
         // corner with radius 50, the tangent length is 50 and the bulge is tan(22.5°) ≈ 0.414.
-        f[g] = A(b - u * tangent, Math.Tan(angle / 4));
-        f.Insert(g + 1, A(b + v * tangent));
+        vertices[index] = MakeVertex(b - u * tangent, Math.Tan(angle / 4));
+        vertices.Insert(index + 1, MakeVertex(b + v * tangent));
     }
 
-    private static double A(Model f, double g, bool h)
+    private static double PlanCurvature(Model model, double distance, bool beforeStart)
     {
         // Moves the station 1e-5 toward the path interior, so at a part boundary the curvature
         // comes from the part on the side being extended. The station is clamped to the plan
         // length.
-        double station = Math.Max(0, Math.Min(f.Plan.Length, g + (h ? 1e-5 : -1e-5)));
-        RoutePart p = f.Plan.Part(station, out double parameter);
+        double station = Math.Max(0, Math.Min(model.Plan.Length, distance + (beforeStart ? 1e-5 : -1e-5)));
+        RoutePart p = model.Plan.Part(station, out double parameter);
         parameter = Math.Max(0, Math.Min(p.Length, parameter));
         // The curvature sign follows the arc normal and flips on reversed parts, giving positive
         // for left turns in travel direction.
@@ -370,45 +370,45 @@ public static class HandrailDesign
         return Math.Sign(curve.GetBulgeAt(i)) * curve.Normal.Z * (p.Reverse ? -1 : 1) / a.Radius;
     }
 
-    private static Point3d A(Model f, XElement g, Path h, double i, out Vector3d j)
+    private static Point3d PlanPointAt(Model model, XElement settings, Path path, double distance, out Vector3d tangent)
     {
-        if (i >= h.Start - 1e-8 && i <= h.End + 1e-8)
+        if (distance >= path.Start - 1e-8 && distance <= path.End + 1e-8)
         {
             // At an end of the path, the tangent is taken 1e-5 inside it, so it is the one-sided
             // tangent of the path itself.
-            double station = Math.Max(h.Start, Math.Min(h.End, i <= h.Start + 1e-8 ? i + 1e-5 : i >= h.End - 1e-8 ? i - 1e-5 : i));
-            j = f.Plan.Tangent(station);
-            return f.Plan.At(i);
+            double station = Math.Max(path.Start, Math.Min(path.End, distance <= path.Start + 1e-8 ? distance + 1e-5 : distance >= path.End - 1e-8 ? distance - 1e-5 : distance));
+            tangent = model.Plan.Tangent(station);
+            return model.Plan.At(distance);
         }
-        bool before = i < h.Start;
-        double anchor = before ? h.Start : h.End, offset = i - anchor;
-        Point3d p = f.Plan.At(anchor);
+        bool before = distance < path.Start;
+        double anchor = before ? path.Start : path.End, offset = distance - anchor;
+        Point3d p = model.Plan.At(anchor);
         // Outside the path the direction is frozen at the nearest end and flattened to plan.
-        j = f.Plan.Tangent(Math.Max(h.Start, Math.Min(h.End, anchor + (before ? 1e-5 : -1e-5))));
-        j = new Vector3d(j.X, j.Y, 0).GetNormal();
+        tangent = model.Plan.Tangent(Math.Max(path.Start, Math.Min(path.End, anchor + (before ? 1e-5 : -1e-5))));
+        tangent = new Vector3d(tangent.X, tangent.Y, 0).GetNormal();
         // Only type 1 (Bottom Raking) follows the plan curvature beyond the end. Any other type
         // extends straight.
-        double kappa = Workflow.ReadDouble(g, (before ? "r-start" : "r-end") + "-type", 0) == 1 ? A(f, anchor, before) : 0;
-        if (Math.Abs(kappa) < 1e-12) return p + j * offset;
-        Vector3d left = Vector3d.ZAxis.CrossProduct(j);
+        double kappa = Workflow.ReadDouble(settings, (before ? "r-start" : "r-end") + "-type", 0) == 1 ? PlanCurvature(model, anchor, before) : 0;
+        if (Math.Abs(kappa) < 1e-12) return p + tangent * offset;
+        Vector3d left = Vector3d.ZAxis.CrossProduct(tangent);
         // Extends past the path end along a circle of curvature kappa, so a bottom-raking return
         // keeps bending with the plan. As kappa tends to zero this becomes the straight case. For
         // kappa = 0.001 (radius 1000) and offset 100, the point moves about 99.8 forward and 5.0
         // sideways.
-        Point3d q = p + j * (Math.Sin(kappa * offset) / kappa) + left * ((1 - Math.Cos(kappa * offset)) / kappa);
+        Point3d q = p + tangent * (Math.Sin(kappa * offset) / kappa) + left * ((1 - Math.Cos(kappa * offset)) / kappa);
         // The tangent rotates by kappa·offset radians, matching the arc just travelled.
-        j = j * Math.Cos(kappa * offset) + left * Math.Sin(kappa * offset);
+        tangent = tangent * Math.Cos(kappa * offset) + left * Math.Sin(kappa * offset);
         return q;
     }
 
-    internal static List<HandrailSample> SampleHandrail(Model f, XElement g, Path h, double[] i)
+    internal static List<HandrailSample> SampleHandrail(Model model, XElement settings, Path path, double[] cuts)
     {
-        List<RailVertex> v = h.Vertices;
+        List<RailVertex> v = path.Vertices;
         List<HandrailSample> result = [];
         using Polyline p = Workflow.Poly(v, 0, 0);
         SortedSet<double> parameters = [];
         for (int k = 0; k < v.Count; k++) parameters.Add(k);
-        foreach (double station in RailSampling.RegularStations(f).Concat(i))
+        foreach (double station in RailSampling.RegularStations(model).Concat(cuts))
             for (int k = 0; k < v.Count - 1; k++)
             {
                 double a = v[k].Point.X, b = v[k + 1].Point.X;
@@ -476,7 +476,7 @@ public static class HandrailDesign
         return result;
     }
 
-    internal static List<Entity> BuildProfileEntities(Model f, XElement g, Path h, List<HandrailSample> samples, double cl = 0, double pw = 0, double ph = 0, bool dark = false, string rail = "handrail")
+    internal static List<Entity> BuildProfileEntities(Model model, XElement settings, Path path, List<HandrailSample> samples, double cl = 0, double pw = 0, double ph = 0, bool dark = false, string rail = "handrail")
     {
         List<Entity> result = [];
         try
@@ -484,22 +484,22 @@ public static class HandrailDesign
             foreach (HandrailSample s in samples)
             {
                 Vector3d t;
-                Point3d q = A(f, g, h, s.Point.X, out t);
+                Point3d q = PlanPointAt(model, settings, path, s.Point.X, out t);
                 t = new Vector3d(t.X, t.Y, 0).GetNormal();
                 // The outward side flips with the plan winding, so it always points away from the
                 // same side of the stair.
-                Vector3d outward = t.CrossProduct(Vector3d.ZAxis) * (f.Clockwise ? -1 : 1);
+                Vector3d outward = t.CrossProduct(Vector3d.ZAxis) * (model.Clockwise ? -1 : 1);
                 // The rake direction mixes vertical and plan tangent from the sample's developed
                 // direction.
                 Vector3d rake = Vector3d.ZAxis * s.Direction.X - t * s.Direction.Y;
-                Point3d bottom = new(q.X, q.Y, f.BaseZ + s.Point.Y);
-                bottom += outward * Workflow.ReadDouble(g, "ry", 0)
+                Point3d bottom = new(q.X, q.Y, model.BaseZ + s.Point.Y);
+                bottom += outward * Workflow.ReadDouble(settings, "ry", 0)
                     + rake * cl * s.Mitre;
-                if (pw > 0) bottom += outward * Workflow.ReadDouble(g, "rx", 0)
-                    + rake * Workflow.ReadDouble(g, "rg", 0);
+                if (pw > 0) bottom += outward * Workflow.ReadDouble(settings, "rx", 0)
+                    + rake * Workflow.ReadDouble(settings, "rg", 0);
                 result.Add(pw > 0
                     ? RailOutput.Section(bottom, outward, rake, pw, ph, dark, s.Mitre)
-                    : RailProfiles.Section(g, rail, bottom, outward, rake, s.Mitre));
+                    : RailProfiles.Section(settings, rail, bottom, outward, rake, s.Mitre));
             }
             return result;
         }
@@ -511,25 +511,25 @@ public static class HandrailDesign
         }
     }
 
-    private static Solid3d A(List<Entity> sections, int style)
+    private static Solid3d BuildSolid(List<Entity> sections, int style)
     {
         List<Point3d> centres = [.. sections.Select(static e => e.GeometricExtents.MinPoint + (e.GeometricExtents.MaxPoint - e.GeometricExtents.MinPoint) / 2)];
         return RailSolidBuilder.Build(sections, centres, style);
     }
 
-    private static void A(Solid3d leftover, List<Entity> sections, int style)
+    private static void SubtractSections(Solid3d leftover, List<Entity> sections, int style)
     {
         // The subtracted solid is disposed after use, and the sections are disposed even if the
         // subtraction fails.
-        try { using Solid3d keep = A(sections, style); leftover.BooleanOperation(BooleanOperationType.BoolSubtract, keep); }
+        try { using Solid3d keep = BuildSolid(sections, style); leftover.BooleanOperation(BooleanOperationType.BoolSubtract, keep); }
         finally { foreach (Entity e in sections) e.Dispose(); }
     }
 
-    private static void A(List<Entity> entities, List<string> layers, Entity item, string layer)
+    private static void AddOnLayer(List<Entity> entities, List<string> layers, Entity item, string layer)
     { entities.Add(item); layers.Add(layer); }
 
     // Splits the samples into consecutive runs that end at the sample lying on each cut.
-    private static IEnumerable<List<HandrailSample>> A(List<HandrailSample> samples, double[] cuts)
+    private static IEnumerable<List<HandrailSample>> SplitAtCuts(List<HandrailSample> samples, double[] cuts)
     {
         int start = 0;
         foreach (double cut in cuts)
@@ -566,7 +566,7 @@ public static class HandrailDesign
         foreach (Path route in Paths(m, set))
         {
             Polyline top = Workflow.Poly(route.Vertices, Workflow.ReadDouble(set, "dx", 0), Workflow.ReadDouble(set, "dy", 0));
-            A(items, layers, top, "handrail");
+            AddOnLayer(items, layers, top, "handrail");
             foreach (double sign in new[] { -1.0, 1 })
             {
                 // Edge offsets sit at ±depth/2 shifted by rg. The sign decides which side of the
@@ -575,7 +575,7 @@ public static class HandrailDesign
                 DBObjectCollection border = new();
                 border.Add(Workflow.Poly(Workflow.OffsetCurve(route.Vertices, Math.Abs(normal), normal >= 0), Workflow.ReadDouble(set, "dx", 0), Workflow.ReadDouble(set, "dy", 0)));
                 foreach (DBObject result in border)
-                    if (result is Entity edge) A(items, layers, edge, "handrail-tops");
+                    if (result is Entity edge) AddOnLayer(items, layers, edge, "handrail-tops");
                     else result.Dispose();
             }
 
@@ -583,18 +583,18 @@ public static class HandrailDesign
             RailPieceCommands.Guides(set, "handrail", route.Vertices, cuts, items, layers);
             // Without solids or chase sections, only outlines and guides are drawn for this path.
             if (!Workflow.ReadBool(h, "solid", true) && !Workflow.ReadBool(h, "chase", true)) continue;
-            foreach (List<HandrailSample> piece in A(SampleHandrail(m, h, route, cuts), cuts))
+            foreach (List<HandrailSample> piece in SplitAtCuts(SampleHandrail(m, h, route, cuts), cuts))
             {
             List<Entity> sections = BuildProfileEntities(m, h, route, piece, 0, 0, 0, false);
             try
             {
                 if (Workflow.ReadBool(h, "solid", true))
                 {
-                    Solid3d result = A(sections, profileGrid);
+                    Solid3d result = BuildSolid(sections, profileGrid);
                     try
                     {
                         XElement above = ProfileXmlEditor.ReplaceSelectedRoute(h, "handrail");
-                        if (above != null) A(result, BuildProfileEntities(m, above, route, piece, 0, 0, 0, false), profileGrid);
+                        if (above != null) SubtractSections(result, BuildProfileEntities(m, above, route, piece, 0, 0, 0, false), profileGrid);
                         XElement low = RailProfiles.Selected(h, "handrail");
                         if (above == null
                             && Workflow.ReadDouble(h, "wt", 0) > 0 && low != null
@@ -605,7 +605,7 @@ public static class HandrailDesign
                             // hollow would be empty or inverted.
                             if (2 * Workflow.ReadDouble(h, "wt", 0) >= nominalTop)
                                 throw new ArgumentException("The selected handrail wall thickness must be less than half the nominal handrail depth.");
-                            A(result, BuildProfileEntities(m, h, route, piece, 0,
+                            SubtractSections(result, BuildProfileEntities(m, h, route, piece, 0,
                                 nominalTop - 2 * Workflow.ReadDouble(h, "wt", 0),
                                 nominalTop - 2 * Workflow.ReadDouble(h, "wt", 0), true), profileGrid);
                         }
@@ -621,22 +621,22 @@ public static class HandrailDesign
                                     throw new ArgumentException("The handrail serration gap or dovetail offsets are too large. Reduce them to below the substance thickness and inner geometry.");
                                 // Centres the slot on the lower face. It is 0.01 longer and 0.005
                                 // lower, so the cut clears the face instead of sharing it.
-                                A(result, BuildProfileEntities(m, h, route, piece, -depth / 2 + length / 2 - 0.005, gap, length + 0.01, false), profileGrid);
+                                SubtractSections(result, BuildProfileEntities(m, h, route, piece, -depth / 2 + length / 2 - 0.005, gap, length + 0.01, false), profileGrid);
                             }
                         }
-                        A(items, layers, result, "handrail-plumes");
+                        AddOnLayer(items, layers, result, "handrail-plumes");
                     }
                     catch { result.Dispose(); throw; }
                 }
                 if (Workflow.ReadBool(h, "chase", true))
                 {
-                    foreach (Entity e in sections) A(items, layers, e, "handrail-tops");
+                    foreach (Entity e in sections) AddOnLayer(items, layers, e, "handrail-tops");
                     // The sections now belong to the output list and must not be disposed below.
                     sections.Clear();
                     XElement low = ProfileXmlEditor.ReplaceSelectedRoute(h, "handrail");
                     if (low != null)
                         foreach (Entity e in BuildProfileEntities(m, low, route, piece, 0, 0, 0, false))
-                            A(items, layers, e, "handrail-tops");
+                            AddOnLayer(items, layers, e, "handrail-tops");
                 }
             }
             finally { foreach (Entity e in sections) e.Dispose(); }
@@ -646,8 +646,8 @@ public static class HandrailDesign
                 List<Entity> remainder = BuildProfileEntities(m, h, route, piece, -depth / 2 + Workflow.ReadDouble(h, "r-ed", 0) + rebateDepth / 2, Workflow.ReadDouble(h, "r-far", 30), rebateDepth, false);
                 try
                 {
-                    if (Workflow.ReadBool(h, "solid", true)) A(items, layers, A(remainder, profileGrid), "handrail-rebate-removed");
-                    if (Workflow.ReadBool(h, "chase", true)) { foreach (Entity e in remainder) A(items, layers, e, "handrail-rebate-removed"); remainder.Clear(); }
+                    if (Workflow.ReadBool(h, "solid", true)) AddOnLayer(items, layers, BuildSolid(remainder, profileGrid), "handrail-rebate-removed");
+                    if (Workflow.ReadBool(h, "chase", true)) { foreach (Entity e in remainder) AddOnLayer(items, layers, e, "handrail-rebate-removed"); remainder.Clear(); }
                 }
                 finally { foreach (Entity e in remainder) e.Dispose(); }
             }
@@ -656,10 +656,10 @@ public static class HandrailDesign
 
         // The profile sample is drawn 200 beyond the plan end, at the drawing offset.
         Point3d sample = new(Workflow.ReadDouble(set, "dx", 0) + m.Plan.Length + 200, Workflow.ReadDouble(set, "dy", 0), 0);
-        A(items, layers, RailProfiles.Section(h, "handrail", sample, Vector3d.XAxis, Vector3d.YAxis, 1), "handrail-sample");
+        AddOnLayer(items, layers, RailProfiles.Section(h, "handrail", sample, Vector3d.XAxis, Vector3d.YAxis, 1), "handrail-sample");
         XElement lowSample = ProfileXmlEditor.ReplaceSelectedRoute(h, "handrail");
         if (lowSample != null)
-            A(items, layers, RailProfiles.Section(lowSample, "handrail", sample, Vector3d.XAxis, Vector3d.YAxis, 1), "handrail-sample");
+            AddOnLayer(items, layers, RailProfiles.Section(lowSample, "handrail", sample, Vector3d.XAxis, Vector3d.YAxis, 1), "handrail-sample");
     }
 
     // Height of the handrail centreline and its slope at an along-rake station; null when the
