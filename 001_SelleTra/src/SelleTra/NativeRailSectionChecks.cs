@@ -14,36 +14,36 @@ namespace SelleTra
         private static int checks;
         private static string stage;
 
-        private static void A(bool d, string e)
+        private static void Require(bool condition, string message)
         {
             checks++;
-            if (!d)
+            if (!condition)
             {
-                throw new ArgumentException(e);
+                throw new ArgumentException(message);
             }
         }
 
-        private static void A(Curve d, string e)
+        private static void CheckRoundTrip(Curve curve, string kind)
         {
-            Extents3d f = d.GeometricExtents;
+            Extents3d f = curve.GeometricExtents;
             Vector3d g = new Vector3d(
                 (f.MinPoint.X + f.MaxPoint.X) / 2,
                 (f.MinPoint.Y + f.MaxPoint.Y) / 2,
-                d.StartPoint.Z);
-            XElement h = XElement.Parse(RailProfiles.Capture(d, UiText.StringTable.GetString3883()).ToString());
-            A((string)h.Attribute(UiText.StringTable.GetString1707()) == e, UiText.StringTable.GetString3884());
+                curve.StartPoint.Z);
+            XElement h = XElement.Parse(RailProfiles.Capture(curve, UiText.StringTable.GetString3883()).ToString());
+            Require((string)h.Attribute(UiText.StringTable.GetString1707()) == kind, UiText.StringTable.GetString3884());
             using (Curve j = RailProfiles.Curve(h))
             {
                 // The captured type must match the kind: one string table kind expects an Ellipse
                 // back, every other kind a Spline.
-                A((e == UiText.StringTable.GetString2673() ? (((object)j) is Ellipse) : (((object)j) is Spline)), UiText.StringTable.GetString3885());
+                Require((kind == UiText.StringTable.GetString2673() ? (((object)j) is Ellipse) : (((object)j) is Spline)), UiText.StringTable.GetString3885());
                 for (int k = 0; k <= 160; k++)
                 {
                     // Curve points are shifted by the extents centre (XY) and start Z, so the
                     // captured profile is expected to be centred on the origin; the rebuilt curve
                     // must lie within 1e-6 of every one of 161 evenly spaced samples.
-                    Point3d l = d.GetPointAtParameter(d.StartParam + ((d.EndParam - d.StartParam) * k / 160.0)) - g;
-                    A(j.GetClosestPointTo(l, false).DistanceTo(l) < 1e-6, UiText.StringTable.GetString3886());
+                    Point3d l = curve.GetPointAtParameter(curve.StartParam + ((curve.EndParam - curve.StartParam) * k / 160.0)) - g;
+                    Require(j.GetClosestPointTo(l, false).DistanceTo(l) < 1e-6, UiText.StringTable.GetString3886());
                 }
                 using (Curve m = (Curve)RailProfiles.Section(
                     new XElement(UiText.StringTable.GetString878(),
@@ -66,18 +66,18 @@ namespace SelleTra
                         // Expected point is rotate first, then stretch Y; reversing the order
                         // would give a different shape for any non-circular profile.
                         Point3d s = new Point3d(q, r * 1.4, 0);
-                        A(m.GetClosestPointTo(s, false).DistanceTo(s) < 1e-6, UiText.StringTable.GetString3887());
+                        Require(m.GetClosestPointTo(s, false).DistanceTo(s) < 1e-6, UiText.StringTable.GetString3887());
                     }
                 }
                 using (Region t = RailSolidBuilder.RegionOf(j))
                 {
-                    A(t.Area > .001, UiText.StringTable.GetString3888());
+                    Require(t.Area > .001, UiText.StringTable.GetString3888());
                     using (Curve v = Licensing.SplineConverter.StretchY2(j, 1.4))
                     using (Region w = RailSolidBuilder.RegionOf(v))
                     {
                         // Stretching only Y by 1.4 must scale area by exactly 1.4, e.g. area 100
                         // becomes 140, with a relative tolerance of 1e-6.
-                        A(Math.Abs(w.Area - (t.Area * 1.4)) < t.Area * 1e-6, UiText.StringTable.GetString3889());
+                        Require(Math.Abs(w.Area - (t.Area * 1.4)) < t.Area * 1e-6, UiText.StringTable.GetString3889());
                     }
                     List<Entity> u = new List<Entity>
                     {
@@ -92,7 +92,7 @@ namespace SelleTra
                         u[1].TransformBy(Matrix3d.Displacement(Vector3d.ZAxis * 300));
                         using (Solid3d x = RailSolidBuilder.Ruled(u))
                         {
-                            A(Math.Abs(x.MassProperties.Volume - (t.Area * 300)) < t.Area * .01,
+                            Require(Math.Abs(x.MassProperties.Volume - (t.Area * 300)) < t.Area * .01,
                                 UiText.StringTable.GetString3890());
                             int y = 0;
                             using (var aa = new Autodesk.AutoCAD.BoundaryRepresentation.Brep(x))
@@ -112,7 +112,7 @@ namespace SelleTra
                             }
                             // Face count under 64 is checked so the solid has a bounded number of
                             // faces.
-                            A(y < 64, UiText.StringTable.GetString3891());
+                            Require(y < 64, UiText.StringTable.GetString3891());
                         }
                     }
                     finally
@@ -148,12 +148,12 @@ namespace SelleTra
                 // Ellipses are checked with the major axis along X, then along Y.
                 using (Ellipse e = Licensing.SplineConverter.CreateEllipse(80, 45))
                 {
-                    A(e, UiText.StringTable.GetString2673());
+                    CheckRoundTrip(e, UiText.StringTable.GetString2673());
                 }
                 stage = UiText.StringTable.GetString3893();
                 using (Ellipse f = Licensing.SplineConverter.CreateEllipse(35, 70))
                 {
-                    A(f, UiText.StringTable.GetString2673());
+                    CheckRoundTrip(f, UiText.StringTable.GetString2673());
                 }
                 stage = UiText.StringTable.GetString3894();
                 RailSplineData g = new RailSplineData();
@@ -177,7 +177,7 @@ namespace SelleTra
                 g.Weights = new double[0];
                 using (Spline h = Licensing.SplineConverter.ToSpline(g))
                 {
-                    A(h, UiText.StringTable.GetString2674());
+                    CheckRoundTrip(h, UiText.StringTable.GetString2674());
                 }
                 stage = UiText.StringTable.GetString3895();
                 using (Spline i = new Spline(new Point3dCollection(new[]
@@ -187,7 +187,7 @@ namespace SelleTra
                     new Point3d(0, -15, 0)
                 }), true, KnotParameterizationEnum.Chord, 3, 1e-8))
                 {
-                    A(i, UiText.StringTable.GetString2674());
+                    CheckRoundTrip(i, UiText.StringTable.GetString2674());
                 }
                 stage = UiText.StringTable.GetString3896();
                 using (Ellipse j = Licensing.SplineConverter.CreateEllipse(80, 50))
@@ -198,7 +198,7 @@ namespace SelleTra
                     k.TransformBy(Matrix3d.Displacement(new Vector3d(3, -2, 0)));
                     XElement r = App.FieldReset.ProfileXmlEditor.CaptureWithOffset(j, k, UiText.StringTable.GetString3897(), UiText.StringTable.GetString141());
                     XElement l = App.FieldReset.ProfileXmlEditor.GetRouteElement(r);
-                    A(Math.Abs(Workflow.ReadDouble(l, UiText.StringTable.GetString2676(), 0) - 3) < 1e-6 &&
+                    Require(Math.Abs(Workflow.ReadDouble(l, UiText.StringTable.GetString2676(), 0) - 3) < 1e-6 &&
                         Math.Abs(Workflow.ReadDouble(l, UiText.StringTable.GetString2677(), 0) + 2) < 1e-6,
                         UiText.StringTable.GetString3898());
                     App.FieldReset.ProfileXmlEditor.VerifyDisjointRegions(r);
@@ -225,8 +225,8 @@ namespace SelleTra
                     List<Curve> o = Licensing.SplineConverter.JoinCurves(new Curve[] { m, n });
                     try
                     {
-                        A(o.Count == 1, UiText.StringTable.GetString3900());
-                        A(o[0], UiText.StringTable.GetString2674());
+                        Require(o.Count == 1, UiText.StringTable.GetString3900());
+                        CheckRoundTrip(o[0], UiText.StringTable.GetString2674());
                     }
                     finally
                     {
