@@ -52,13 +52,13 @@ namespace SelleTra
     }
 
     /// <summary>
-    /// D and B read public fields by name through reflection. A missing field yields the default,
+    /// FieldDouble and FieldBool read public fields by name through reflection. A missing field yields the default,
     /// and a present one is converted as it stands.
     /// </summary>
-    private static double D(object s, string f, double d = 0)
-    { var fi = s.GetType().GetField(f); return fi == null ? d : Convert.ToDouble(fi.GetValue(s)); }
-    private static bool B(object s, string f, bool d = false)
-    { var fi = s.GetType().GetField(f); return fi == null ? d : Convert.ToBoolean(fi.GetValue(s)); }
+    private static double FieldDouble(object source, string field, double fallback = 0)
+    { var fi = source.GetType().GetField(field); return fi == null ? fallback : Convert.ToDouble(fi.GetValue(source)); }
+    private static bool FieldBool(object source, string field, bool fallback = false)
+    { var fi = source.GetType().GetField(field); return fi == null ? fallback : Convert.ToBoolean(fi.GetValue(source)); }
 
     internal sealed class CleatSpec
     {
@@ -84,11 +84,11 @@ namespace SelleTra
       bool secondary, CleatConfig c, double z)
     {
       var dh = (p2 - p1).GetNormal();
-      double cl = D(s, StringTable.GetString123(), 6);
+      double cl = FieldDouble(s, StringTable.GetString123(), 6);
       // Offset is never below c.Offset. The negative sum of the four settings can only raise it.
       double off = Math.Max(c.Offset,
-        -D(s, StringTable.GetString142(), 0) - D(s, StringTable.GetString117(), 0)
-          - D(s, StringTable.GetString118(), 0) - cl);
+        -FieldDouble(s, StringTable.GetString142(), 0) - FieldDouble(s, StringTable.GetString117(), 0)
+          - FieldDouble(s, StringTable.GetString118(), 0) - cl);
       // Edge + Width must fit within the segment length, with a 1e-3 tolerance.
       if (c.Width <= 0 || c.Length <= 0 || c.Thickness <= 0
         || c.Edge < 0 || c.Edge + c.Width > (p2 - p1).Length + 1e-3)
@@ -189,7 +189,7 @@ namespace SelleTra
         && CleatConfig.Groups.Concat(CleatConfig.LandingGroups)
           .Any(grp => CleatConfig.Read(c, grp).Enabled))
         throw new ArgumentException("Cleat Models");
-      double model = D(c, StringTable.GetString123(), 6);
+      double model = FieldDouble(c, StringTable.GetString123(), 6);
       for (int i = 0; i < n; i++)
       {
         bool metal = l[i] == StringTable.GetString58();
@@ -236,12 +236,12 @@ namespace SelleTra
         }
         if (pri.Enabled)
           using (var cleat = BuildCleat(c, g, a, b, false, pri, z - pri.Drop))
-            ExtrudeWithHoles(cleat, pri.Thickness, e, l, pri, z + D(c, StringTable.GetString141(), 6)
-              + D(c, StringTable.GetString74()));
+            ExtrudeWithHoles(cleat, pri.Thickness, e, l, pri, z + FieldDouble(c, StringTable.GetString141(), 6)
+              + FieldDouble(c, StringTable.GetString74()));
         if (secOn)
           using (var cleat = BuildCleat(c, g, a, b, true, sec, z - sec.Drop))
-            ExtrudeWithHoles(cleat, sec.Thickness, e, l, sec, z + D(c, StringTable.GetString141(), 6)
-              + D(c, StringTable.GetString74()));
+            ExtrudeWithHoles(cleat, sec.Thickness, e, l, sec, z + FieldDouble(c, StringTable.GetString141(), 6)
+              + FieldDouble(c, StringTable.GetString74()));
       }
       // Removal runs in reverse so that removing an item does not shift the indices still to be
       // visited. The metal guide runs are dropped once used.
