@@ -8,7 +8,7 @@ namespace SelleTra;
 /// <summary>Pure helpers for remote landing metadata. Kept free of AutoCAD types.</summary>
 public static class LandingExtensionSettings
 {
-    private static double A(XElement element, string name) => double.Parse(element.Attribute(name)!.Value, CultureInfo.InvariantCulture);
+    private static double AttributeValue(XElement element, string name) => double.Parse(element.Attribute(name)!.Value, CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The gap is clamped to zero for overlaps up to 0.01 mm; anything deeper throws.
@@ -37,7 +37,7 @@ public static class LandingExtensionSettings
         }
         // Stored x values are fractions of the run; multiplying by the old run gives millimetres,
         // e.g. 0.5 × 3000 = 1500.
-        var foci = recess.Elements("f").Select(e => new[] { A(e, "x") * oldRun, A(e, "y") })
+        var foci = recess.Elements("f").Select(e => new[] { AttributeValue(e, "x") * oldRun, AttributeValue(e, "y") })
             .OrderBy(p => p[0]).ToList();
         if (foci.Count < 2)
         {
