@@ -9,22 +9,22 @@ namespace Licensing
         internal const int MaximumGuides = 16;
 
         /// <summary>
-        /// Returns sorted fractions of [p, q], always containing 0, .25, .5 and .75, plus up to 12
-        /// fractions from r spread evenly.
+        /// Returns sorted fractions of [start, end], always containing 0, .25, .5 and .75, plus up to 12
+        /// fractions from values spread evenly.
         /// </summary>
-        internal static double[] ComputeGuides(double p, double q, IEnumerable<double> r)
+        internal static double[] ComputeGuides(double start, double end, IEnumerable<double> values)
         {
-            // The span must be finite with q above p; otherwise fractions would divide by zero or
+            // The span must be finite with end above start; otherwise fractions would divide by zero or
             // be meaningless.
-            if (double.IsNaN(p) || double.IsNaN(q) || double.IsInfinity(p) || double.IsInfinity(q) || q <= p)
+            if (double.IsNaN(start) || double.IsNaN(end) || double.IsInfinity(start) || double.IsInfinity(end) || end <= start)
             {
                 throw new ArgumentException(StringTable.GetString3903());
             }
             double[] s = { 0, .25, .5, .75 };
             SortedSet<double> t = new SortedSet<double>();
-            foreach (double y in r)
+            foreach (double y in values)
             {
-                double f = (y - p) / (q - p);
+                double f = (y - start) / (end - start);
                 // Ends, the fixed quarters and near-duplicates within 1e-6 are dropped.
                 if (f > 1e-6 && f < .999999 &&
                     !System.Linq.Enumerable.Any(s, m => Math.Abs(m - f) < 1e-6) &&
@@ -45,19 +45,19 @@ namespace Licensing
             return System.Linq.Enumerable.ToArray(u);
         }
 
-        internal static void AssertValuesMatch(double[] p, double[] q, int r)
+        internal static void AssertValuesMatch(double[] expected, double[] actual, int sectionIndex)
         {
-            if (p.Length != q.Length)
+            if (expected.Length != actual.Length)
             {
-                throw new ArgumentException(StringTable.GetString3904() + (r + 1) + StringTable.GetString3905());
+                throw new ArgumentException(StringTable.GetString3904() + (sectionIndex + 1) + StringTable.GetString3905());
             }
-            for (int index = 0; index < p.Length; index++)
+            for (int index = 0; index < expected.Length; index++)
             {
-                // Tolerance is 1e-8 relative for values above 1 and absolute below; r is reported
+                // Tolerance is 1e-8 relative for values above 1 and absolute below; sectionIndex is reported
                 // one-based.
-                if (Math.Abs(p[index] - q[index]) > 1e-8 * Math.Max(1, Math.Abs(p[index])))
+                if (Math.Abs(expected[index] - actual[index]) > 1e-8 * Math.Max(1, Math.Abs(expected[index])))
                 {
-                    throw new ArgumentException(StringTable.GetString3906() + (r + 1) + StringTable.GetString3907());
+                    throw new ArgumentException(StringTable.GetString3906() + (sectionIndex + 1) + StringTable.GetString3907());
                 }
             }
         }
