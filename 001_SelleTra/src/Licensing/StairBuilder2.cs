@@ -143,7 +143,7 @@ namespace Licensing
             GetOrCreateRecord(solid, boundary, thickness);
         }
 
-        private static XElement AddSegmentElement(StairRecord record, Point3d start, Point3d end, Vector3d side, double t, double u, double v, bool w, bool x, double y = 0.0)
+        private static XElement AddSegmentElement(StairRecord record, Point3d start, Point3d end, Vector3d side, double radius, double thickness, double leg, bool down, bool clipped, double shift = 0.0)
         {
             BendMath.Vertex2 a = ToLocal(record, start);
             BendMath.Vertex2 b = ToLocal(record, end);
@@ -163,12 +163,12 @@ namespace Licensing
                 BendMath.CreateDoubleAttribute(StringTable.aLM(), a.Y),
                 BendMath.CreateDoubleAttribute(StringTable.aNs(), b.X),
                 BendMath.CreateDoubleAttribute(StringTable.aNT(), b.Y),
-                BendMath.CreateDoubleAttribute(StringTable.GetCachedString697(), t),
-                BendMath.CreateDoubleAttribute(StringTable.SN(), u),
-                BendMath.CreateDoubleAttribute(StringTable.anB(), v),
-                new XAttribute(StringTable.anb(), w),
-                new XAttribute(StringTable.aNt(), x),
-                BendMath.CreateDoubleAttribute(StringTable.anC(), y)
+                BendMath.CreateDoubleAttribute(StringTable.GetCachedString697(), radius),
+                BendMath.CreateDoubleAttribute(StringTable.SN(), thickness),
+                BendMath.CreateDoubleAttribute(StringTable.anB(), leg),
+                new XAttribute(StringTable.anb(), down),
+                new XAttribute(StringTable.aNt(), clipped),
+                BendMath.CreateDoubleAttribute(StringTable.anC(), shift)
             );
             record.Data.Element(StringTable.aNR()).Add(xelement);
             return xelement;
@@ -190,24 +190,24 @@ namespace Licensing
             }
             // Lower and upper are converted to the offset from the plate, the thickness, and the
             // height span (upper - lower); the first value passed into the flag slot is atFront.
-            AddSegmentElement(record, point3dAt, point3dAt2, vector3d2, lower - thickness, thickness, upper - lower, atFront, x: false);
+            AddSegmentElement(record, point3dAt, point3dAt2, vector3d2, lower - thickness, thickness, upper - lower, atFront, clipped: false);
         }
 
         /// <summary>任意の直線を、曲げ区間として記録する。</summary>
-        internal static void AddOffsetSegment(Solid3d solid, Polyline boundary, Point3d start, Point3d end, Vector3d side, bool flag, double v, double thickness, double x)
+        internal static void AddOffsetSegment(Solid3d solid, Polyline boundary, Point3d start, Point3d end, Vector3d side, bool flag, double lower, double thickness, double upper)
         {
-            AddSegmentElement(GetOrCreateRecord(solid, boundary, thickness, start, end, side), start, end, side, v - thickness, thickness, x - v, flag, x: true);
+            AddSegmentElement(GetOrCreateRecord(solid, boundary, thickness, start, end, side), start, end, side, lower - thickness, thickness, upper - lower, flag, clipped: true);
         }
 
         /// <summary>直線をずらして、曲げ区間として記録する。</summary>
-        internal static void AddShiftedSegment(Solid3d solid, Polyline boundary, Point3d start, Point3d end, Vector3d side, bool flag, double v, double thickness, double x, double y)
+        internal static void AddShiftedSegment(Solid3d solid, Polyline boundary, Point3d start, Point3d end, Vector3d side, bool flag, double lower, double thickness, double offset, double upper)
         {
             StairRecord record = GetOrCreateRecord(solid, boundary, thickness, start, end, side);
-            // Shifts the line by the side vector: with flag set by x + v, otherwise by v - x -
-            // thickness, e.g. v=10, x=3, thickness=2 gives 13 or 5. The shift is also stored on
+            // Shifts the line by the side vector: with flag set by offset + lower, otherwise by lower - offset -
+            // thickness, e.g. lower=10, offset=3, thickness=2 gives 13 or 5. The shift is also stored on
             // the segment.
-            double num = flag ? (x + v) : (v - x - thickness);
-            AddSegmentElement(record, start + side * num, end + side * num, side, v - thickness, thickness, y - v, flag, x: false, num);
+            double num = flag ? (offset + lower) : (lower - offset - thickness);
+            AddSegmentElement(record, start + side * num, end + side * num, side, lower - thickness, thickness, upper - lower, flag, clipped: false, num);
         }
 
         /// <summary>段板の前後の曲げと穴の位置を記録する。</summary>
@@ -220,7 +220,7 @@ namespace Licensing
             Vector3d vector3d2 = toRear - along * toRear.DotProduct((frontEnd - frontStart).GetNormal());
             vector3d2 = vector3d2.GetNormal();
             StairRecord record = GetOrCreateRecord(solid, boundary, profile.Thickness, frontStart, frontEnd, vector3d2);
-            AddSegmentElement(record, frontStart, frontEnd, vector3d2, profile.BendRadius, profile.Thickness, profile.FrontStraight, profile.Kind == 4, x: true);
+            AddSegmentElement(record, frontStart, frontEnd, vector3d2, profile.BendRadius, profile.Thickness, profile.FrontStraight, profile.Kind == 4, clipped: true);
             if (withRear)
             {
                 Vector3d vector3d3 = frontStart - rearStart;
@@ -228,7 +228,7 @@ namespace Licensing
                 // Same projection in reverse, so the rear segment's side vector points back toward
                 // the front edge.
                 Vector3d vector3d4 = vector3d3 - normal2 * (frontStart - rearStart).DotProduct((rearEnd - rearStart).GetNormal());
-                AddSegmentElement(record, rearStart, rearEnd, vector3d4.GetNormal(), profile.BendRadius, profile.Thickness, profile.RearOffset(outer) - profile.BendRadius, false, x: true);
+                AddSegmentElement(record, rearStart, rearEnd, vector3d4.GetNormal(), profile.BendRadius, profile.Thickness, profile.RearOffset(outer) - profile.BendRadius, false, clipped: true);
             }
             record.Front = front;
             record.Rear = rear;
@@ -477,11 +477,11 @@ namespace Licensing
         }
 
         /// <summary>solid の断面から、外形と穴の記録を作り直す。</summary>
-        internal static void RebuildSection(Solid3d target, Point3d origin, Vector3d direction, XElement info, double a, double c)
+        internal static void RebuildSection(Solid3d target, Point3d origin, Vector3d direction, XElement info, double width, double thickness)
         {
-            XElement xelement = BendMath.CreateBendElement(StringTable.anF(), c, (string)info.Attribute(StringTable.yB()));
+            XElement xelement = BendMath.CreateBendElement(StringTable.anF(), thickness, (string)info.Attribute(StringTable.yB()));
             xelement.Add(new XElement(StringTable.GetCachedString545(), new XElement(info)));
-            xelement.SetAttributeValue(StringTable.anj(), BendMath.FormatDouble(a));
+            xelement.SetAttributeValue(StringTable.anj(), BendMath.FormatDouble(width));
             // One of two fixed values is chosen depending on whether a source attribute equals a
             // given value.
             xelement.SetAttributeValue(StringTable.anK(), (string)info.Attribute(StringTable.YE()) == StringTable.GetCachedString700() ? StringTable.GetString1046() : StringTable.GetString742());
