@@ -10,15 +10,15 @@ namespace App.FieldReset
         /// top reaches the flight's height. For the second flight of a stair that is not straight,
         /// that height is the landing height.
         /// </summary>
-        internal static bool NeedsCut(StraightSettings q, StraightPart p)
+        internal static bool NeedsCut(StraightSettings settings, StraightPart part)
         {
-            if (p.Landing) return false;
-            double height = q.Kind != StraightStairKinds.Straight && p.Flight == 1 ? StraightGeometry.LandingHeight(q) : q.Height;
-            return p.FFLTread || Math.Abs(p.Elevation + StraightGeometry.Rise(q) - height) < 0.001;
+            if (part.Landing) return false;
+            double height = settings.Kind != StraightStairKinds.Straight && part.Flight == 1 ? StraightGeometry.LandingHeight(settings) : settings.Height;
+            return part.FFLTread || Math.Abs(part.Elevation + StraightGeometry.Rise(settings) - height) < 0.001;
         }
         /// <summary>
         /// The finished floor tread keeps its full length. Other treads lose the back amount.
         /// </summary>
-        internal static double GetCutLength(StraightSettings q, StraightPart p) => p.Length - (p.FFLTread ? 0 : q.Back);
+        internal static double GetCutLength(StraightSettings settings, StraightPart part) => part.Length - (part.FFLTread ? 0 : settings.Back);
     }
 }

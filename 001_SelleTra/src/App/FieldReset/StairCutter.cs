@@ -14,12 +14,12 @@ namespace App.FieldReset
         /// Only solids named as treads that were added from the start index on are trimmed, with a
         /// box that keeps the part behind the cut point along the flight.
         /// </summary>
-        internal static void CutStairSolids(StraightSettings q, StraightPart p, Point3d basePoint, List<Entity> objects, List<string> names, int start)
+        internal static void CutStairSolids(StraightSettings settings, StraightPart part, Point3d basePoint, List<Entity> objects, List<string> names, int start)
         {
-            if (!FlightChecks.NeedsCut(q, p)) return;
-            double cutLength = FlightChecks.GetCutLength(q, p);
-            Point3d cutPoint = StraightStair.ToWorldPoint(q, basePoint, (p.InnerX + p.OuterX) / 2 + p.TangentX * cutLength, (p.InnerY + p.OuterY) / 2 + p.TangentY * cutLength, 0);
-            Vector3d along = StraightStair.ToWorldPoint(q, Point3d.Origin, p.TangentX, p.TangentY, 0) - StraightStair.ToWorldPoint(q, Point3d.Origin, 0, 0, 0);
+            if (!FlightChecks.NeedsCut(settings, part)) return;
+            double cutLength = FlightChecks.GetCutLength(settings, part);
+            Point3d cutPoint = StraightStair.ToWorldPoint(settings, basePoint, (part.InnerX + part.OuterX) / 2 + part.TangentX * cutLength, (part.InnerY + part.OuterY) / 2 + part.TangentY * cutLength, 0);
+            Vector3d along = StraightStair.ToWorldPoint(settings, Point3d.Origin, part.TangentX, part.TangentY, 0) - StraightStair.ToWorldPoint(settings, Point3d.Origin, 0, 0, 0);
             along = along.GetNormal();
             Vector3d across = Vector3d.ZAxis.CrossProduct(along);
             for (int j = start; j < objects.Count; j++)
