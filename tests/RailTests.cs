@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Issue 9's rail parts as the first commit's code reaches them without a hidden string. Every
+    // The rail parts as the code reaches them without a hidden string. Every
     // caller of HandrailBuilder, ArcFitting2, RailProfilePicker and HandrailDesign's route,
     // sample and profile members reads its settings through Workflow first, whose type
     // initializer reaches the string table, so those jobs stop there and have no test here.
