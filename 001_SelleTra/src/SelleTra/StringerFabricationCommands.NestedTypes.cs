@@ -48,7 +48,7 @@ namespace SelleTra
             /// Check box edits stay pending until the cell loses focus; committing at once lets
             /// CellValueChanged fire while the box is still current.
             /// </summary>
-            internal void CommitCheckBoxEdit(object u, EventArgs v)
+            internal void CommitCheckBoxEdit(object sender, EventArgs e)
             {
                 if (this.grid.IsCurrentCellDirty && this.grid.CurrentCell is DataGridViewCheckBoxCell)
                 {
@@ -56,13 +56,13 @@ namespace SelleTra
                 }
             }
 
-            internal void OnOverrideCellChanged(object u, DataGridViewCellEventArgs v)
+            internal void OnOverrideCellChanged(object sender, DataGridViewCellEventArgs e)
             {
                 // Only column 2 drives the override; columns 3 and 4 are derived from it here, and
                 // every change still repaints the preview.
-                if (v.RowIndex >= 0 && v.ColumnIndex == 2)
+                if (e.RowIndex >= 0 && e.ColumnIndex == 2)
                 {
-                    DataGridViewRow row = this.grid.Rows[v.RowIndex];
+                    DataGridViewRow row = this.grid.Rows[e.RowIndex];
                     // A ticked row gets height 300 and an unticked row gets 0, so clearing the box
                     // resets both heights to zero.
                     int height = Convert.ToBoolean(row.Cells[2].Value) ? 300 : 0;
@@ -75,12 +75,12 @@ namespace SelleTra
                 this.view.Invalidate();
             }
 
-            internal void RefreshPreview(object u, EventArgs v)
+            internal void RefreshPreview(object sender, EventArgs e)
             {
                 this.view.Invalidate();
             }
 
-            internal void PaintPreview(object u, PaintEventArgs v)
+            internal void PaintPreview(object sender, PaintEventArgs e)
             {
                 DataGridViewRow current = this.grid.CurrentRow;
                 StringerFabricationCommands.SplitPart split;
@@ -141,7 +141,7 @@ namespace SelleTra
                                 }
                             }
 
-                            StringerFabricationCommands.DrawFabProfile(v, this.view, points, flanges.Concat(etches),
+                            StringerFabricationCommands.DrawFabProfile(e, this.view, points, flanges.Concat(etches),
                                 split.Side + split.Number.ToString(StringTable.NumberFormat()) + StringTable.StringerPieceSeparator() +
                                 split.Thickness.ToString() + StringTable.StringerThicknessSuffix() +
                                 split.Quantity.ToString() +
@@ -152,7 +152,7 @@ namespace SelleTra
                         {
                             // The 12-pixel margin is kept on every side, and Math.Max keeps the
                             // rectangle at least 1 pixel wide on a tiny panel.
-                            TextRenderer.DrawText(v.Graphics, failure, this.view.Font,
+                            TextRenderer.DrawText(e.Graphics, failure, this.view.Font,
                                 new Rectangle(12, 12, Math.Max(1, this.view.Width - 24), Math.Max(1, this.view.Height - 24)),
                                 Color.Firebrick, TextFormatFlags.WordBreak);
                         }
@@ -173,7 +173,7 @@ namespace SelleTra
             /// Validates every row and builds the result list; DialogResult is set only when every
             /// piece splits and any oversize warnings are confirmed.
             /// </summary>
-            internal void AcceptDialog(object u, EventArgs v)
+            internal void AcceptDialog(object sender, EventArgs e)
             {
                 // EndEdit fails when the current cell holds a value that cannot be committed;
                 // accepting then would read stale values.
@@ -285,10 +285,9 @@ namespace SelleTra
 
             /// <summary>
             /// True when the edge from point u to the next point, wrapping at the end, has its ends
-            /// on opposite sides of the vertical line at probe. Despite its name, it reports a
-            /// crossing.
+            /// on opposite sides of the vertical line at probe.
             /// </summary>
-            internal bool IsEdgeNotCrossing(int u)
+            internal bool IsEdgeCrossing(int u)
             {
                 return ((this.Polygon.Points[u].X < this.probe) != (this.Polygon.Points[(u + 1) % this.Polygon.Points.Count].X < this.probe));
             }
@@ -335,9 +334,9 @@ namespace SelleTra
                 this.ActiveTransaction.AddNewlyCreatedDBObject(u, true);
             }
 
-            internal void AddTitleText(string u, double v, double w)
+            internal void AddTitleText(string text, double x, double y)
             {
-                DBText label = new DBText { TextString = u, Position = new Point3d(v, w, 0), Height = this.titleHeight, TextStyleId = FabDetailDrawer.EnsureTextStyle(this.doc.Database, this.ActiveTransaction) };
+                DBText label = new DBText { TextString = text, Position = new Point3d(x, y, 0), Height = this.titleHeight, TextStyleId = FabDetailDrawer.EnsureTextStyle(this.doc.Database, this.ActiveTransaction) };
                 this.@add.Invoke(label);
             }
         }
