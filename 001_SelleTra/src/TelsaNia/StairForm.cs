@@ -63,7 +63,7 @@ public class StairForm : Form
         Value.FoldMode = mode;
         Value.CustomFolding = customFold.Checked;
         // The flag is raised again because resetting foldRadius.Value below would fire
-        // ValueChanged and re-enter E().
+        // ValueChanged and re-enter OnControlChanged().
         syncingFold = true;
         try
         {
@@ -435,7 +435,7 @@ public class StairForm : Form
         cw.Text = StringTable.GetString207();
         cw.SetBounds(18, 391, 300, 30);
         planTab.Controls.Add(cw);
-        cw.CheckedChanged += (_, _) => E();
+        cw.CheckedChanged += (_, _) => OnControlChanged();
         AddNote(planTab, StringTable.GetString208(), 427);
 
         TabPage roundingTab = new(StringTable.GetString209());
@@ -450,14 +450,14 @@ public class StairForm : Form
         bullnoseSide.SelectedIndex = 2;
         bullnoseSide.SetBounds(18, 65, 410, 30);
         roundingTab.Controls.Add(bullnoseSide);
-        bullnoseSide.SelectedIndexChanged += (_, _) => E();
+        bullnoseSide.SelectedIndexChanged += (_, _) => OnControlChanged();
 
         bullnoseLayout.DropDownStyle = ComboBoxStyle.DropDownList;
         bullnoseLayout.Items.AddRange(new object[] { StringTable.GetString215(), StringTable.GetString216() });
         bullnoseLayout.SelectedIndex = 0;
         bullnoseLayout.SetBounds(18, 110, 410, 30);
         roundingTab.Controls.Add(bullnoseLayout);
-        bullnoseLayout.SelectedIndexChanged += (_, _) => E();
+        bullnoseLayout.SelectedIndexChanged += (_, _) => OnControlChanged();
 
         AddField(roundingTab, StringTable.GetString217(),
             StringTable.GetString218(), 0, -1000, 1000, 160);
@@ -472,7 +472,7 @@ public class StairForm : Form
         bullnoseWrap.SelectedIndex = 0;
         bullnoseWrap.SetBounds(18, 350, 410, 30);
         roundingTab.Controls.Add(bullnoseWrap);
-        bullnoseWrap.SelectedIndexChanged += (_, _) => E();
+        bullnoseWrap.SelectedIndexChanged += (_, _) => OnControlChanged();
 
         AddNote(roundingTab, StringTable.GetString229(), 405);
 
@@ -503,30 +503,30 @@ public class StairForm : Form
         finishBoth.Text = StringTable.GetString244();
         finishBoth.SetBounds(18, 140, 410, 30);
         sectionTab.Controls.Add(finishBoth);
-        finishBoth.CheckedChanged += (_, _) => E();
+        finishBoth.CheckedChanged += (_, _) => OnControlChanged();
         treadSolid.Text = StringTable.GetString245();
         treadSolid.SetBounds(18, 226, 410, 30);
         sectionTab.Controls.Add(treadSolid);
         treadSolid.Checked = true;
-        treadSolid.CheckedChanged += (_, _) => E();
+        treadSolid.CheckedChanged += (_, _) => OnControlChanged();
         riserSolid.Text = StringTable.GetString246();
         riserSolid.SetBounds(18, 552, 410, 30);
         sectionTab.Controls.Add(riserSolid);
         riserSolid.Checked = true;
-        riserSolid.CheckedChanged += (_, _) => E();
+        riserSolid.CheckedChanged += (_, _) => OnControlChanged();
         sectionTab.Controls.Add(new Label { Text = StringTable.GetString247(),
             Location = new Point(18, 176), Size = new Size(410, 46), ForeColor = Color.DimGray });
         AddHeading(sectionTab, StringTable.GetString248(), 275);
         risers.Text = StringTable.GetString249(); risers.SetBounds(18, 312, 410, 30); sectionTab.Controls.Add(risers);
-        risers.CheckedChanged += (_, _) => E();
+        risers.CheckedChanged += (_, _) => OnControlChanged();
         AddField(sectionTab, StringTable.GetString117(), StringTable.GetString250(), 25, -10000, 10000, 354);
         AddField(sectionTab, StringTable.GetString118(), StringTable.GetString251(), 25, 0, 10000, 394);
         riserFinishBoth.Text = StringTable.GetString252(); riserFinishBoth.SetBounds(18, 435, 410, 30); sectionTab.Controls.Add(riserFinishBoth);
-        riserFinishBoth.CheckedChanged += (_, _) => E();
+        riserFinishBoth.CheckedChanged += (_, _) => OnControlChanged();
         firstRiser.Text = StringTable.GetString253(); firstRiser.Checked = true; firstRiser.SetBounds(18, 474, 410, 30); sectionTab.Controls.Add(firstRiser);
-        firstRiser.CheckedChanged += (_, _) => E();
+        firstRiser.CheckedChanged += (_, _) => OnControlChanged();
         lastRiser.Text = StringTable.GetString254(); lastRiser.Checked = true; lastRiser.SetBounds(18, 512, 410, 30); sectionTab.Controls.Add(lastRiser);
-        lastRiser.CheckedChanged += (_, _) => E();
+        lastRiser.CheckedChanged += (_, _) => OnControlChanged();
         AddNote(sectionTab, StringTable.GetString255(), 601);
 
         TabPage concreteTab = new(StringTable.GetString256());
@@ -536,7 +536,7 @@ public class StairForm : Form
         concrete.Text = StringTable.GetString258();
         concrete.SetBounds(18, 56, 410, 32);
         concreteTab.Controls.Add(concrete);
-        concrete.CheckedChanged += (_, _) => E();
+        concrete.CheckedChanged += (_, _) => OnControlChanged();
         AddField(concreteTab, StringTable.GetString135(), StringTable.GetString259(), 200, 1, 10000, 107);
         AddField(concreteTab, StringTable.GetString136(), StringTable.GetString260(), 200, 1, 10000, 151);
         AddField(concreteTab, StringTable.GetString137(), StringTable.GetString261(), 0, 0, 10000, 195);
@@ -548,13 +548,13 @@ public class StairForm : Form
         AddHeading(steelTab, StringTable.GetString264(), 18);
         steel.Text = StringTable.GetString265();
         steel.SetBounds(18, 58, 410, 30); steelTab.Controls.Add(steel);
-        steel.CheckedChanged += (_, _) => E();
+        steel.CheckedChanged += (_, _) => OnControlChanged();
         AddField(steelTab, StringTable.GetString141(), StringTable.GetString266(), 6, 0.1, 1000, 100);
         AddField(steelTab, StringTable.GetString142(), StringTable.GetString267(), -25, -10000, 10000, 140);
         AddField(steelTab, StringTable.GetString143(), StringTable.GetString268(), -25, -10000, 10000, 180);
         steelBoth.Text = StringTable.GetString269();
         steelBoth.SetBounds(18, 220, 410, 30); steelTab.Controls.Add(steelBoth);
-        steelBoth.CheckedChanged += (_, _) => E();
+        steelBoth.CheckedChanged += (_, _) => OnControlChanged();
         steelTab.Controls.Add(new Label
         {
             Text = StringTable.GetString270(),
@@ -584,7 +584,7 @@ public class StairForm : Form
                 steel.Checked = true;
                 steelRisers.Checked = foldMode.SelectedIndex <= 2;
             }
-            E();
+            OnControlChanged();
         };
         customFold.CheckedChanged += (_, _) =>
         {
@@ -592,23 +592,23 @@ public class StairForm : Form
             // On ticking custom folding, the box is seeded with the saved custom radius, or with
             // the steel thickness when none is saved (clamped to the box's range).
             if (customFold.Checked) foldRadius.Value = (decimal)Math.Max(0.01, Math.Min(10000, Value.CustomFoldRadius > 0 ? Value.CustomFoldRadius : Value.Steel));
-            E();
+            OnControlChanged();
         };
         foldRadius.ValueChanged += (_, _) =>
         {
-            if (!syncingFold) E();
+            if (!syncingFold) OnControlChanged();
         };
 
         AddHeading(steelTab, StringTable.GetString272(), 466);
         steelRisers.Text = StringTable.GetString273();
         steelRisers.SetBounds(18, 504, 410, 30); steelTab.Controls.Add(steelRisers);
-        steelRisers.CheckedChanged += (_, _) => E();
+        steelRisers.CheckedChanged += (_, _) => OnControlChanged();
         AddField(steelTab, StringTable.GetString123(), StringTable.GetString274(), 6, 0.1, 1000, 546);
         AddField(steelTab, StringTable.GetString74(), StringTable.GetString275(), 0, 0, 1000, 586);
         AddField(steelTab, StringTable.GetString125(), StringTable.GetString276(), 5, 0, 1000, 626);
         riserSteelBoth.Text = StringTable.GetString277();
         riserSteelBoth.SetBounds(18, 667, 410, 30); steelTab.Controls.Add(riserSteelBoth);
-        riserSteelBoth.CheckedChanged += (_, _) => E();
+        riserSteelBoth.CheckedChanged += (_, _) => OnControlChanged();
 
         AddNote(steelTab, StringTable.GetString278(), 711);
 
@@ -619,7 +619,7 @@ public class StairForm : Form
         sInner.Checked = true;
         sInner.SetBounds(18, 18, 410, 30);
         stringerTab.Controls.Add(sInner);
-        sInner.CheckedChanged += (_, _) => E();
+        sInner.CheckedChanged += (_, _) => OnControlChanged();
         AddField(stringerTab, StringTable.GetString281(), StringTable.GetString282(), 10, 0.1, 1000, 58, 2);
         AddField(stringerTab, StringTable.GetString283(), StringTable.GetString284(), 0, -100000, 100000, 100);
         sInnerPosition.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -627,13 +627,13 @@ public class StairForm : Form
         sInnerPosition.SelectedIndex = 0;
         sInnerPosition.SetBounds(18, 142, 410, 30);
         stringerTab.Controls.Add(sInnerPosition);
-        sInnerPosition.SelectedIndexChanged += (_, _) => E();
+        sInnerPosition.SelectedIndexChanged += (_, _) => OnControlChanged();
 
         sOuter.Text = StringTable.GetString288();
         sOuter.Checked = true;
         sOuter.SetBounds(18, 193, 410, 30);
         stringerTab.Controls.Add(sOuter);
-        sOuter.CheckedChanged += (_, _) => E();
+        sOuter.CheckedChanged += (_, _) => OnControlChanged();
         AddField(stringerTab, StringTable.GetString289(), StringTable.GetString290(), 10, 0.1, 1000, 235, 2);
         AddField(stringerTab, StringTable.GetString291(), StringTable.GetString292(), 0, -100000, 100000, 277);
         sOuterPosition.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -641,7 +641,7 @@ public class StairForm : Form
         sOuterPosition.SelectedIndex = 0;
         sOuterPosition.SetBounds(18, 319, 410, 30);
         stringerTab.Controls.Add(sOuterPosition);
-        sOuterPosition.SelectedIndexChanged += (_, _) => E();
+        sOuterPosition.SelectedIndexChanged += (_, _) => OnControlChanged();
         AddNote(stringerTab, StringTable.GetString293(), 375);
 
         TabPage referenceTab = new(StringTable.GetString294());
@@ -657,25 +657,25 @@ public class StairForm : Form
         hInner.Text = StringTable.GetString301();
         hInner.SetBounds(18, 18, 420, 30);
         handrailTab.Controls.Add(hInner);
-        hInner.CheckedChanged += (_, _) => E();
+        hInner.CheckedChanged += (_, _) => OnControlChanged();
         hInnerSide.DropDownStyle = ComboBoxStyle.DropDownList;
         hInnerSide.Items.AddRange(new object[] { StringTable.GetString302(), StringTable.GetString303() });
         hInnerSide.SelectedIndex = 0;
         hInnerSide.SetBounds(18, 58, 410, 30);
         handrailTab.Controls.Add(hInnerSide);
-        hInnerSide.SelectedIndexChanged += (_, _) => E();
+        hInnerSide.SelectedIndexChanged += (_, _) => OnControlChanged();
         AddField(handrailTab, StringTable.GetString173(), StringTable.GetString304(), 75, 0, 100000, 100, 2);
 
         hOuter.Text = StringTable.GetString305();
         hOuter.SetBounds(18, 155, 420, 30);
         handrailTab.Controls.Add(hOuter);
-        hOuter.CheckedChanged += (_, _) => E();
+        hOuter.CheckedChanged += (_, _) => OnControlChanged();
         hOuterSide.DropDownStyle = ComboBoxStyle.DropDownList;
         hOuterSide.Items.AddRange(new object[] { StringTable.GetString302(), StringTable.GetString303() });
         hOuterSide.SelectedIndex = 1;
         hOuterSide.SetBounds(18, 195, 410, 30);
         handrailTab.Controls.Add(hOuterSide);
-        hOuterSide.SelectedIndexChanged += (_, _) => E();
+        hOuterSide.SelectedIndexChanged += (_, _) => OnControlChanged();
         AddField(handrailTab, StringTable.GetString172(), StringTable.GetString306(), 75, 0, 100000, 237, 2);
 
         handrailInfo.SetBounds(18, 284, 415, 72);
@@ -720,7 +720,7 @@ public class StairForm : Form
         // loaded.
         options = new SelleTra.StairOptionControls(this, sectionTab, steelTab, stringerTab, Value, () =>
         {
-            if (ready) E();
+            if (ready) OnControlChanged();
         });
 
         TabPage previewTab = new(StringTable.GetString316());
@@ -744,7 +744,7 @@ public class StairForm : Form
             summary.Visible = !finalPreview;
             SelleTra.StairDialogLayout.Refresh(this);
             preview.Invalidate();
-            if (ready) E();
+            if (ready) OnControlChanged();
         };
 
         picture.SetBounds(510, 65, 385, 255);
@@ -778,7 +778,7 @@ public class StairForm : Form
                { StringTable.GetString145(), finishBoth },
                { StringTable.GetString119(), riserFinishBoth },
                { StringTable.GetString148(), customFold } },
-            () => E());
+            () => OnControlChanged());
 
         // ready is set only after every control exists. Before this point, change events raised
         // during construction are ignored.
@@ -990,11 +990,11 @@ public class StairForm : Form
         { Name = key, Minimum = (decimal)min, Maximum = (decimal)max, Value = val, DecimalPlaces = dp, Increment = dp == 0 ? 1 : 5, ThousandsSeparator = true, Location = new Point(310, y), Size = new Size(120, 29) };
         fields.Add(key, n);
         p.Controls.Add(n);
-        n.ValueChanged += (_, _) => E();
+        n.ValueChanged += (_, _) => OnControlChanged();
     }
     private void AddNote(TabPage p, string text, int y) =>
         p.Controls.Add(new Label { Text = text, Location = new Point(18, y), Size = new Size(420, 170), ForeColor = Color.FromArgb(65, 75, 90) });
-    private double V(string key) => (double)fields[key].Value;
+    private double NumberValue(string key) => (double)fields[key].Value;
 
     /// <summary>
     /// Copies every control into Value and then applies the derived values and survey overrides. It
@@ -1003,7 +1003,7 @@ public class StairForm : Form
     private void Readout()
     {
         Value.BullnoseLayout = bullnoseLayout.SelectedIndex;
-        Value.BullnoseRearAdjustment = V(StringTable.GetString217());
+        Value.BullnoseRearAdjustment = NumberValue(StringTable.GetString217());
         // The three rounding dimensions apply only to layout 1, and the rear adjustment only to
         // layout 0.
         foreach (string k in new[] { StringTable.GetString219(), StringTable.GetString221(), StringTable.GetString223() }) fields[k].Enabled = Value.BullnoseLayout == 1;
@@ -1017,55 +1017,55 @@ public class StairForm : Form
             StringTable.GetString221(),
             StringTable.GetString223() })
             typeof(Settings).GetField(key).SetValue(Value,
-                Convert.ChangeType(V(key), typeof(Settings).GetField(key).FieldType));
+                Convert.ChangeType(NumberValue(key), typeof(Settings).GetField(key).FieldType));
         // Concrete (1) wins; otherwise the remembered non-concrete type (0, or 2 outside survey)
         // is used.
         Value.StructureType = concrete.Checked ? 1 : nonConcreteType;
-        Value.ConcreteWaist = V(StringTable.GetString135());
-        Value.ConcreteLandingWaist = V(StringTable.GetString136());
-        Value.ConcreteJunctionRadius = V(StringTable.GetString137());
+        Value.ConcreteWaist = NumberValue(StringTable.GetString135());
+        Value.ConcreteLandingWaist = NumberValue(StringTable.GetString136());
+        Value.ConcreteJunctionRadius = NumberValue(StringTable.GetString137());
         if (options != null) options.Read(Value);
         cleatPanel.Read(Value);
         Value.IncludeFFLTread = fflTread.Checked;
-        Value.FFLGoing = V(StringTable.GetString185());
-        Value.StraightBefore = (int)V(StringTable.GetString181());
-        Value.StraightAfter = (int)V(StringTable.GetString182());
-        Value.BeforeGoing = V(StringTable.GetString183());
-        Value.AfterGoing = V(StringTable.GetString184());
-        Value.ExtraInnerOffset = V(StringTable.GetString295());
-        Value.ExtraOuterOffset = V(StringTable.GetString297());
-        Value.SInnerWidth = V(StringTable.GetString281());
-        Value.SOuterWidth = V(StringTable.GetString289());
-        Value.SInnerOffset = V(StringTable.GetString283());
-        Value.SOuterOffset = V(StringTable.GetString291());
+        Value.FFLGoing = NumberValue(StringTable.GetString185());
+        Value.StraightBefore = (int)NumberValue(StringTable.GetString181());
+        Value.StraightAfter = (int)NumberValue(StringTable.GetString182());
+        Value.BeforeGoing = NumberValue(StringTable.GetString183());
+        Value.AfterGoing = NumberValue(StringTable.GetString184());
+        Value.ExtraInnerOffset = NumberValue(StringTable.GetString295());
+        Value.ExtraOuterOffset = NumberValue(StringTable.GetString297());
+        Value.SInnerWidth = NumberValue(StringTable.GetString281());
+        Value.SOuterWidth = NumberValue(StringTable.GetString289());
+        Value.SInnerOffset = NumberValue(StringTable.GetString283());
+        Value.SOuterOffset = NumberValue(StringTable.GetString291());
         Value.SInnerEnabled = sInner.Checked;
         Value.SOuterEnabled = sOuter.Checked;
         Value.SInnerPosition = sInnerPosition.SelectedIndex;
         Value.SOuterPosition = sOuterPosition.SelectedIndex;
-        Value.Radius = V(StringTable.GetString176());
-        Value.Width = V(StringTable.GetString177());
+        Value.Radius = NumberValue(StringTable.GetString176());
+        Value.Width = NumberValue(StringTable.GetString177());
         Value.RadiusIsOuter = radiusMode.SelectedIndex == 1;
         // The single radius field is read as either the inner or the outer radius. For example,
         // radius 1000 and width 1000 in outer mode gives inner 0 and outer 1000. In inner mode the
         // same values give inner 1000 and outer 2000.
         Value.Inner = Value.RadiusIsOuter ? Value.Radius - Value.Width : Value.Radius;
         Value.Outer = Value.RadiusIsOuter ? Value.Radius : Value.Radius + Value.Width;
-        Value.Sweep = V(StringTable.GetString178());
-        Value.Count = (int)V(StringTable.GetString179());
-        Value.Height = V(StringTable.GetString202());
-        Value.Start = V(StringTable.GetString180());
-        Value.Base = V(StringTable.GetString205());
+        Value.Sweep = NumberValue(StringTable.GetString178());
+        Value.Count = (int)NumberValue(StringTable.GetString179());
+        Value.Height = NumberValue(StringTable.GetString202());
+        Value.Start = NumberValue(StringTable.GetString180());
+        Value.Base = NumberValue(StringTable.GetString205());
         // The check line runs along the middle of the flight and is the radius used for the
         // walking-line going.
         Value.Check = (Value.Inner + Value.Outer) / 2;
         Value.Front = 0;
-        Value.Back = V(StringTable.GetString139());
-        Value.Finish = V(StringTable.GetString140());
-        Value.Steel = V(StringTable.GetString141());
+        Value.Back = NumberValue(StringTable.GetString139());
+        Value.Finish = NumberValue(StringTable.GetString140());
+        Value.Steel = NumberValue(StringTable.GetString141());
         // Runs after Steel is read, because the fold allowance and the reset radius depend on it.
         FoldingControlsChanged();
-        Value.SFront = V(StringTable.GetString142());
-        Value.SBack = V(StringTable.GetString143());
+        Value.SFront = NumberValue(StringTable.GetString142());
+        Value.SBack = NumberValue(StringTable.GetString143());
         Value.CW = cw.Checked;
         // Steel and steel risers are only ever included for structure type 0, whatever the
         // checkboxes say.
@@ -1077,18 +1077,18 @@ public class StairForm : Form
         Value.IncludeRisers = risers.Checked;
         Value.FirstRiser = firstRiser.Checked;
         Value.LastRiser = lastRiser.Checked;
-        Value.RiserSetback = V(StringTable.GetString117());
-        Value.RiserFinishDepth = V(StringTable.GetString118());
-        Value.RiserSteelThickness = V(StringTable.GetString123());
-        Value.RiserTopGap = V(StringTable.GetString74());
-        Value.RiserBottomGap = V(StringTable.GetString125());
+        Value.RiserSetback = NumberValue(StringTable.GetString117());
+        Value.RiserFinishDepth = NumberValue(StringTable.GetString118());
+        Value.RiserSteelThickness = NumberValue(StringTable.GetString123());
+        Value.RiserTopGap = NumberValue(StringTable.GetString74());
+        Value.RiserBottomGap = NumberValue(StringTable.GetString125());
         Value.RiserFinishBoth = riserFinishBoth.Checked;
         Value.IncludeSteelRisers = Value.StructureType == 0 && steelRisers.Checked;
         Value.RiserSteelBoth = riserSteelBoth.Checked;
         Value.HInnerEnabled = hInner.Checked; Value.HOuterEnabled = hOuter.Checked;
         Value.HInnerOutward = hInnerSide.SelectedIndex == 1; Value.HOuterOutward = hOuterSide.SelectedIndex == 1;
-        Value.HInnerOffset = V(StringTable.GetString173());
-        Value.HOuterOffset = V(StringTable.GetString172());
+        Value.HInnerOffset = NumberValue(StringTable.GetString173());
+        Value.HOuterOffset = NumberValue(StringTable.GetString172());
         if (surveyPlan is not null)
         {
             // In survey mode the count, direction and winder and cleat flags come from the plan.
@@ -1152,7 +1152,7 @@ public class StairForm : Form
     /// programmatic resets) changes do not trigger a refresh, so Readout sees a consistent set of
     /// values only once loading finishes.
     /// </summary>
-    private void E(object sender = null, EventArgs e = null) { if (ready) Refresh_(); }
+    private void OnControlChanged(object sender = null, EventArgs e = null) { if (ready) Refresh_(); }
 
     private void Refresh_()
     {
@@ -1258,9 +1258,9 @@ public class StairForm : Form
         // clamped to the field's range.
         if (surveyPlan != null && surveyPlan.HasLevels && !fflTread.Checked)
         {
-            double topRise = surveyPlan.ComputeTopHeight(Value) - V(StringTable.GetString205());
+            double topRise = surveyPlan.ComputeTopHeight(Value) - NumberValue(StringTable.GetString205());
             NumericUpDown heightField = fields[StringTable.GetString202()];
-            if (V(StringTable.GetString202()) <= topRise + 0.01)
+            if (NumberValue(StringTable.GetString202()) <= topRise + 0.01)
             {
                 decimal height = (decimal)(topRise + surveyPlan.DefaultHeight - (surveyPlan.ComputeTopHeight(Value) - surveyPlan.Base));
                 ready = false;
