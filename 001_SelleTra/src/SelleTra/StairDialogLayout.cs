@@ -121,9 +121,9 @@ public static class StairDialogLayout
 
         public FormLayout(Form d) => form = d;
 
-        private static IEnumerable<Control> Descendants(Control d)
+        private static IEnumerable<Control> Descendants(Control parent)
         {
-            foreach (Control a in d.Controls)
+            foreach (Control a in parent.Controls)
             {
                 yield return a;
                 foreach (Control b in Descendants(a))
@@ -133,15 +133,15 @@ public static class StairDialogLayout
             }
         }
 
-        private static void ScaleControls(Control d, float e)
+        private static void ScaleControls(Control root, float scale)
         {
             // Bounds, anchors and docks are captured before anything changes, because resetting
             // anchor and dock can move controls.
-            Control[] controls = Descendants(d).ToArray();
+            Control[] controls = Descendants(root).ToArray();
             Dictionary<Control, Rectangle> bounds = controls.ToDictionary(g => g, g => g.Bounds);
             Dictionary<Control, AnchorStyles> anchors = controls.ToDictionary(g => g, g => g.Anchor);
             Dictionary<Control, DockStyle> docks = controls.ToDictionary(g => g, g => g.Dock);
-            d.SuspendLayout();
+            root.SuspendLayout();
             foreach (Control control in controls)
             {
                 control.SuspendLayout();
@@ -158,10 +158,10 @@ public static class StairDialogLayout
             {
                 Rectangle rect = bounds[control];
                 control.SetBounds(
-                    (int)Math.Round(rect.X * e),
-                    (int)Math.Round(rect.Y * e),
-                    (int)Math.Round(rect.Width * e),
-                    (int)Math.Round(rect.Height * e));
+                    (int)Math.Round(rect.X * scale),
+                    (int)Math.Round(rect.Y * scale),
+                    (int)Math.Round(rect.Width * scale),
+                    (int)Math.Round(rect.Height * scale));
             }
             // Restored in reverse, so children resume before their parents and the parents then
             // lay out the final child sizes.
@@ -171,7 +171,7 @@ public static class StairDialogLayout
                 control.Dock = docks[control];
                 control.ResumeLayout(false);
             }
-            d.ResumeLayout(false);
+            root.ResumeLayout(false);
         }
 
         public void Initialize()
