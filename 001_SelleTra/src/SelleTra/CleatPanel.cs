@@ -99,8 +99,8 @@ namespace SelleTra
     public void Read(object s)
     {
       foreach (var kv in groups) kv.Value.Read().Save(s, kv.Key);
-      // Sx.Straight is always set to 3 after every group has been written back.
-      CleatConfig.Set(s, Sx.Straight, 3);
+      // Sx.CleatSettingsVersion is always set to 3 after every group has been written back.
+      CleatConfig.Set(s, Sx.CleatSettingsVersion, 3);
     }
   }
 }

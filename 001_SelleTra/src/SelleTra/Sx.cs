@@ -7,5 +7,5 @@ internal static class Sx
     /// The cleat settings version every settings class holds; CleatPanel.Read stores 3 there once
     /// each group has been written with its own keys.
     /// </summary>
-    internal const string Straight = "CleatSettingsVersion";
+    internal const string CleatSettingsVersion = "CleatSettingsVersion";
 }
