@@ -44,7 +44,7 @@ namespace Licensing
             Vector3d normal;
             // This is the in-plan perpendicular to the edge. The next line flips it so it points
             // toward the reference point, whatever the edge's direction.
-            normal = ((Vector3d)(end - start)).GetNormal().CrossProduct(Vector3d.ZAxis);
+            normal = (end - start).GetNormal().CrossProduct(Vector3d.ZAxis);
             return normal.DotProduct(toward - start) < 0 ? -normal : normal;
         }
 
@@ -94,12 +94,12 @@ namespace Licensing
         {
             ProfileDimensions dims = TrayModel.ReadSettings(settings);
             var normal = SideNormal(frontStart, frontEnd, rearStart);
-            double depth = System.Math.Abs(((Vector3d)(rearStart - frontStart)).DotProduct(normal));
+            double depth = System.Math.Abs((rearStart - frontStart).DotProduct(normal));
             double elevation = outline.Elevation;
             dims.ValidateProfile(depth, rise, hasRear);
             // The trim box must cover the whole tread and both bends. For example, a 300 outline
             // diagonal gives 1200, plus the rear offset, the drop and 100.
-            double size = ((Vector3d)(outline.GeometricExtents.MaxPoint - outline.GeometricExtents.MinPoint)).Length * 4 + dims.RearOffset(rise) + dims.Drop + 100;
+            double size = (outline.GeometricExtents.MaxPoint - outline.GeometricExtents.MinPoint).Length * 4 + dims.RearOffset(rise) + dims.Drop + 100;
             Solid3d solid = Extrude(outline, -Vector3d.ZAxis * dims.Thickness);
             try
             {
@@ -117,8 +117,8 @@ namespace Licensing
                 // the front direction. Only rectangular treads can be exported as a DXF blank.
                 if (outline.NumberOfVertices == 4 && Enumerable.Range(0, 4).All(index => System.Math.Abs(outline.GetBulgeAt(index)) < 1e-10))
                 {
-                    var across = ((Vector3d)(frontEnd - frontStart)).GetNormal();
-                    if (System.Math.Abs(across.DotProduct(((Vector3d)(rearEnd - rearStart)).GetNormal())) > 0.9999999999 && System.Math.Abs(((Vector3d)(frontEnd - frontStart)).Length - ((Vector3d)(rearEnd - rearStart)).Length) < 0.001 && System.Math.Abs(((Vector3d)(rearStart - frontStart)).DotProduct(((Vector3d)(frontEnd - frontStart)).GetNormal())) < 0.001) rectangle = true;
+                    var across = (frontEnd - frontStart).GetNormal();
+                    if (System.Math.Abs(across.DotProduct((rearEnd - rearStart).GetNormal())) > 0.9999999999 && System.Math.Abs((frontEnd - frontStart).Length - (rearEnd - rearStart).Length) < 0.001 && System.Math.Abs((rearStart - frontStart).DotProduct((frontEnd - frontStart).GetNormal())) < 0.001) rectangle = true;
                     else rectangle = false;
                 } else rectangle = false;
                 bool isRectangle = rectangle;
@@ -150,7 +150,7 @@ namespace Licensing
                 // This entry lets ConnectSteps and SaveStepData find the step's geometry from the
                 // solid alone. The Front and Rear lists are filled by the flight builder and later
                 // by bolt connections.
-                Built.Add(solid, new BuiltStep() { Solid = solid, Settings = dims, StartPoint = frontStart, EndPoint = frontEnd, TreadStart = rearStart, TreadEnd = rearEnd, BaseElevation = elevation, Rise = rise, Depth = depth, Width = ((Vector3d)(frontEnd - frontStart)).Length, Run = run, First = first, Last = last, Rectangle = isRectangle, HasRear = hasRear, Front = front, Rear = rear });
+                Built.Add(solid, new BuiltStep() { Solid = solid, Settings = dims, StartPoint = frontStart, EndPoint = frontEnd, TreadStart = rearStart, TreadEnd = rearEnd, BaseElevation = elevation, Rise = rise, Depth = depth, Width = (frontEnd - frontStart).Length, Run = run, First = first, Last = last, Rectangle = isRectangle, HasRear = hasRear, Front = front, Rear = rear });
                 entities.Add(solid);
                 labels.Add("Steel (blank)");
                 // A clone is added so the caller keeps its own outline.
@@ -197,27 +197,27 @@ namespace Licensing
                         // The upper front bend and the lower rear bend must face each other across
                         // a gap of two thicknesses plus Gap, within 0.1. For example, thickness 3
                         // and Gap 2 expect 8.
-                        double gap = ((Vector3d)(lower.TreadStart - upper.StartPoint)).DotProduct(normal);
+                        double gap = (lower.TreadStart - upper.StartPoint).DotProduct(normal);
                         if (System.Math.Abs(gap - (2 * lower.Settings.Thickness + lower.Settings.Gap)) > 0.1) throw new ArgumentException("Rail continuation gap is wrong.");
                         double climb = upper.BaseElevation - lower.BaseElevation;
                         if (upper.Settings.Count != 0)
                         {
                             lower.Settings.ValidateHole(climb, lower.Settings.RearOffset(lower.Rise), upper.Settings.Drop);
-                            var along = ((Vector3d)(upper.EndPoint - upper.StartPoint)).GetNormal();
+                            var along = (upper.EndPoint - upper.StartPoint).GetNormal();
                             // This is the overlap of the lower rear edge projected onto the upper
                             // front edge, clamped to 0 and the upper width. Holes are spaced only
                             // within that shared length.
-                            double startStation = System.Math.Max(0, System.Math.Min(((Vector3d)(lower.TreadStart - upper.StartPoint)).DotProduct(along), ((Vector3d)(lower.TreadEnd - upper.StartPoint)).DotProduct(along)));
-                            double endStation = System.Math.Min(((Vector3d)(upper.EndPoint - upper.StartPoint)).Length, System.Math.Max(((Vector3d)(lower.TreadStart - upper.StartPoint)).DotProduct(along), ((Vector3d)(lower.TreadEnd - upper.StartPoint)).DotProduct(along)));
+                            double startStation = System.Math.Max(0, System.Math.Min((lower.TreadStart - upper.StartPoint).DotProduct(along), (lower.TreadEnd - upper.StartPoint).DotProduct(along)));
+                            double endStation = System.Math.Min((upper.EndPoint - upper.StartPoint).Length, System.Math.Max((lower.TreadStart - upper.StartPoint).DotProduct(along), (lower.TreadEnd - upper.StartPoint).DotProduct(along)));
                             foreach (double offset in upper.Settings.HoleCenters(endStation - startStation))
                             {
                                 double station = startStation + offset;
                                 Point3d hole = upper.StartPoint + (along * station);
                                 hole = new Point3d(hole.X, hole.Y, upper.BaseElevation - upper.Settings.HoleOffset());
-                                double rearStation = ((Vector3d)(hole - lower.TreadStart)).DotProduct((lower.TreadEnd - lower.TreadStart).GetNormal());
+                                double rearStation = (hole - lower.TreadStart).DotProduct((lower.TreadEnd - lower.TreadStart).GetNormal());
                                 // A hole must stay at least Edge from each end of the lower rear
                                 // edge, with 0.1 tolerance.
-                                if (rearStation < lower.Settings.Edge - 0.1 || rearStation > ((Vector3d)(lower.TreadEnd - lower.TreadStart)).Length - lower.Settings.Edge + 0.1) throw new ArgumentException("Rail post or flat is too close to a side edge.");
+                                if (rearStation < lower.Settings.Edge - 0.1 || rearStation > (lower.TreadEnd - lower.TreadStart).Length - lower.Settings.Edge + 0.1) throw new ArgumentException("Rail post or flat is too close to a side edge.");
                                 // The cutter spans both plates and the gap with 10 spare on each
                                 // side. With thickness 3 and Gap 2 it is 28 long.
                                 double length = 2 * lower.Settings.Thickness + lower.Settings.Gap + 20;
@@ -268,11 +268,11 @@ namespace Licensing
             foreach (double[] hole in step.Rear) data.Add(new XElement("support", Route.DoubleAttribute("depth", hole[0]), Route.DoubleAttribute("vertical", step.Settings.StraightLengthAt(step.Depth, step.Rise, hole[1])), Route.DoubleAttribute("diameter", step.Settings.Diameter)));
             foreach (BoltHoleTool.HoleSpec bolt in BoltHoleTool.GetHoles(step.Solid))
             {
-                Vector3d along = ((Vector3d)(step.EndPoint - step.StartPoint)).GetNormal(), normal = SideNormal(step.StartPoint, step.EndPoint, step.TreadStart);
+                Vector3d along = (step.EndPoint - step.StartPoint).GetNormal(), normal = SideNormal(step.StartPoint, step.EndPoint, step.TreadStart);
                 // The bolt position is projected onto the flat blank. Depth runs along the front
                 // edge, and vertical is the front flat length plus the distance back from the
                 // front edge, less one bend allowance.
-                data.Add(new XElement("support", Route.DoubleAttribute("depth", ((Vector3d)(bolt.Point - step.StartPoint)).DotProduct(along)), Route.DoubleAttribute("vertical", step.Settings.FrontStraight + step.Settings.Allowance + ((Vector3d)(bolt.Point - step.StartPoint)).DotProduct(normal) - (step.Settings.BendRadius + step.Settings.Thickness)), Route.DoubleAttribute("diameter", 2 * bolt.Radius)));
+                data.Add(new XElement("support", Route.DoubleAttribute("depth", (bolt.Point - step.StartPoint).DotProduct(along)), Route.DoubleAttribute("vertical", step.Settings.FrontStraight + step.Settings.Allowance + (bolt.Point - step.StartPoint).DotProduct(normal) - (step.Settings.BendRadius + step.Settings.Thickness)), Route.DoubleAttribute("diameter", 2 * bolt.Radius)));
             }
             Persistence.Set(transaction, entity, "SteelTreadBlank", data.ToString(SaveOptions.DisableFormatting));
             // Removed so the step data is written only once per build.
