@@ -213,7 +213,7 @@ public partial class StringerFabricationCommands {
                 .SelectMany(DelegateCache.Instance.ChildElements);
 
    internal static void AddDevelopedFixings(XElement stringer, List<Entity> items, List<string> layers) {
-      var fixings = (XElement?)stringer.Element(StringTable.GetString936());
+      var fixings = stringer.Element(StringTable.GetString936());
       if (fixings == null) return;
       var x = Workflow.ReadDouble(stringer, StringTable.GetString65(), 0);
       var y = Workflow.ReadDouble(stringer, StringTable.GetString66(), 0);
@@ -223,7 +223,7 @@ public partial class StringerFabricationCommands {
    internal static void CutLiveHoles(Model model, XElement stringer, List<Entity> items, List<string> layers) {
       var layerContext = new LayerContext { layers = layers };
       var throughCuts = ThroughCuts(stringer).ToArray();
-      var web = (XElement?)stringer.Element(StringTable.GetString943());
+      var web = stringer.Element(StringTable.GetString943());
       // With no web element, or the web flag off, nothing is cut and the items stay unchanged.
       if (throughCuts.Length == 0 || web == null || !Workflow.ReadBool(web, StringTable.GetString945(), true)) return;
       var polyOld = items.Where(layerContext.MatchesCutLayer).OfType<Polyline>().ToArray();

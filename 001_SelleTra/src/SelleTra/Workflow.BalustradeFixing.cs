@@ -47,7 +47,7 @@ namespace SelleTra
             if (r.Status != PromptStatus.OK) return null;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var o = (DBObject)tr.GetObject(r.ObjectId, OpenMode.ForRead);
+                var o = tr.GetObject(r.ObjectId, OpenMode.ForRead);
                 if (o is Entity en && en.Layer == StringTable.GetString939()) throw new ArgumentException(StringTable.GetString940());
                 var rec = Workflow.Data(tr, o);
                 // The picked object must be listed among its record's own handles, so an entity

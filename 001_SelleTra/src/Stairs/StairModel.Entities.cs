@@ -382,22 +382,22 @@ internal sealed partial class StairModel
 				double ig = StairCommands.StringerRadius(set, true) - set.Inner;
 				double ig2 = StairCommands.StringerRadius(set, false) - set.Outer;
 				if (set.SInnerEnabled) AddNamedEntity(ents, hdLayers,
-					(Polyline)GetCachedPolyline(profCache, StringTable.GetString1321(), t, tb, true, ig, false), StringTable.GetString1321());
+					GetCachedPolyline(profCache, StringTable.GetString1321(), t, tb, true, ig, false), StringTable.GetString1321());
 				if (set.SOuterEnabled) AddNamedEntity(ents, hdLayers,
-					(Polyline)GetCachedPolyline(profCache, StringTable.GetString1322(), t, tb, false, ig2, false), StringTable.GetString1322());
+					GetCachedPolyline(profCache, StringTable.GetString1322(), t, tb, false, ig2, false), StringTable.GetString1322());
 				if (set.StringerMode == 1) AddNamedEntity(ents, hdLayers,
-					(Polyline)GetCachedPolyline(profCache, StringTable.GetString1323(), t, tb, true, 0.0, true), StringTable.GetString1323());
+					GetCachedPolyline(profCache, StringTable.GetString1323(), t, tb, true, 0.0, true), StringTable.GetString1323());
 				if (set.StringerMode != 1 && set.StringerMode != 3
 						&& Math.Abs(set.ExtraInnerOffset) > 0.001)
-					AddNamedEntity(ents, hdLayers, (Polyline)GetCachedPolyline(profCache, StringTable.GetString1324(), t, tb, true, ig + set.ExtraInnerOffset, false), StringTable.GetString1324());
+					AddNamedEntity(ents, hdLayers, GetCachedPolyline(profCache, StringTable.GetString1324(), t, tb, true, ig + set.ExtraInnerOffset, false), StringTable.GetString1324());
 				if (set.StringerMode != 1 && set.StringerMode != 2
 						&& Math.Abs(set.ExtraOuterOffset) > 0.001)
-					AddNamedEntity(ents, hdLayers, (Polyline)GetCachedPolyline(profCache, StringTable.GetString1325(), t, tb, false, ig2 + set.ExtraOuterOffset, false), StringTable.GetString1325());
+					AddNamedEntity(ents, hdLayers, GetCachedPolyline(profCache, StringTable.GetString1325(), t, tb, false, ig2 + set.ExtraOuterOffset, false), StringTable.GetString1325());
 				if (set.HInnerEnabled) AddNamedEntity(ents, hdLayers,
-					(Polyline)GetCachedPolyline(profCache, StringTable.GetString1326(), t, tb, true, StairCommands.HandrailRadius(set, true) - set.Inner, false),
+					GetCachedPolyline(profCache, StringTable.GetString1326(), t, tb, true, StairCommands.HandrailRadius(set, true) - set.Inner, false),
 					StringTable.GetString1326());
 				if (set.HOuterEnabled) AddNamedEntity(ents, hdLayers,
-					(Polyline)GetCachedPolyline(profCache, StringTable.GetString1327(), t, tb, false, StairCommands.HandrailRadius(set, false) - set.Outer, false),
+					GetCachedPolyline(profCache, StringTable.GetString1327(), t, tb, false, StairCommands.HandrailRadius(set, false) - set.Outer, false),
 					StringTable.GetString1327());
 				AddNamedEntity(ents, hdLayers, CreateTreadSolid(tr, tb, ComputeRiserDepth(set, gt)),
 						tr.Landing ? StringTable.GetString1330() :
