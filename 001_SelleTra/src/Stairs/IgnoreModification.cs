@@ -22,8 +22,7 @@ namespace Stairs
         {
             // Leading underscore, dot and apostrophe prefixes are stripped, so "_.EXTEND" and
             // "'EXTEND" match "EXTEND"; null becomes an empty string.
-            string n = (text ?? "").Trim().TrimStart('_', '.', '\'').ToUpperInvariant();
-            return n;
+            return (text ?? "").Trim().TrimStart('_', '.', '\'').ToUpperInvariant();
         }
     }
 

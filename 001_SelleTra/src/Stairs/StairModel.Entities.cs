@@ -343,8 +343,7 @@ internal sealed partial class StairModel
 			// reversed list and the rear trimmed last; the other branch applies the rear cut
 			// first. The order matters because each trim measures length after the previous
 			// change.
-			var f1 = OffsetVertices(ReversePath(OffsetVertices(ReversePath(pS), -front)), subtract);
-			return f1;
+			return OffsetVertices(ReversePath(OffsetVertices(ReversePath(pS), -front)), subtract);
 		}
 		return ReversePath(OffsetVertices(ReversePath(OffsetVertices(pS, subtract)), -front));
 	}
