@@ -22,7 +22,7 @@ namespace SelleTra
         /// Keeps a stored join tolerance between 0.01 and 5. A missing value reads as 1.0; for
         /// example, 8 becomes 5 and 0.001 becomes 0.01.
         /// </summary>
-        static double TemporaryTolerance(XElement set) { return Math.Max(0.01, Math.Min(5.0, Workflow.ReadDouble(set, UiText.StringTable.WU(), 1.0))); }
+        static double TemporaryTolerance(XElement set) { return Math.Max(0.01, Math.Min(5.0, Workflow.ReadDouble(set, UiText.StringTable.WU(), DefaultJoinTolerance))); }
 
         /// <summary>
         /// Asks for the join tolerance, with the current value as the default. Enter keeps it.
