@@ -229,7 +229,7 @@ namespace SelleTra
             double slopeB = (by - profile.At(to - step - profile.Route.Start.X).Y) / step;
             // Keeps a span when its midpoint sag is within 0.5 and the end slope angles differ by
             // at most two degrees.
-            if (Math.Abs(middleY - (ay + by) / 2) <= 0.5
+            if (Math.Abs(middleY - (ay + by) / 2) <= ChordTolerance
                 && Math.Abs(Math.Atan(slopeA) - Math.Atan(slopeB)) <= DevelopedAngleLimit) return;
             if (depth >= 20 || stations.Count > 2000)
                 throw new ArgumentException("The marker change cannot be placed on a smooth profile line.");
