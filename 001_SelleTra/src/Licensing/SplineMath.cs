@@ -97,7 +97,7 @@ namespace Licensing
                     double value = point[axis] / point[point.Length - 1];
                     // The 1e-8 slack stops endless splitting when a control point sits a rounding
                     // error outside the box.
-                    if (value < bounds.Min[axis] - 1e-8 || value > bounds.Max[axis] + 1e-8) inside = false;
+                    if (value < bounds.Min[axis] - Tolerance || value > bounds.Max[axis] + Tolerance) inside = false;
                 }
             }
             if (inside) return;
