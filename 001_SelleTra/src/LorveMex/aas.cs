@@ -48,7 +48,7 @@ namespace LorveMex
 		/// </summary>
 		static Point3d Mid(Point3d a, Point3d b) { return new Point3d((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2); }
 
-		static double PerileneLength(Point3d[] p)
+		static double PolylineLength(Point3d[] p)
 		{
 			double len = 0;
 			for (int i = 1; i < p.Length; i++) len += p[i].DistanceTo(p[i - 1]);
@@ -294,8 +294,8 @@ namespace LorveMex
 					" {1} mm, circle error: {2} mm, pitch error: {3} mm, radial angle error: {4}.", res.WidthVariation, res.ThicknessVariation, res.CircleError, res.PitchError, res.RadialAngleError));
 			}
 
-			res.InnerLength = PerileneLength(innerLine);
-			res.OuterLength = PerileneLength(outerLine);
+			res.InnerLength = PolylineLength(innerLine);
+			res.OuterLength = PolylineLength(outerLine);
 			// For concentric arcs L = R·sweep and Ro − Ri = Width, so sweep = (Lo − Li)/Width.
 			// With Li = 900, Lo = 1000 and Width = 100, sweep is 1 rad and Ri is 900.
 			res.Sweep = (res.OuterLength - res.InnerLength) / res.Width;
@@ -313,7 +313,7 @@ namespace LorveMex
 
 				for (int i = 0; i < n; i++) surface[i] = innerLine[i] + (outerLine[i] - innerLine[i]) * w;
 
-				double actual = PerileneLength(surface);
+				double actual = PolylineLength(surface);
 				double predicted = (res.InnerRadius + res.Width * w) * res.Sweep;
 
 				res.FibreError = System.Math.Max(res.FibreError, System.Math.Abs(predicted - actual) / actual);
