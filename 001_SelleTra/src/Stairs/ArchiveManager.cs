@@ -46,7 +46,7 @@ namespace Stairs
             entry.Add(new XElement("outputs"));
         }
 
-        static void Keepsake(Database db, Transaction tr, XElement entry)
+        static void CaptureEdits(Database db, Transaction tr, XElement entry)
         {
             foreach (string h in Outputs(entry)) {
                 ObjectId keep;
@@ -136,7 +136,7 @@ namespace Stairs
 
             // Edited values are captured into the entry before the copy below is made, so the
             // archived copy holds them.
-            Keepsake(db, tr, entry);
+            CaptureEdits(db, tr, entry);
             // The item stores deep copies, so later removals and edits to the live records cannot
             // alter the archive; importedUtc uses the round-trip "o" format, whose text sorts by
             // time for the dialog's ordering.
