@@ -404,7 +404,7 @@ public static class StairPlanDialogLayout
                     // shown beneath them.
                     if (currentPreview.Length > 0) allPreviews.AddRange(previews.Where(c => c is RichTextBox or Label));
                     int textCount = allPreviews.Count(c => c is RichTextBox or Label);
-                    int videoCount = Math.Max(1, allPreviews.Count - textCount);
+                    int pictureCount = Math.Max(1, allPreviews.Count - textCount);
                     // Text gets at most 150 scaled pixels or a third of the height, shared equally
                     // between text controls. Pictures split the remaining height after the gaps.
                     int textHeight = textCount == 0 ? 0 : Math.Min(Scaled(150), bodyVisible / 3);
@@ -412,7 +412,7 @@ public static class StairPlanDialogLayout
                     foreach (Control vis in allPreviews)
                     {
                         int height = vis is RichTextBox or Label ? textHeight / Math.Max(1, textCount)
-                            : Math.Max(1, (bodyVisible - textHeight - gap * Math.Max(0, allPreviews.Count - 1)) / videoCount);
+                            : Math.Max(1, (bodyVisible - textHeight - gap * Math.Max(0, allPreviews.Count - 1)) / pictureCount);
                         vis.SetBounds(0, y, preview, height);
                         vis.Visible = true;
                         y += height + gap;
