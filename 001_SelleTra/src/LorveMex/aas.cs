@@ -162,8 +162,8 @@ namespace LorveMex
 			}
 
 			// Cross-section
+			var thicknesses = new List<double>();
 			var widths = new List<double>();
-			var thicks = new List<double>();
 			var innerLine = new Point3d[n];
 			var outerLine = new Point3d[n];
 
@@ -174,17 +174,17 @@ namespace LorveMex
 				innerLine[k] = Mid(curves[best[0]][k], curves[best[1]][k]);
 				outerLine[k] = Mid(curves[best[2]][k], curves[best[3]][k]);
 				centre[k] = Mid(innerLine[k], outerLine[k]);
-				thicks.Add(innerLine[k].DistanceTo(outerLine[k]));
-				widths.Add(curves[best[0]][k].DistanceTo(curves[best[1]][k]));
-				widths.Add(curves[best[2]][k].DistanceTo(curves[best[3]][k]));
+				widths.Add(innerLine[k].DistanceTo(outerLine[k]));
+				thicknesses.Add(curves[best[0]][k].DistanceTo(curves[best[1]][k]));
+				thicknesses.Add(curves[best[2]][k].DistanceTo(curves[best[3]][k]));
 			}
 
 			// Each Width sample is the distance between the two pair midpoints, and each Thickness
 			// sample is the distance within one pair. Each is checked against the other below.
-			res.Width = System.Math.Round(Median(thicks), 2);
-			res.Thickness = System.Math.Round(Median(widths), 2);
-			res.WidthVariation = thicks.Max() - thicks.Min();
-			res.ThicknessVariation = widths.Max() - widths.Min();
+			res.Width = System.Math.Round(Median(widths), 2);
+			res.Thickness = System.Math.Round(Median(thicknesses), 2);
+			res.WidthVariation = widths.Max() - widths.Min();
+			res.ThicknessVariation = thicknesses.Max() - thicknesses.Min();
 			
 			if (res.Width <= 0 || res.Thickness <= 0 || res.Thickness >= res.Width)
 				throw new System.ArgumentException("Cross-section is degenerate.");
