@@ -1519,9 +1519,9 @@ public class StairForm : Form
             using (Pen pen = new(tuple.Item2, 1.5f)) g.DrawLines(pen, tuple.Item1.Select(T).ToArray());
     }
     private void handrailDiagram_Paint(object sender, PaintEventArgs e) =>
-        DrawHandrailGetaway(e.Graphics, handrailDiagram.Width, handrailDiagram.Height);
+        DrawHandrailOffsets(e.Graphics, handrailDiagram.Width, handrailDiagram.Height);
 
-    private void DrawHandrailGetaway(Graphics g, int w, int h)
+    private void DrawHandrailOffsets(Graphics g, int w, int h)
     {
         SelleTra.OffsetSectionPreview.Draw(g, w, h, Font, false, Value.Inner, Value.Outer,
             StairCommands.HandrailRadius(Value, true),
@@ -1629,7 +1629,7 @@ public class StairForm : Form
             surveyPlan.DrawPlan(g, new RectangleF(12, 42, picture.Width - 24, picture.Height - 54), Value);
             return;
         }
-        if (referencePreview == 2) { DrawHandrailGetaway(g, picture.Width, picture.Height); return; }
+        if (referencePreview == 2) { DrawHandrailOffsets(g, picture.Width, picture.Height); return; }
         if (referencePreview == 1 && Value.StringerMode == 1)
         {
             SelleTra.OffsetSectionPreview.Draw(g, picture.Width, picture.Height, Font, true,
