@@ -14,7 +14,7 @@ using CadDatabase = Autodesk.AutoCAD.DatabaseServices.Database;
 using Line = Autodesk.AutoCAD.DatabaseServices.Line;
 using MdiApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Point2d = Autodesk.AutoCAD.Geometry.Point2d;
-using TransientApi = Autodesk.AutoCAD.GraphicsInterface.TransientManager;
+using TransientManager = Autodesk.AutoCAD.GraphicsInterface.TransientManager;
 
 namespace SelleTra
 {
@@ -140,7 +140,7 @@ namespace SelleTra
                     if (choice == 2) { if (stations.Count == 0) return; stations.Clear(); }
                     else if (choice == 1) { if (stations.Count == 0) { ed.WriteMessage(StringTable.yV()); return; } var res = ed.GetPoint(StringTable.yv()); if (res.Status != PromptStatus.OK) return; double x = MirrorHelpers.ReverseOffset(set, res.Value.TransformBy(ed.CurrentUserCoordinateSystem).X); double target = stations.OrderBy(g => Math.Abs(x - g)).First(); if (Math.Abs(x - target) > 10) throw new ArgumentException(StringTable.yW()); stations.Remove(target); }
                     else if (choice == 4) { var visible = Visible(db, m, set, key).ToList(); var breaks = LivePathExtensions.Breaks(m).Select(g => g.Item1).Where(x => visible.Any(span => RangeSplitter.IsStrictlyInside(x, span.Item2) && !VerticalAt(span.Item1, x)) && !stations.Any(g => Math.Abs(x - g) < .01)).Distinct().ToArray(); if (breaks.Length == 0) { ed.WriteMessage(StringTable.yw()); return; } stations.AddRange(breaks); }
-                    else { var visibleSpans = Visible(db, m, set, key).ToList(); int stored = 0; var markers = new List<Entity>(); var ids = new IntegerCollection(); var transient = TransientApi.CurrentTransientManager;
+                    else { var visibleSpans = Visible(db, m, set, key).ToList(); int stored = 0; var markers = new List<Entity>(); var ids = new IntegerCollection(); var transient = TransientManager.CurrentTransientManager;
                         // Enter ends picking and Esc discards everything picked, and the finally
                         // block erases the preview markers either way.
                         try { while (true) { var res = ed.GetPoint(new PromptPointOptions(StringTable.yX()) { AllowNone = true }); if (res.Status == PromptStatus.Cancel) return; if (res.Status == PromptStatus.None) break; if (res.Status != PromptStatus.OK) return; double x = MirrorHelpers.ReverseOffset(set, res.Value.TransformBy(ed.CurrentUserCoordinateSystem).X);
