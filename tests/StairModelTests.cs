@@ -5,9 +5,9 @@ using Xunit;
 
 namespace Tests
 {
-    // StairModel's parts joined: an edge read from a polyline (ReadCurve, .4), extended at the front
-    // and cut at the rear (ReversePath .4, OffsetVertices .5) and written back through PathPoint (.6)
-    // by CreatePolyline (.5), as the tread and riser outlines are built.
+    // StairModel's parts joined: an edge read from a polyline (ReadCurve, LevelCurves), extended at the
+    // front and cut at the rear (ReversePath, LevelCurves; OffsetVertices, Entities) and written back
+    // through PathPoint (Preview) by CreatePolyline (Entities), as the tread and riser outlines are built.
     public class StairModelTests
     {
         static object Call(string name, params object[] args) => Plugin.Call("Stairs.StairModel", name, args);
