@@ -133,9 +133,10 @@ namespace SelleTra
                         Persistence.Layer(doc.Database, tr, "LIVE_MANUAL", false);
                         foreach (XElement m in live.Element("members").Elements())
                         {
-                            if (!doc.Database.TryGetObjectId(new Handle(Convert.ToInt64(m.Value, 16)), out ObjectId known)) { continue; }
-                            ObjectId oid = LiveRecords.Resolve(doc.Database, m.Value);
-                            if (oid.IsErased) { continue; }
+                            ObjectId oid;
+                            try { oid = LiveRecords.Resolve(doc.Database, m.Value); }
+                            catch (Autodesk.AutoCAD.Runtime.Exception) { continue; }
+                            if (oid.IsNull || oid.IsErased) { continue; }
                             Entity e = tr.GetObject(oid, OpenMode.ForRead) as Entity;
                             // Members that now belong to a different link, or that are not
                             // entities, are left as they are.
