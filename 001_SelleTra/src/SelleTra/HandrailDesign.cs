@@ -311,8 +311,8 @@ public static class HandrailDesign
             // spacing.
             if (Math.Abs(spacing) < 0.001) throw new ArgumentException("End returns need a sloping rail plane.");
             double dx = atStart ? -length : length;
-            // "Secure at level" keeps the return on the rail slope. Otherwise the return is level.
-            double dy = Workflow.ReadBool(settings, prefix + "-secat", false) ? slope * dx : 0;
+            // "Secure at level" keeps the return level. Otherwise the return follows the rail slope.
+            double dy = Workflow.ReadBool(settings, prefix + "-secat", false) ? 0 : slope * dx;
             vertices.Insert(atStart ? 0 : vertices.Count, MakeVertex(new Point2d(p.X + dx, p.Y + dy)));
             FilletCorner(vertices, atStart ? 1 : vertices.Count - 2, radius);
         }
