@@ -23,7 +23,7 @@ namespace SelleTra
             XElement stored = saved?.Element("rail")?.Element(key)?.Element("profile");
             if (stored != null) return stored;
             bool circle = key == "handrail" && (int)Workflow.ReadDouble(saved, "railStyle", 0) == 1;
-            double width = Workflow.ReadDouble(saved, key == "handrail" ? "railWidth" : key == "handrailstruts" ? "strutWidth" : "ropeWidth", key == "handrail" ? 50 : 40);
+            double width = Workflow.ReadDouble(saved, key == "handrail" ? "railWidth" : key == "handrailstruts" ? "strutProfileWidth" : "ropeWidth", key == "handrail" ? 50 : 40);
             double depth = RailProfiles.Depth(saved, key);
             using (Entity section = Workflow.Section(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, width, depth, circle))
                 return RailProfiles.Capture((Curve)section, key);

@@ -420,7 +420,7 @@ namespace SelleTra
                         // 90-degree rotation swaps width and height.
                         curve.TransformBy(Matrix3d.Rotation(Workflow.ReadDouble(target, "railRotation", 0.0) * System.Math.PI / 180.0, Vector3d.ZAxis, Point3d.Origin));
                         Extents3d ext = SplineConverter.GetBounds(curve);
-                        target.SetAttributeValue(kvp.Key == "handrail" ? "railWidth" : kvp.Key == "handrailstruts" ? "strutWidth" : "ropeWidth",
+                        target.SetAttributeValue(kvp.Key == "handrail" ? "railWidth" : kvp.Key == "handrailstruts" ? "strutProfileWidth" : "ropeWidth",
                             ext.MaxPoint.X - ext.MinPoint.X);
                         target.SetAttributeValue(kvp.Key == "handrail" ? "railHeight" : kvp.Key == "handrailstruts" ? "strutHeight" : "ropeHeight",
                             ext.MaxPoint.Y - ext.MinPoint.Y);
@@ -444,7 +444,7 @@ namespace SelleTra
             if (RailProfiles2.IsRailSpline(source))
             {
                 SplineMath.ControlBounds rs = RailProfiles2.GetBounds(source, Workflow.ReadDouble(c, "railRotation", 0) * Math.PI / 180);
-                c.SetAttributeValue(key == "handrail" ? "railWidth" : key == "handrailstruts" ? "strutWidth" : "ropeWidth", RailProfiles2.RoundDecimal(rs.Width));
+                c.SetAttributeValue(key == "handrail" ? "railWidth" : key == "handrailstruts" ? "strutProfileWidth" : "ropeWidth", RailProfiles2.RoundDecimal(rs.Width));
                 c.SetAttributeValue(key == "handrail" ? "railHeight" : key == "handrailstruts" ? "strutHeight" : "ropeHeight", RailProfiles2.RoundDecimal(rs.Depth));
             }
             return source;
@@ -700,13 +700,13 @@ namespace SelleTra
             if (profile == null && mitreScale > 1.000001)
             {
                 return RailOutput.Section(origin, radial, up,
-                    key == "handrail" ? Workflow.ReadDouble(c, "railWidth", 50) : Workflow.ReadDouble(c, key == "handrailstruts" ? "strutWidth" : "ropeWidth", 40),
+                    key == "handrail" ? Workflow.ReadDouble(c, "railWidth", 50) : Workflow.ReadDouble(c, key == "handrailstruts" ? "strutProfileWidth" : "ropeWidth", 40),
                     Depth(c, key), key == "handrail" && (int)Workflow.ReadDouble(c, "railStyle", 0) == 1, mitreScale);
             }
             if (profile == null)
                 return Workflow.Section(
                     origin, radial, up,
-                    key == "handrail" ? Workflow.ReadDouble(c, "railWidth", 50) : Workflow.ReadDouble(c, key == "handrailstruts" ? "strutWidth" : "ropeWidth", 40),
+                    key == "handrail" ? Workflow.ReadDouble(c, "railWidth", 50) : Workflow.ReadDouble(c, key == "handrailstruts" ? "strutProfileWidth" : "ropeWidth", 40),
                     Depth(c, key), key == "handrail" && (int)Workflow.ReadDouble(c, "railStyle", 0) == 1,
                     key == "handrail" ? Workflow.ReadDouble(c, "railWeight", 0) : 0.0);
             if ((string)profile.Attribute("kind") == "circle"
