@@ -26,7 +26,6 @@ public partial class StringerFabricationCommands
         FabricationSetup setup, Transaction tr, ObjectId sourceId, out List<double> cuts)
     {
         var positions = new List<double>(required);
-        cuts = positions;
         double minY = pts.Min(p => p.Y), maxY = pts.Max(p => p.Y);
         // Keeps only cuts strictly inside the profile, at least .01 from either end, then drops
         // exact duplicates and sorts them. With minX 0 and maxX 1000, a cut at 0.005 is dropped
@@ -90,7 +89,7 @@ public partial class StringerFabricationCommands
         // contains a cut. Its two edges become cuts, drawn in colour 5. Only a strip of the panel
         // is repainted, at 1000 px per unit plus a 12 px offset. For example, a window from
         // minX+0.1 to minX+0.15 repaints x=112 with width 52.
-        etch.Click += (_, _) => { refresh(); if (!FabProfileBounds(ed, setup, positions, sourceId, tr).Valid) return; clear(); var window = new PromptPointOptions("▪▪First point of etch window") { BasePoint = new Point3d(minX + 1, minY - 20, 0), UseBasePoint = true }; var first = ed.GetPoint(window); if (first.Status != PromptStatus.OK) return; var second = ed.GetPoint(new PromptPointOptions("▪▪Opposite corner") { BasePoint = first.Value, UseBasePoint = true }); if (second.Status != PromptStatus.OK) return; var a = first.Value.X; var b = second.Value.X; var vertices = pts.Where(p => Math.Abs(p.Y - maxY) < 1e-6).Select(p => p.X).Distinct().ToArray(); a = vertices.MinBy(x => Math.Abs(x - a)); b = vertices.MinBy(x => Math.Abs(x - b)); if (Math.Abs(a - b) < .01 || positions.Any(x => Math.Min(a, b) < x - 1e-6 && x < Math.Max(a, b) - 1e-6)) return; positions.Add(a); positions.Add(b); positions = positions.Where(x => x > minX + .01 && x < maxX - .01).Distinct().OrderBy(x => x).ToList(); list.Items.Clear(); list.Items.AddRange(positions.Select(x => x.ToString("0.####", CultureInfo.InvariantCulture)).Cast<object>().ToArray()); preview.Add(new Line(new Point3d(a, minY - 20, 0), new Point3d(a, maxY + 20, 0)) { ColorIndex = 5 }); preview.Add(new Line(new Point3d(b, minY - 20, 0), new Point3d(b, maxY + 20, 0)) { ColorIndex = 5 }); tm.AddTransient(preview[^2], TransientDrawingMode.Main, 128, new IntegerCollection()); tm.AddTransient(preview[^1], TransientDrawingMode.Main, 128, new IntegerCollection()); view.Invalidate(new Rectangle(Math.Min(view.Width - 1, Math.Max(0, (int)((Math.Min(a, b) - minX) * 1000) + 12)), 0, Math.Max(1, Math.Min(view.Width, (int)(Math.Abs(b - a) * 1000) + 2)), view.Height)); };
+        etch.Click += (_, _) => { refresh(); if (!FabProfileBounds(ed, setup, positions, sourceId, tr).Valid) return; clear(); var window = new PromptPointOptions("▪▪First point of etch window") { BasePoint = new Point3d(minX + 1, minY - 20, 0), UseBasePoint = true }; var first = ed.GetPoint(window); if (first.Status != PromptStatus.OK) return; var second = ed.GetPoint(new PromptPointOptions("▪▪Opposite corner") { BasePoint = first.Value, UseBasePoint = true }); if (second.Status != PromptStatus.OK) return; var a = first.Value.X; var b = second.Value.X; var vertices = pts.Where(p => Math.Abs(p.Y - maxY) < 1e-6).Select(p => p.X).Distinct().ToArray(); a = vertices.MinBy(x => Math.Abs(x - a)); b = vertices.MinBy(x => Math.Abs(x - b)); if (Math.Abs(a - b) < .01 || positions.Any(x => Math.Min(a, b) < x - 1e-6 && x < Math.Max(a, b) - 1e-6)) return; positions.Add(a); positions.Add(b); positions = positions.Where(x => x > minX + .01 && x < maxX - .01).Distinct().OrderBy(x => x).ToList(); list.Items.Clear(); list.Items.AddRange(positions.Select(x => x.ToString("0.####", CultureInfo.InvariantCulture)).Cast<object>().ToArray()); preview.Add(new Line(new Point3d(a, minY - 20, 0), new Point3d(a, maxY + 20, 0)) { ColorIndex = 5 }); preview.Add(new Line(new Point3d(b, minY - 20, 0), new Point3d(b, maxY + 20, 0)) { ColorIndex = 5 }); tm.AddTransient(preview[^2], TransientDrawingMode.Main, 128, new IntegerCollection()); tm.AddTransient(preview[^1], TransientDrawingMode.Main, 128, new IntegerCollection()); view.Invalidate(new Rectangle(Math.Min(view.Width - 1, Math.Max(0, (int)((Math.Min(a, b) - minX) * 1000) + 12)), 0, Math.Max(1, Math.Min(view.Width, (int)(Math.Abs(b - a) * 1000) + 2)), view.Height)); ok.Enabled = FabProfileBounds(ed, setup, positions, sourceId, tr).Valid; };
         // The selected index refers to the sorted, filtered list, so the cut is removed from
         // parse() rather than from positions directly.
         remove.Click += (_, _) => { if (list.SelectedIndex < 0) return; var v = parse().ToList(); v.RemoveAt(list.SelectedIndex); positions = v.ToList(); list.Items.RemoveAt(list.SelectedIndex); refresh(); };
@@ -104,7 +103,9 @@ public partial class StringerFabricationCommands
             refresh();
             // The etching and extension tab pages are built again here. They go into the tabbed
             // dialog next to the preview panel.
-            return ShowFabDialog(form, "▪▪Fabrication settings", ok, cancel, false, view, SplitEtchings(ed, form, setup, view), SplitExtensions(setup, view)) == DialogResult.OK;
+            var fabricate = ShowFabDialog(form, "▪▪Fabrication settings", ok, cancel, false, view, SplitEtchings(ed, form, setup, view), SplitExtensions(setup, view)) == DialogResult.OK;
+            cuts = positions;
+            return fabricate;
         }
         finally { clear(); }
     }
